@@ -1,0 +1,9 @@
+/*
+ * Lists the possible results of attempting to save a client record.
+ */
+using Evraria.GstGuard.Core.Io;
+using Serilog;
+
+namespace Evraria.GstGuard.Core.Clients;
+
+public enum ClientSaveOutcome { Saved, Invalid, SlotRefused, Busy, ShareUnavailable, NotFound }
