@@ -15,4 +15,5 @@ public enum LicenceStatus
     Valid,          // genuine, this machine, in date - full use for the licence's plan
     WrongProduct,   // signed with the right key but for another product - checked anyway because
                     // accepting it would be the bug
+    Damaged,        // a file sits there but it cannot be read as a licence
 }

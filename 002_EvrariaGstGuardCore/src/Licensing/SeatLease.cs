@@ -4,14 +4,6 @@ namespace Evraria.GstGuard.Core.Licensing;
 
 /// <summary>How a seat acquisition can end - the caller needs to tell FULL apart from
 /// UNREACHABLE (retry later) apart from a real refusal.</summary>
-public enum SeatOutcome
-{
-    Granted,
-    Full,
-    Refused,
-    Unreachable,
-}
-
 public sealed record SeatResult(SeatOutcome Outcome, string? Message = null, string? ErrorCode = null);
 
 /// <summary>

@@ -3,13 +3,12 @@
  * a JSON draft.
  */
 using System.Text.Json.Nodes;
-using Evraria.GstGuard.Core.Ai;
 using Evraria.GstGuard.Core.Storage;
 
 namespace Evraria.GstGuard.Core.Notices;
 
 public interface IDraftService
 {
-    /// <summary>prompt + optional PDF → draft, with the model used and its raw reply.</summary>
-    Task<(JsonNode Draft, string Model, string Raw)> DraftAsync(string prompt, byte[]? pdf, CancellationToken ct = default);
+    /// <summary>prompt + optional PDF → draft, with the model used, or an error message when nothing was drafted.</summary>
+    Task<(JsonNode? Draft, string Model, string? Error)> DraftAsync(string prompt, byte[]? pdf, CancellationToken ct = default);
 }

@@ -1,7 +1,6 @@
 /*
  * Lists the possible results of attempting to save a notice record.
  */
-using Evraria.GstGuard.Core.Io;
 using Serilog;
 
 namespace Evraria.GstGuard.Core.Notices;

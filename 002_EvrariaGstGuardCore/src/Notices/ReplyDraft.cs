@@ -130,7 +130,7 @@ public sealed class OcrServerDrafts : IDraftService
 
     /// <summary>Sends the prompt and the notice PDF; returns the drafted sections as
     /// JSON, the model that produced them, and an error message if nothing could be drafted.</summary>
-    public async Task<(JsonNode? draft, string model, string? error)> DraftAsync(
+    public async Task<(JsonNode? Draft, string Model, string? Error)> DraftAsync(
         string prompt, byte[]? pdf, CancellationToken ct = default)
     {
         // The token is read on every call, so a licence activated after construction is picked up.
@@ -157,8 +157,8 @@ public sealed class OcrServerDrafts : IDraftService
                 return (null, "", node?["errorMessage"]?.ToString()
                        ?? $"The OCR server answered {(int)response.StatusCode}.");
             // Node is non-null here because success was true. The draft is null if the server left
-            // it out.
-            return (node["draft"], node["model"]?.ToString() ?? "", null);
+            // it out; it is detached from the reply so that it can be stored elsewhere.
+            return (node["draft"]?.DeepClone(), node["model"]?.ToString() ?? "", null);
         }
         catch (HttpRequestException)
         {

@@ -6,4 +6,4 @@ namespace Evraria.GstGuard.Core.Requests;
 /// <param name="Label">One line; it becomes a cell on a spreadsheet someone prints.</param>
 /// <param name="Why">What the answer is used for, beside the row.</param>
 /// <param name="Issue">Which issue the row relates to.</param>
-public sealed record ChecklistItem(string Label, string Why, int? Issue);
+public sealed record ChecklistItem(string Label, string Why, int? Issue = null);

@@ -1,5 +1,3 @@
-using Evraria.GstGuard.Core.Payments;
-using Evraria.GstGuard.Core.Reports;
 using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Net.Smtp;

@@ -44,7 +44,8 @@ public sealed class Messenger(PracticeSettings settings, PracticeSettingsStore s
         // Several addresses may come in one string, split on comma or semicolon. Blanks are
         // dropped and entries trimmed. Each entry must parse as a mailbox, or MimeKit throws
         // before anything is sent.
-        foreach (string recipient in to.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        // net48's Split has no TrimEntries, so entries are trimmed here.
+        foreach (string recipient in to.Split([',', ';']).Select(r => r.Trim()).Where(r => r.Length > 0))
         {
             msg.To.Add(MailboxAddress.Parse(recipient));
         }

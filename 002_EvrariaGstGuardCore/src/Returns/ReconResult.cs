@@ -1,5 +1,3 @@
-using Evraria.GstGuard.Core.Model;
-using Evraria.GstGuard.Core.Reconcile;
 
 namespace Evraria.GstGuard.Core.Returns;
 

@@ -1,0 +1,52 @@
+#!/usr/bin/env bash
+# Starts and stops the stand-ins for the hosts GST Guard talks to, all on 127.0.0.1.
+#   stubs/stubs.sh start   start every stand-in, print the addresses
+#   stubs/stubs.sh stop    stop them by their process ids
+# State (pid files, logs, received mail and messages) goes to $GSTGUARD_STUBS_DIR (default /tmp/gstguard-stubs).
+# Start also writes HKLM\SOFTWARE\Microsoft\Cryptography\MachineGuid into Mono's registry from
+# /etc/machine-id when it is absent: Windows always has it, Mono's registry does not.
+set -u
+here=$(cd "$(dirname "$0")" && pwd)
+state=${GSTGUARD_STUBS_DIR:-/tmp/gstguard-stubs}
+VENDOR_PORT=47101 OCR_PORT=47102 PORTAL_PORT=47103 WHATSAPP_PORT=47104 SMTP_PORT=47125 IMAP_PORT=47143
+
+machine_guid() {
+  local dir=/etc/mono/registry/LocalMachine/software/microsoft/cryptography
+  [ -f "$dir/values.xml" ] && grep -q MachineGuid "$dir/values.xml" && return
+  local id; id=$(cat /etc/machine-id 2>/dev/null || cat /proc/sys/kernel/random/uuid)
+  id=$(echo "$id" | tr -d '-' | sed -E 's/(.{8})(.{4})(.{4})(.{4})(.{12}).*/\1-\2-\3-\4-\5/')
+  mkdir -p "$dir" && printf '<values>\n<value name="MachineGuid" type="string">%s</value>\n</values>\n' "$id" > "$dir/values.xml"
+}
+
+run() { # name command...
+  local name=$1; shift
+  "$@" > "$state/$name.log" 2>&1 &
+  echo $! > "$state/$name.pid"
+}
+
+wait_port() {
+  for _ in $(seq 50); do (echo > /dev/tcp/127.0.0.1/$1) 2>/dev/null && return 0; sleep 0.1; done
+  echo "stubs: nothing answers on port $1 (see $state/*.log)" >&2; return 1
+}
+
+start() {
+  mkdir -p "$state"
+  machine_guid
+  run vendor python3 "$here/vendor.py" $VENDOR_PORT
+  wait_port $VENDOR_PORT
+  echo "licence server and update feed  http://127.0.0.1:$VENDOR_PORT"
+}
+
+stop() {
+  for f in "$state"/*.pid; do
+    [ -f "$f" ] || continue
+    kill "$(cat "$f")" 2>/dev/null
+    rm -f "$f"
+  done
+}
+
+case "${1:-}" in
+  start) start ;;
+  stop) stop ;;
+  *) echo "usage: $0 start|stop" >&2; exit 2 ;;
+esac

@@ -1,0 +1,52 @@
+#!/usr/bin/env python3
+"""Stand-in for the vendor's licence server (and its update feed), for runs and tests on this machine.
+
+It is not the vendor's server: it never issues a licence, a seat or a client slot. Every licensing
+call is refused with HTTP 403 and a JSON object {"errorCode": ..., "errorMessage": ...}, so the
+program's licence check stays in force. Usage: vendor.py PORT
+"""
+import json
+import sys
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+
+API = "/api/v1/gstguard"
+REFUSALS = {
+    ("POST", API + "/acquire"): ("VOUCHER_UNKNOWN", "This stand-in licence server issues no licences: the voucher was not accepted."),
+    ("POST", API + "/seat"): ("NO_LICENCE", "This stand-in licence server grants no seats."),
+    ("POST", API + "/seat/release"): ("NO_LICENCE", "This stand-in licence server holds no seats."),
+    ("GET", API + "/clients"): ("NO_LICENCE", "This stand-in licence server keeps no client roster."),
+    ("POST", API + "/clients"): ("NO_LICENCE", "This stand-in licence server claims no client slots."),
+}
+
+
+class Handler(BaseHTTPRequestHandler):
+    def send_json(self, status, obj):
+        body = json.dumps(obj).encode()
+        self.send_response(status)
+        self.send_header("Content-Type", "application/json")
+        self.send_header("Content-Length", str(len(body)))
+        self.end_headers()
+        self.wfile.write(body)
+
+    def handle_any(self, method):
+        path = self.path.split("?", 1)[0]
+        if method == "POST":
+            self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        refusal = REFUSALS.get((method, path))
+        if refusal:
+            self.send_json(403, {"errorCode": refusal[0], "errorMessage": refusal[1]})
+        else:
+            self.send_json(404, {"errorCode": "NOT_FOUND", "errorMessage": f"No such address: {path}"})
+
+    def do_GET(self):
+        self.handle_any("GET")
+
+    def do_POST(self):
+        self.handle_any("POST")
+
+    def log_message(self, fmt, *args):
+        sys.stderr.write("vendor: " + fmt % args + "\n")
+
+
+if __name__ == "__main__":
+    ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1])), Handler).serve_forever()
