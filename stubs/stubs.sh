@@ -32,9 +32,20 @@ wait_port() {
 start() {
   mkdir -p "$state"
   machine_guid
-  run vendor python3 "$here/vendor.py" $VENDOR_PORT
-  wait_port $VENDOR_PORT
-  echo "licence server and update feed  http://127.0.0.1:$VENDOR_PORT"
+  # One line each; a stand-in whose file is not there yet is passed over.
+  run vendor python3 "$here/vendor.py" $VENDOR_PORT && wait_port $VENDOR_PORT &&
+    echo "licence server and update feed  http://127.0.0.1:$VENDOR_PORT"
+  [ -f "$here/ocr.py" ] && run ocr python3 "$here/ocr.py" $OCR_PORT && wait_port $OCR_PORT &&
+    echo "OCR relay                       http://127.0.0.1:$OCR_PORT"
+  [ -f "$here/portal.py" ] && run portal python3 "$here/portal.py" $PORTAL_PORT && wait_port $PORTAL_PORT &&
+    echo "GST portal                      http://127.0.0.1:$PORTAL_PORT"
+  [ -f "$here/whatsapp.py" ] && run whatsapp python3 "$here/whatsapp.py" $WHATSAPP_PORT "$state/whatsapp" && wait_port $WHATSAPP_PORT &&
+    echo "WhatsApp Cloud API              http://127.0.0.1:$WHATSAPP_PORT"
+  [ -f "$here/smtp.py" ] && run smtp python3 "$here/smtp.py" $SMTP_PORT "$state/mail" && wait_port $SMTP_PORT &&
+    echo "SMTP                            127.0.0.1:$SMTP_PORT"
+  [ -f "$here/imap.sh" ] && run imap bash "$here/imap.sh" $IMAP_PORT "$state/imap" && wait_port $IMAP_PORT &&
+    echo "IMAP                            127.0.0.1:$IMAP_PORT"
+  return 0
 }
 
 stop() {
