@@ -126,6 +126,19 @@ internal sealed partial class MainForm : Form
         tab.VisibleChanged += (_, _) => AdoptRedesign(tab, card, grid);
     }
 
+    /// <summary>
+    /// The first time the tab shows (only then is its size real): the card is squared off, the grid
+    /// follows the card's width with its fixed width as the minimum, and the card is fitted to the tab.
+    /// </summary>
+    private static void AdoptRedesign(TabPage tab, Panel card, Control grid)
+    {
+        if (!tab.Visible || grid.MinimumSize.Width > 0) return;
+        card.Region = null;
+        grid.MinimumSize = new Size(grid.Width, 0);
+        card.Resize += (_, _) => grid.Width = Math.Max(grid.MinimumSize.Width, card.ClientSize.Width - card.Padding.Horizontal - grid.Margin.Horizontal);
+        card.Width = Math.Max(card.MinimumSize.Width, tab.ClientSize.Width - card.Margin.Horizontal);
+    }
+
     // ------------------------------------------------------------------
     // Actions
     // ------------------------------------------------------------------
@@ -392,6 +405,8 @@ internal sealed partial class MainForm : Form
     /// <summary>Show one page, hide the rest; mark the nav item.</summary>
     private void Go(string key)
     {
+        // Help opens the help centre at the current page's topic, as F1 does.
+        if (key == "help") { HelpForm.Open(this, HelpForm.TopicForPage(_current)); return; }
         // An unknown key is ignored and the current page stays.
         if (!_pages.TryGetValue(key, out var page)) return;
         // Hiding and showing every page costs one layout pass instead of one per page.

@@ -155,7 +155,21 @@ internal sealed partial class MainForm
             evraria.Location = new Point(foot.Width / 2 - evraria.Width / 2, by.Bottom + 1);
         };
 
-        toggle.Click += (_, _) => { };
+        // The toggle narrows the rail to its glyphs and back; the choice is kept in the settings.
+        void Narrow(bool narrow)
+        {
+            side.Width = narrow ? 64 : 228;
+            mark.Visible = foot.Visible = !narrow;
+            foreach (var s in sections) s.Visible = !narrow;
+            toggle.Location = narrow ? new Point(19, 20) : new Point(196, 8);
+        }
+        toggle.Click += (_, _) =>
+        {
+            _p.Settings.SidebarCollapsed = !_p.Settings.SidebarCollapsed;
+            _p.Settings.Save();
+            Narrow(_p.Settings.SidebarCollapsed);
+        };
+        Narrow(_p.Settings.SidebarCollapsed);
         HandleCreated += (_, _) =>
         {
             foreach (var s in sections)

@@ -256,33 +256,12 @@ internal sealed partial class MainForm : Form
         Controls.Add(Framed());
         Controls.Add(Sidebar());
 
-        _p.Clients.Changed += (_, _) => BeginInvokeSafe(RefreshAll);
-        _p.Jobs.RunnerChanged += (_, _) => BeginInvokeSafe(UpdateStatus);
-        // A Windows Forms timer raises Tick on the UI thread, so RefreshAll is called directly
-        // here, while the Core events above go through BeginInvokeSafe.
-        _refresh.Tick += (_, _) => RefreshAll();
-        // This runs on Load, after every page has been added in the constructor, so the pass
-        // covers all of their fields.
-        Load += (_, _) => Polish.Fields(this);
-        Shown += (_, _) =>
-        {
-            // The timer starts only after the first full refresh, so its first tick comes about 10
-            // seconds after the window appears rather than racing the initial load.
-            Go(StartPage());
-            RefreshAll();
-            _refresh.Start();
-            // after the window is up, quietly check whether a newer build is out
-            BeginInvoke(async () =>
-            {
-                // The update check waits eight seconds after Shown, which keeps it clear of the
-                // first refresh and page load.
-                await Task.Delay(TimeSpan.FromSeconds(8));
-                await CheckForUpdatesAsync(true);
-            });
-        };
-        // Stopping the timer as closing begins keeps a tick from starting a refresh while the form
-        // is being torn down.
-        FormClosing += (_, _) => _refresh.Stop();
+        _p.Clients.Changed += OnRefreshRequested;
+        _p.Jobs.RunnerChanged += OnStatusSourceChanged;
+        _refresh.Tick += OnRefreshTick;
+        Load += OnPolishFields;
+        Shown += OnShown;
+        FormClosing += OnClosing;
     }
 
     // ── building blocks ────────────────────────────────────────────────────────
