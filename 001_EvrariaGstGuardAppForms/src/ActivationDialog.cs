@@ -103,8 +103,8 @@ internal sealed class ActivationDialog : Form
             // saved, so an answer that does not verify never reaches the store.
             var status = licence?.Check(_fingerprint, DateOnly.FromDateTime(DateTime.Today),
                              "MIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEAzQbfi3lGQUfH/GZBdHIRI247PbVlqYvjbN/8X64G3w3rLtvMHgYxJ0nZo9YwOYmLEGc7M+wqIvF500vKzRdVNG/o4agGtWLXFAs5hXQ8AWAAfZdNcFEhyVijdW6nSqO/izMKrDTDn7yzZzB4viUWRzR7BtRts1CdagU4tqU7Fa0m1OqY9nFho+UhiA4hXoQDrQWxy8srxjyOAR7YEEnaw1Wym0JTN0Oe03vt+cMgla9bAba6majBVhjZmf9eJpwgfh8Itf13VAqQv5LPEznY+fjVeKEbavnDQFp96/YDaFoVdcrzZmUlYKw5Z9Wr6HvVHN+TSyMyCAkctemrbZpt0wIDAQAB")
-                         ?? LicenceStatus.Invalid;
-            if (licence == null || status != LicenceStatus.Ok)
+                         ?? LicenceStatus.Damaged;
+            if (licence == null || status != LicenceStatus.Valid)
             {
                 _error.Text = $"The licence server's answer could not be verified ({status}). Please contact Evraria.";
                 return;

@@ -63,7 +63,7 @@ sealed partial class MainForm : Form
         if (!c.Archived) m.Items.Add("Check GST portal for notices…", null, (_, _) => OpenPortal(c, null));
         if (!c.Archived) m.Items.Add("Sync returns from the GST portal…", null,
             (_, _) => OpenPortal(c, null, PortalDialog.Mode.SyncReturns));
-        m.Items.Add("Returns month by month…", null, (_, _) => { using var d = new ReturnsDialog(_p, c); d.ShowDialog(this); });
+        m.Items.Add("Returns month by month…", null, (_, _) => { Go("returns"); PickClient(c.Gstin); });
         m.Items.Add(new ToolStripSeparator());
         m.Items.Add(c.Archived ? "Restore" : "Archive", null, (_, _) => ToggleArchive(c));
         return m;
@@ -80,12 +80,11 @@ sealed partial class MainForm : Form
 
     void EditNotice(int row) { if (NoticeAt(row) is { } n) OpenNotice(n); }
 
-    // Every entry point into a notice goes through the one workspace window - edit details,
+    // Every entry point into a notice goes through the notice's own window - edit details,
     // draft and documents all at once.
     void OpenNotice(Notice n)
     {
-        using var d = new NoticeWorkspace(_p, n);
-        d.ShowDialog(this);
+        NoticeDialog.Edit(this, _p, n);
         RefreshAll();
     }
 
@@ -159,7 +158,7 @@ sealed partial class MainForm : Form
     // ---- data folder ---------------------------------------------------------------------
     void ChangeDataFolder()
     {
-        using var d = new DataFolderDialog(_p.Settings, change: false);
+        using var d = new DataFolderDialog(_p.Settings, firstRun: false);
         if (d.ShowDialog(this) != DialogResult.OK) return;
         // New clients, notices and audit go to the new folder from here, so a restart picks
         // up the migrated data instead of a stale in-memory copy of the old one.
@@ -187,7 +186,7 @@ sealed partial class MainForm : Form
         var page = new Panel { AutoScroll = true, BackColor = Theme.Paper };
         var hello = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.Paper };
         hello.Controls.AddRange([_greeting, _greetingSub]);
-        var add = Theme.Secondary("Add notice"); add.Click += (_, _) => { if (NoticeDialog.AddNew(this, _p)) RefreshAll(); };
+        var add = Theme.Secondary("Add notice"); add.Click += (_, _) => { if (NoticeDialog.AddNew(this, _p, null)) RefreshAll(); };
         var check = Theme.Primary("Check GST portal"); check.Click += (_, _) => Go("portal");
         var actions = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, BackColor = Theme.Paper };
         actions.Controls.AddRange([add, check]);

@@ -258,18 +258,18 @@ internal sealed partial class MainForm : Form
         // finally, so a failed check doesn't block later ones.
         if (_checkingUpdates) return;
         _checkingUpdates = true;
-        SetUpdateStatus("Checking…", Theme.Muted);
+        SetUpdateLine("Checking…", Theme.Muted);
         try
         {
             var updates = new Evraria.GstGuard.Core.Licensing.Updates(_p.Settings.LicenceServerUrl);
             var latest = await updates.LatestAsync();
             if (!Evraria.GstGuard.Core.Licensing.Updates.IsNewer(latest.Version, Evraria.GstGuard.Core.Licensing.Updates.Current))
             {
-                SetUpdateStatus($"Up to date (checked {DateTime.Now:dd MMM HH:mm})", Ui.Good);
+                SetUpdateLine($"Up to date (checked {DateTime.Now:dd MMM HH:mm})", Ui.Good);
                 if (!quiet) MessageBox.Show(this, $"You have the latest version of GST Guard ({Evraria.GstGuard.Core.Licensing.Updates.Current}).", "Check for updates", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            SetUpdateStatus($"Version {latest.Version} is available", Theme.Gold);
+            SetUpdateLine($"Version {latest.Version} is available", Theme.Gold);
             // A quiet check doesn't re-offer a version already offered unless it is mandatory. A
             // manual check always shows the dialog.
             if (quiet && _updateOffered == latest.Version && !latest.Mandatory) return;
@@ -281,7 +281,7 @@ internal sealed partial class MainForm : Form
         {
             // Only network, timeout or cancellation and InvalidOperationException failures are
             // handled here. Anything else propagates to the caller.
-            SetUpdateStatus("Couldn't check: the licence server can't be reached", Theme.Danger);
+            SetUpdateLine("Couldn't check: the licence server can't be reached", Theme.Danger);
             if (!quiet) MessageBox.Show(this, "Couldn't check for updates.\n\n" + ex.Message, "Check for updates", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
         finally

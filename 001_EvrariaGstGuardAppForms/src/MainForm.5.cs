@@ -1,37 +1,14 @@
 using System.Data;
-using Evraria.GstGuard.App.Controls;
 using Evraria.GstGuard.Core;
 using Evraria.GstGuard.Core.Clients;
 using Evraria.GstGuard.Core.Notices;
-using Evraria.GstGuard.Core.Notices.Sources;
 using Evraria.GstGuard.Core.Office;
 using Evraria.GstGuard.Core.Returns;
-using Evraria.GstGuard.Core.Returns.Excel;
-using Evraria.GstGuard.Core.Support;
 
 namespace Evraria.GstGuard.App.Forms;
 
 internal sealed partial class MainForm : Form
 {
-    private readonly Practice _p;
-    private IReadOnlyList<Notice> _notices = [];
-    private IReadOnlyList<ClientProfile> _clients = [];
-
-    // purchase register
-    private readonly MonthStrip _regMonths;
-    private readonly Label _regSummary;
-    private readonly TextBox _regSearch;
-    private readonly DataGridView _regGrid;
-    private readonly Pager _regPager;
-    private RegisterUpload? _register;                 // the client's active register for the working FY
-
-    // client responses
-    private readonly DataGridView _requestGrid;
-    private readonly ComboBox _requestFilter;
-    private List<Core.Requests.ClientRequest> _allRequests = [];
-    private string? _rGstin, _rFy;
-    private readonly Dictionary<string, NavItem> _nav;
-
     private void ShowRegisterCore()
     {
         if (_rGstin is null) { _register = null; _regSummary.Text = "Pick a client at top right to see or upload its purchase register."; _regMonths.SetMonths([]); _regGrid.Rows.Clear(); _regPager.SetTotal(0); return; }
@@ -165,8 +142,8 @@ internal sealed partial class MainForm : Form
         {
             0 => _allRequests.Where(r => r.Status == "open"),
             1 => _allRequests.Where(r => r.Status == "open" && r.Pending > 0),
-            2 => _allRequests.Where(r => r.Status != "cancelled" && HasDocsToReview(r)),
-            3 => _allRequests.Where(r => r.Status == "open" && HasStaffTasks(r)),
+            2 => _allRequests.Where(r => r.Status != "cancelled" && NeedsReading(r)),
+            3 => _allRequests.Where(r => r.Status == "open" && NeedsAction(r)),
             _ => _allRequests,
         };
         var rows = f.OrderBy(r => r.DueDate).ToList();

@@ -1,5 +1,4 @@
 using System.Collections;
-using Evraria.GstGuard.App.Dialogs;
 using Evraria.GstGuard.Core;
 using Evraria.GstGuard.Core.Clients;
 using Evraria.GstGuard.Core.Returns;

@@ -1,11 +1,7 @@
 using Evraria.GstGuard.App.Forms;
 using Evraria.GstGuard.Core;
-using Evraria.GstGuard.Core.Grace;
 using Evraria.GstGuard.Core.Office;
-using Evraria.GstGuard.Core.Reconciliation;
-using Evraria.GstGuard.Core.Registration;
 using Evraria.GstGuard.Core.Requests;
-using Evraria.GstGuard.Core.SaleOfHome;
 
 namespace Evraria.GstGuard.App.Forms;
 
@@ -377,7 +373,7 @@ internal sealed partial class MainForm : Form
     private void AddPage(string key, Control page, params string[] crumb)
     {
         // A key missing from NavMenu yields a tuple of nulls, hence the fallbacks below.
-        var item = NavMenu.Where(m => m.Key == key).Select(m => (m.Section, m.Text)).FirstOrDefault();
+        var item = NavMenu.Where(m => m.Key == key).Select(m => (Section: m.Group, Text: m.Label)).FirstOrDefault();
         string section = item.Section, title = item.Text;
         // Pages start hidden; Go shows one at a time.
         var wrap = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Paper, Visible = false };

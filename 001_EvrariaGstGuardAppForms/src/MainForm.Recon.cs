@@ -100,9 +100,9 @@ internal sealed partial class MainForm
             return;
         }
         var summary = _recon.Summary;
-        var opts = new List<FilterOption> { new("all", BucketLook["all"].Label, BucketLook["all"].Hint, BucketLook["all"].Color, _recon.Lines.Count, summary.Values.Sum(v => v.Tax)) };
+        var opts = new List<FilterOption> { new("all", BucketLook["all"].Title, BucketLook["all"].Hint, BucketLook["all"].Color, _recon.Lines.Count, summary.Values.Sum(v => v.Tax)) };
         foreach (var k in new[] { "books_only", "mismatch", "portal_only", "matched" })
-            opts.Add(new(k, BucketLook[k].Label, BucketLook[k].Hint, BucketLook[k].Color, summary[k].Count, summary[k].Tax));
+            opts.Add(new(k, BucketLook[k].Title, BucketLook[k].Hint, BucketLook[k].Color, summary[k].Count, summary[k].Tax));
         // Keeps the bucket the user picked across refreshes; with none picked yet it opens on
         // "books_only".
         _reconBucket.SetOptions(opts, _reconBucket.SelectedKey.Length > 0 ? _reconBucket.SelectedKey : "books_only");

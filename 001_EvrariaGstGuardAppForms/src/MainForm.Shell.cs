@@ -1,15 +1,9 @@
 using System.Drawing.Drawing2D;
 using Evraria.GstGuard.Core;
-using Evraria.GstGuard.Core.Drafting;
-using Evraria.GstGuard.Core.Imports;
-using Evraria.GstGuard.Core.Onboarding;
 using Evraria.GstGuard.Core.Notices;
-using Evraria.GstGuard.Core.Reports;
-using Evraria.GstGuard.Core.Updates;
 using Evraria.GstGuard.Core.Returns;
 using Evraria.GstGuard.Core.Clients;
 using Evraria.GstGuard.Core.Requests;
-using Evraria.GstGuard.Core.Packets;
 using Evraria.GstGuard.Core.Audit;
 using Evraria.GstGuard.Core.Office;
 using static Evraria.GstGuard.App.Forms.UiKit;

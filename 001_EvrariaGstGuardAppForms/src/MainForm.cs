@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using Evraria.GstGuard.App.Ui;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;

@@ -105,12 +105,12 @@ internal sealed class NoticeDialog : Form
     public static bool Edit(IWin32Window owner, Practice practice, Notice notice)
     {
         var held = practice.Notices.BeginEdit(notice);
-        // Contended names the current holder. Any other failure is shown as an unreachable data
+        // Busy names the current holder. Any other failure is shown as an unreachable data
         // folder.
         if (!held.Acquired)
         {
             MessageBox.Show(owner,
-                held.Outcome == LockOutcome.Contended
+                held.Outcome == LockOutcome.Busy
                     ? $"This notice is open on {held.Holder?.MachineName} by {held.Holder?.UserName}. Try again when they have closed it."
                     : "The shared data folder can't be reached. Check the office network and try again.",
                 "GST Guard by Evraria", MessageBoxButtons.OK, MessageBoxIcon.Information);

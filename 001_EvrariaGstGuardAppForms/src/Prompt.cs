@@ -12,9 +12,9 @@ internal static class Prompt
 {
     /// <summary>
     /// Returns the trimmed text on OK, or null when the user cancels or closes the window. With
-    /// required false, OK can return an empty string.
+    /// required false, OK can return an empty string. With multiline, the box takes several lines.
     /// </summary>
-    public static string? Ask(IWin32Window owner, string title, string question, bool required = true)
+    public static string? Ask(IWin32Window owner, string title, string question, bool required = true, bool multiline = false)
     {
         using var form = new Form();
         Theme.StyleDialog(form, title);
@@ -29,7 +29,7 @@ internal static class Prompt
             MaximumSize = new Size(440, 0),
         };
 
-        var box = new TextBox { Width = 440, Height = 70, Multiline = true };
+        var box = new TextBox { Width = 440, Height = multiline ? 70 : 24, Multiline = multiline };
         var error = new Label { AutoSize = true, ForeColor = Theme.Danger };
         var ok = Theme.Primary("OK");
         var no = Theme.Secondary("Cancel");

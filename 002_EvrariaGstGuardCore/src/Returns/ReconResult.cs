@@ -25,5 +25,5 @@ public sealed record ReconSupplier(string Gstin, string Party, int Count, decima
 /// </summary>
 public sealed record ReconResult(RegisterUpload Upload, IReadOnlyList<string> Periods, bool Ready,
     IReadOnlyList<ReconLine> Lines,
-    IReadOnlyDictionary<string, (int n, decimal tax)> Summary,
+    IReadOnlyDictionary<string, (int Count, decimal Tax)> Summary,
     IReadOnlyList<ReconSupplier> Suppliers, int PortalCount);

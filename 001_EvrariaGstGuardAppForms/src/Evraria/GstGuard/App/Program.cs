@@ -85,7 +85,7 @@ internal static class Program
                 try
                 {
                     int moved = Core.Storage.SharedFolder.CopyData(
-                        new Core.Storage.DataPaths(paths.LocalDataDirectory), paths);
+                        new Core.Storage.DataPaths(paths.LocalDataDirectory, ""), paths);
                     Log.Information("data: moved {Count} files from {From} to the all-users folder {To}",
                                     moved, paths.LegacyLocalRoot, paths.Root);
                 }
@@ -162,18 +162,18 @@ internal static class Program
         var store = new LicenceStore(settings.LocalDataDirectory);
         var fingerprint = MachineFingerprint.Compute();
         var saved = store.Load();
-        // When nothing is saved, the status becomes Missing and the dialog shows no reason text.
+        // When nothing is saved, the status becomes NoLicence and the dialog shows no reason text.
         var status = saved?.Check(fingerprint, DateOnly.FromDateTime(DateTime.Today),
                          "MIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEAzQbfi3lGQUfH/GZBdHIRI247PbVlqYvjbN/8X64G3w3rLtvMHgYxJ0nZo9YwOYmLEGc7M+wqIvF500vKzRdVNG/o4agGtWLXFAs5hXQ8AWAAfZdNcFEhyVijdW6nSqO/izMKrDTDn7yzZzB4viUWRzR7BtRts1CdagU4tqU7Fa0m1OqY9nFho+UhiA4hXoQDrQWxy8srxjyOAR7YEEnaw1Wym0JTN0Oe03vt+cMgla9bAba6majBVhjZmf9eJpwgfh8Itf13VAqQv5LPEznY+fjVeKEbavnDQFp96/YDaFoVdcrzZmUlYKw5Z9Wr6HvVHN+TSyMyCAkctemrbZpt0wIDAQAB")
-                     ?? LicenceStatus.Missing;
-        if (status == LicenceStatus.Ok) return saved;
+                     ?? LicenceStatus.NoLicence;
+        if (status == LicenceStatus.Valid) return saved;
 
         Log.Information("licence needs activation: {Status}", status);
         var reason = status switch
         {
-            LicenceStatus.Expired => $"The licence on this PC ended on {saved!.EndsOn:dd-MM-yyyy}. Enter a new voucher to continue.",
-            LicenceStatus.WrongMachine => "The licence saved here belongs to another PC or Windows user. Activate GST Guard for this one.",
-            LicenceStatus.Missing => null,
+            LicenceStatus.Ended => $"The licence on this PC ended on {saved!.EndsOn:dd-MM-yyyy}. Enter a new voucher to continue.",
+            LicenceStatus.OtherPc => "The licence saved here belongs to another PC or Windows user. Activate GST Guard for this one.",
+            LicenceStatus.NoLicence => null,
             _ => "The licence saved on this PC can't be used. Activate GST Guard again.",
         };
 
@@ -193,15 +193,15 @@ internal static class Program
                     switch (result.Outcome)
                     {
                         case SeatOutcome.Granted:
-                        case SeatOutcome.OfflineGrace:
-                            if (result.Outcome == SeatOutcome.OfflineGrace)
+                        case SeatOutcome.Unreachable:
+                            if (result.Outcome == SeatOutcome.Unreachable)
                                 Log.Warning("seat not confirmed: {Message}", result.Message);
                             // The lease is renewed every three minutes after an offline grace as
                             // well as after a full grant.
                             lease.StartRenewing(TimeSpan.FromMinutes(3));
                             return lease;
 
-                case SeatOutcome.NoSeatFree:
+                case SeatOutcome.Full:
                     if (MessageBox.Show(result.Message!, ProductName, MessageBoxButtons.RetryCancel,
                                         MessageBoxIcon.Information) != DialogResult.Retry)
                         return null;
