@@ -154,8 +154,8 @@ public static class DashboardData
                 (names.GetValueOrDefault(n.Gstin) ?? n.Gstin) + " · " + n.FormType +
                 (n.FinancialYear.Length > 0 ? " · FY " + n.FinancialYear : ""),
                 detail, sev, cls, title, act,
-                ItemKey: $"notice:{n.Gstin}/{n.Id}",
-                Owners: n.Owner.Length > 0 ? [n.Owner] : null), left, SevOrder[sev]));
+                Target: $"notice:{n.Gstin}/{n.Id}",
+                ExtraTags: n.Owner.Length > 0 ? [n.Owner] : null), left, SevOrder[sev]));
         }
         // The 9999 default puts undated items last within their severity. OrderBy is stable, so
         // exact ties keep the notice order.
@@ -202,8 +202,8 @@ public static class DashboardData
             var what2 = what + (r.Amount > 0 ? " by " + Returns.Money.Short(r.Amount) : "") +
                 " · FY " + r.Fy;
             return new DashItem(names.GetValueOrDefault(r.Gstin) ?? r.Gstin, what2, sev, cls, label,
-                "See fix", ItemKey: $"risk:{r.Gstin}/{r.Id}",
-                Owners: [Returns.RiskRadar.PeriodCount(r.Months)]);
+                "See fix", Target: $"risk:{r.Gstin}/{r.Id}",
+                ExtraTags: [Returns.RiskRadar.PeriodCount(r.Months)]);
         }
 
         // An unrecognised severity ranks 4, after low. Within a rank, the larger amount comes
@@ -216,19 +216,19 @@ public static class DashboardData
         // The exposure total sums every open risk passed in. The Open count leaves out issued
         // orders as well as closed notices.
         return new Dashboard(
-            High: high,
-            Deadlines: deadlines,
-            New: newOnes,
+            Risks: high,
+            FollowUps: deadlines,
+            Suggestions: newOnes,
             Kpis: new DashKpis(
-                High: high.Count,
-                ExposureTotal: openRisks.Sum(r => r.Amount),
-                Deadlines: deadlines.Count,
-                NotActedOn: notActedOn,
-                New: newOnes.Count,
-                Sent: waiting.Sent,
-                Overdue: waiting.Overdue,
-                Lakhs: lakhsOpen,
-                Open: open.Count(n => n.Status != "closed" && n.Status != "order_issued"),
+                Risks: high.Count,
+                RiskAmount: openRisks.Sum(r => r.Amount),
+                NeedingAction: deadlines.Count,
+                DueSoon: notActedOn,
+                Suggestions: newOnes.Count,
+                WaitingClients: waiting.Sent,
+                WaitingDocs: waiting.Overdue,
+                Demand: lakhsOpen,
+                OpenCount: open.Count(n => n.Status != "closed" && n.Status != "order_issued"),
                 PortalStale: portalStale));
     }
 }

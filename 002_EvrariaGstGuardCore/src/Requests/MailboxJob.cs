@@ -159,7 +159,7 @@ public sealed class MailboxJob
         // A client replying to an open request lands against that request.
         if (client is not null && known is null)
         {
-            var open = _requests.All(client.Gstin)
+            var open = _requests.All([client.Gstin])
                 .Where(r => r.Status == "open")
                 .OrderByDescending(r => r.CreatedAtUtc)
                 .FirstOrDefault();

@@ -34,7 +34,7 @@ public sealed class ReminderJob(
         foreach (ClientProfile client in clients.Active)
         {
             // The list is snapshotted because the loop writes back to the same store.
-            foreach (ClientRequest req in requests.All(client.Gstin).Where(r => r.Status == "open").ToList())
+            foreach (ClientRequest req in requests.All([client.Gstin]).Where(r => r.Status == "open").ToList())
             {
                 // This cheap check comes before the notice lookup and the re-read.
                 if (!req.Reminders.Any(r => r.Status == "scheduled" && r.ScheduledForUtc <= nowUtc))
