@@ -1,0 +1,49 @@
+using Evraria.GstGuard.Core.Jobs;
+using Evraria.GstGuard.Core.Storage;
+using Serilog.Core;
+
+namespace Evraria.GstGuard.Tests.Jobs;
+
+public sealed class BackgroundJobsTests
+{
+    private static void WaitFor(Func<bool> done)
+    {
+        for (var i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
+        Assert.True(done());
+    }
+
+    [Fact]
+    public void One_PC_runs_the_jobs_and_another_takes_over_when_it_stops()
+    {
+        // Two PCs on one data folder: one lock file, two identities.
+        var paths = new DataPaths(Support.TempDir(), "");
+        BackgroundJobs Pc(string name) => new(new LeaseLock(paths, new LockIdentity(name, name, "user"), Logger.None,
+            leaseSeconds: 5, heartbeatSeconds: 1), Logger.None);
+        var a = Pc("A");
+        var b = Pc("B");
+        int runsA = 0, runsB = 0, throws = 0;
+        a.Register("count", TimeSpan.FromMilliseconds(10), _ => Interlocked.Increment(ref runsA));
+        // A job that throws is logged and runs again next time.
+        a.Register("throws", TimeSpan.FromMilliseconds(10), _ => { Interlocked.Increment(ref throws); throw new IOException("no"); });
+        b.Register("count", TimeSpan.FromMilliseconds(10), _ => Interlocked.Increment(ref runsB));
+        Assert.False(a.IsRunner);
+        Assert.Null(a.OtherRunner);
+
+        a.Start();
+        WaitFor(() => a.IsRunner);
+        var bChanged = 0;
+        b.RunnerChanged += (_, _) => Interlocked.Increment(ref bChanged);
+        b.Start();
+        WaitFor(() => b.OtherRunner is not null && throws >= 2);
+        Assert.False(b.IsRunner);
+        Assert.Equal("A", b.OtherRunner!.MachineName);
+        Assert.True(runsA >= 2);
+        Assert.Equal(0, runsB);
+
+        a.Dispose();
+        WaitFor(() => b.IsRunner && runsB > 0);
+        Assert.Null(b.OtherRunner);
+        Assert.Equal(2, bChanged);
+        b.Dispose();
+    }
+}
