@@ -9,16 +9,19 @@ public sealed class LicenceTests
 {
     private static readonly DateOnly Today = new(2026, 12, 15);
 
-    // A licence signed by a key made here, with that key's SPKI to check it against.
-    private static (Licence Licence, string Spki) Signed()
+    // One key made here (slow on Mono), shared by the licences these tests sign.
+    private static readonly RSACryptoServiceProvider Key = new(2048);
+
+    // A licence signed by the key made here, with that key's SPKI to check it against.
+    private static (Licence Licence, string Spki) Signed(string product = Licence.Product)
     {
-        using var rsa = new RSACryptoServiceProvider(2048);
+        var rsa = Key;
         var p = rsa.ExportParameters(false);
         var spki = SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(new RsaKeyParameters(false,
             new Org.BouncyCastle.Math.BigInteger(1, p.Modulus), new Org.BouncyCastle.Math.BigInteger(1, p.Exponent)));
         var licence = new Licence
         {
-            ProductName = Licence.Product, LicenseId = "L-1", CustomerName = "A & Co", Plan = "pro",
+            ProductName = product, LicenseId = "L-1", CustomerName = "A & Co", Plan = "pro",
             MachineFingerprint = "abc123", IssuedAt = "2026-01-01", ExpiresAt = "2027-01-01", MaxClients = 5, Token = "t",
         };
         licence.Signature = Convert.ToBase64String(rsa.SignData(
@@ -45,5 +48,8 @@ public sealed class LicenceTests
         Assert.Equal(LicenceStatus.Valid, licence.Check("abc123", new DateOnly(2027, 1, 1), spki));
         Assert.Equal(LicenceStatus.Ended, licence.Check("abc123", new DateOnly(2027, 1, 2), spki));
         Assert.Null(Licence.Parse("not json"));
+        // Program sends every status but Valid to the activation dialog, naming Ended and OtherPc.
+        var (other, otherSpki) = Signed("OTHERPRODUCT");
+        Assert.Equal(LicenceStatus.WrongProduct, other.Check("abc123", Today, otherSpki));
     }
 }
