@@ -8,6 +8,8 @@
 set -u
 here=$(cd "$(dirname "$0")" && pwd)
 state=${GSTGUARD_STUBS_DIR:-/tmp/gstguard-stubs}
+# Debian's python3, which has the python3-pil and python3-aiosmtpd packages.
+PY=/usr/bin/python3
 VENDOR_PORT=47101 OCR_PORT=47102 PORTAL_PORT=47103 WHATSAPP_PORT=47104 SMTP_PORT=47125 IMAP_PORT=47143
 
 machine_guid() {
@@ -33,15 +35,15 @@ start() {
   mkdir -p "$state"
   machine_guid
   # One line each; a stand-in whose file is not there yet is passed over.
-  run vendor python3 "$here/vendor.py" $VENDOR_PORT && wait_port $VENDOR_PORT &&
+  run vendor $PY "$here/vendor.py" $VENDOR_PORT && wait_port $VENDOR_PORT &&
     echo "licence server and update feed  http://127.0.0.1:$VENDOR_PORT"
-  [ -f "$here/ocr.py" ] && run ocr python3 "$here/ocr.py" $OCR_PORT && wait_port $OCR_PORT &&
+  [ -f "$here/ocr.py" ] && run ocr $PY "$here/ocr.py" $OCR_PORT && wait_port $OCR_PORT &&
     echo "OCR relay                       http://127.0.0.1:$OCR_PORT"
-  [ -f "$here/portal.py" ] && run portal python3 "$here/portal.py" $PORTAL_PORT && wait_port $PORTAL_PORT &&
+  [ -f "$here/portal.py" ] && run portal $PY "$here/portal.py" $PORTAL_PORT && wait_port $PORTAL_PORT &&
     echo "GST portal                      http://127.0.0.1:$PORTAL_PORT"
-  [ -f "$here/whatsapp.py" ] && run whatsapp python3 "$here/whatsapp.py" $WHATSAPP_PORT "$state/whatsapp" && wait_port $WHATSAPP_PORT &&
+  [ -f "$here/whatsapp.py" ] && run whatsapp $PY "$here/whatsapp.py" $WHATSAPP_PORT "$state/whatsapp" && wait_port $WHATSAPP_PORT &&
     echo "WhatsApp Cloud API              http://127.0.0.1:$WHATSAPP_PORT"
-  [ -f "$here/smtp.py" ] && run smtp python3 "$here/smtp.py" $SMTP_PORT "$state/mail" && wait_port $SMTP_PORT &&
+  [ -f "$here/smtp.py" ] && run smtp $PY "$here/smtp.py" $SMTP_PORT "$state/mail" && wait_port $SMTP_PORT &&
     echo "SMTP                            127.0.0.1:$SMTP_PORT"
   [ -f "$here/imap.sh" ] && run imap bash "$here/imap.sh" $IMAP_PORT "$state/imap" && wait_port $IMAP_PORT &&
     echo "IMAP                            127.0.0.1:$IMAP_PORT"

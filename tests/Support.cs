@@ -21,7 +21,8 @@ internal static class Support
     private static readonly Lazy<bool> Started = new(() =>
     {
         Script("start");
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => Script("stop");
+        // xunit runs the tests in their own AppDomain, which is unloaded before the process ends.
+        AppDomain.CurrentDomain.DomainUnload += (_, _) => Script("stop");
         return true;
     });
 
