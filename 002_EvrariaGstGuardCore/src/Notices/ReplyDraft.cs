@@ -13,7 +13,7 @@ public sealed class DraftSection
     public string Text { get; set; } = "";
     /// <summary>Ids of the annexures this section relies on.</summary>
     public List<string> Evidence { get; set; } = [];
-    public string Origin { get; set; } = "engine";       // engine | partner — partner means human-written
+    public string Origin { get; set; } = "engine";       // engine | team — team means edited by a person
     public DateTime? EditedAtUtc { get; set; }
     public string EditedBy { get; set; } = "";
 }
