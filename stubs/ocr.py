@@ -120,14 +120,15 @@ def draft_reply(prompt):
     annexures = re.findall(r"^\[(E\d+)\] (.*) \(issue (\d+|all), (\w+)\)$", prompt, re.M)
     sections = [{
         "issue": None, "key": "cover", "title": "Covering reply", "evidence": [],
-        "text": "With reference to notice " + (" ".join(notice.groups()[:2]) + " dated " + notice.group(3) if notice else "")
+        "text": "With reference to the notice" + (f" {notice.group(1)} {notice.group(2)}".rstrip() if notice else "")
+                + (f" dated {notice.group(3)}" if notice and notice.group(3) else "")
                 + (f" issued to {taxpayer.group(1)} (GSTIN {taxpayer.group(2)})" if taxpayer else "")
                 + ", we submit our reply on each issue below, with the annexures relied upon.",
     }]
     open_points = []
     for block in re.finditer(r"^Issue (\d+): (.*)\n((?:  .*\n?)*)", prompt, re.M):
         seq, desc, detail = int(block.group(1)), block.group(2).strip(), block.group(3)
-        tax = first(r"tax (₹[\d,]+)", detail)
+        tax = first(r"tax (₹\d+(?:,\d+)*)", detail)
         position = first(r"Our position: (.*)", detail)
         returns = first(r"Returns: (.*)", detail)
         cited = [a for a in annexures if a[2] in (str(seq), "all") and a[3] in ("provided", "computed")]

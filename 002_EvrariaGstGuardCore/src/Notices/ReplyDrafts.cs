@@ -130,8 +130,8 @@ public sealed class ReplyDrafts
         d.UpdatedAtUtc = DateTime.UtcNow;
         Throw(Change(notice, all =>
         {
-            all.RemoveAll(x => x.Id == d.Id);
-            all.Add(d);
+            var i = all.FindIndex(x => x.Id == d.Id);
+            if (i < 0) all.Add(d); else all[i] = d;
             return null;
         }));
         return d;
@@ -196,7 +196,7 @@ public sealed class ReplyDrafts
     public static void WriteDocx(ReplyDraft draft, string path)
     {
         var body = new Body();
-        void Paragraph(string text, bool bold)
+        void Add(string text, bool bold)
         {
             var run = new Run(new Text(text) { Space = SpaceProcessingModeValues.Preserve });
             if (bold) run.RunProperties = new RunProperties(new Bold());
@@ -204,13 +204,13 @@ public sealed class ReplyDrafts
         }
         foreach (var s in draft.Sections)
         {
-            Paragraph(s.Title, true);
-            foreach (var line in s.Text.Replace("\r\n", "\n").Split('\n')) Paragraph(line, false);
+            Add(s.Title, true);
+            foreach (var line in s.Text.Replace("\r\n", "\n").Split('\n')) Add(line, false);
         }
         if (draft.Evidence.Count > 0)
         {
-            Paragraph("Annexures", true);
-            foreach (var e in draft.Evidence) Paragraph(e.Id + "  " + e.Label, false);
+            Add("Annexures", true);
+            foreach (var e in draft.Evidence) Add(e.Id + "  " + e.Label, false);
         }
         using var doc = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document);
         doc.AddMainDocumentPart().Document = new Document(body);
