@@ -123,7 +123,7 @@ internal sealed partial class MainForm : Form
         var q = _noticeSearch.Text.Trim();
 
         // Any index without a case, including -1 when nothing is selected, shows every notice.
-        var items = (IEnumerable<Notice>)_noticeFilter.SelectedIndex switch
+        IEnumerable<Notice> items = _noticeFilter.SelectedIndex switch
         {
             0 => _notices.Where(n => n.IsOpen),
             1 => _notices.Where(n => NoticeStatus.Active.Contains(n.Status)),
