@@ -124,4 +124,12 @@ internal sealed class HButton : Button
     /// Measuring and drawing use this one font, so the measured width matches the drawn text.
     /// </summary>
     private static readonly Font LabelFont = new("Segoe UI Semibold", 9.5f);
+
+    /// <summary>
+    /// Logical pixels to the screen's pixels, in place of Control.LogicalToDeviceUnits, which Mono's
+    /// Windows Forms lacks. The program is not per-monitor aware, so the screen's DPI is the one in use.
+    /// </summary>
+    private new int LogicalToDeviceUnits(int value) => (int)Math.Round(value * ScreenDpi / 96f);
+
+    private static readonly float ScreenDpi = Graphics.FromHwnd(IntPtr.Zero).DpiX;
 }

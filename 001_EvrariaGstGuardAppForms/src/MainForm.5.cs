@@ -91,6 +91,7 @@ internal sealed partial class MainForm : Form
         // both pinned to the top-right of the toolbar
         var barHost = new Panel { Dock = DockStyle.Top, Height = 52, BackColor = Color.White };
         bar.Dock = DockStyle.Right;                            // bar owns (and sizes) the right side
+        bar.Padding = new Padding(8, 8, inbox.Width + 22, 6);  // room for the inbox button at its right
         barHost.Controls.Add(bar); barHost.Controls.Add(inbox);
         // The inbox button is placed by hand, 14px from the right edge and centred vertically.
         // With the 52px host and a 32px button it sits at y = 10.

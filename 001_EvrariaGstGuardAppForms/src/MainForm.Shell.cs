@@ -152,10 +152,10 @@ internal sealed partial class MainForm
         // The toggle narrows the rail to its glyphs and back; the choice is kept in the settings.
         void Narrow(bool narrow)
         {
-            side.Width = narrow ? 64 : 228;
+            side.Width = narrow ? 56 : 228;
             mark.Visible = foot.Visible = !narrow;
             foreach (var s in sections) s.Visible = !narrow;
-            toggle.Location = narrow ? new Point(19, 20) : new Point(196, 8);
+            toggle.Location = narrow ? new Point(15, 20) : new Point(196, 8);
         }
         toggle.Click += (_, _) =>
         {

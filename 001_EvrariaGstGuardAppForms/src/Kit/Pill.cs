@@ -28,7 +28,11 @@ internal sealed class Pill : Label
         g.Clear(Parent?.BackColor ?? Theme.Paper);
         using (var shape = Shell.Round(new Rectangle(0, 0, Width - 1, Height - 1), Height / 2))
         using (var fill = new SolidBrush(_back))
+        using (var border = new Pen(Color.FromArgb(70, ForeColor)))
+        {
             g.FillPath(fill, shape);
+            g.DrawPath(border, shape);
+        }
         TextRenderer.DrawText(g, Text, Font, ClientRectangle, ForeColor,
             TextFormatFlags.NoPrefix | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine);
     }

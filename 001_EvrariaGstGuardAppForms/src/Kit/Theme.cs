@@ -65,12 +65,14 @@ internal static class Theme
             AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, RowHeadersVisible = false,
             BackgroundColor = Color.White, BorderStyle = BorderStyle.None, Font = Body, GridColor = Shell.Line,
             CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal, EnableHeadersVisualStyles = false,
-            ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing, ColumnHeadersHeight = 34
+            ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing, ColumnHeadersHeight = 34,
+            ScrollBars = ScrollBars.Vertical
         };
         grid.RowTemplate.Height = 30;
         grid.ColumnHeadersDefaultCellStyle.BackColor = Paper;
         grid.ColumnHeadersDefaultCellStyle.ForeColor = Navy;
         grid.ColumnHeadersDefaultCellStyle.Font = Bold;
+        grid.DefaultCellStyle.Font = Body;
         grid.DefaultCellStyle.ForeColor = Navy;
         grid.DefaultCellStyle.SelectionBackColor = ColorTranslator.FromHtml("#dbe7fb");
         grid.DefaultCellStyle.SelectionForeColor = Navy;
@@ -88,10 +90,13 @@ internal static class Theme
             Name = "kebab", HeaderText = "", Width = 34, AutoSizeMode = DataGridViewAutoSizeColumnMode.None,
             Resizable = DataGridViewTriState.False, SortMode = DataGridViewColumnSortMode.NotSortable
         };
-        kebab.DefaultCellStyle.NullValue = "⋮";
         kebab.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
         kebab.DefaultCellStyle.Font = Bold;
         grid.Columns.Add(kebab);
+        grid.RowsAdded += (_, e) =>
+        {
+            for (int i = e.RowIndex; i < e.RowIndex + e.RowCount; i++) grid.Rows[i].Cells[kebab.Index].Value = "⋮";
+        };
 
         void Show(int row, Point at)
         {

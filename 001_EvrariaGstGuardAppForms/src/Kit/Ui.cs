@@ -17,13 +17,14 @@ internal static class Ui
             Text = title, AutoSize = true, UseMnemonic = false, Location = new Point(14, 10),
             Font = new Font("Segoe UI", 15f, FontStyle.Bold), ForeColor = Theme.Navy
         };
-        var small = new Label { Text = sub, AutoSize = true, UseMnemonic = false, ForeColor = Theme.Muted };
+        var small = new Label { Text = sub, UseMnemonic = false, ForeColor = Theme.Muted };
         head.Controls.AddRange(new Control[] { big, small });
         head.Layout += (_, _) =>
         {
             // The line under the title wraps at the page's width, and the header grows to hold it.
-            small.MaximumSize = new Size(Math.Max(200, head.ClientSize.Width - 30), 0);
-            small.Location = new Point(16, big.Bottom + 2);
+            int width = Math.Max(200, head.ClientSize.Width - 30);
+            int tall = TextRenderer.MeasureText(sub, small.Font, new Size(width, 0), TextFormatFlags.WordBreak).Height;
+            small.SetBounds(16, big.Bottom + 2, width, tall);
             if (head.Height != small.Bottom + 12) head.Height = small.Bottom + 12;
         };
         return head;
@@ -37,7 +38,7 @@ internal static class Ui
     {
         var card = new Panel
         {
-            Width = width, MinimumSize = new Size(width, 0), BackColor = Color.White,
+            Width = width, MinimumSize = new Size(width, 0), BackColor = Color.White, Font = Theme.Body,
             Margin = new Padding(12), Padding = new Padding(20, 16, 20, 16)
         };
         var stack = new FlowLayoutPanel
