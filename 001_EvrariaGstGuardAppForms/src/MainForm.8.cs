@@ -124,15 +124,24 @@ internal sealed partial class MainForm : Form
 
     /// <summary>
     /// The first time the tab shows (only then is its size real): the card is squared off, the grid
-    /// follows the card's width with its fixed width as the minimum, and the card is fitted to the tab.
+    /// is held at the card's width with its fixed width as the least, and the card is fitted to the tab.
     /// </summary>
     private static void AdoptRedesign(TabPage tab, Panel card, Control grid)
     {
         if (!tab.Visible || grid.MinimumSize.Width > 0) return;
         card.Region = null;
-        grid.MinimumSize = new Size(grid.Width, 0);
-        card.Resize += (_, _) => grid.Width = Math.Max(grid.MinimumSize.Width, card.ClientSize.Width - card.Padding.Horizontal - grid.Margin.Horizontal);
+        int least = grid.Width;
+        void Fit(object? sender, EventArgs e)
+        {
+            var size = new Size(Math.Max(least, card.ClientSize.Width - card.Padding.Horizontal - grid.Margin.Horizontal), 0);
+            grid.MaximumSize = size;
+            grid.MinimumSize = size;
+            // The table holding the grid does not grow for a control spanning its columns on its own.
+            grid.Parent!.MinimumSize = new Size(size.Width + grid.Margin.Horizontal, 0);
+        }
+        card.Resize += Fit;
         card.Width = Math.Max(card.MinimumSize.Width, tab.ClientSize.Width - card.Margin.Horizontal);
+        Fit(card, EventArgs.Empty);
     }
 
     // ------------------------------------------------------------------
