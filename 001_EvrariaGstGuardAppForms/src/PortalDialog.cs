@@ -235,8 +235,8 @@ internal sealed class PortalDialog : Form
             // Each refused attempt loads a fresh captcha and clears the typed one. Focus then
             // moves to the field the status points at.
             await LoadCaptchaAsync();
-            if (result.Status == Core.Portal.PortalLoginStatus.CaptchaWrong) _captcha.Focus();
-            else if (result.Status == Core.Portal.PortalLoginStatus.BadCredentials) _password.Focus();
+            if (result.Status == Core.Portal.PortalLoginStatus.InvalidCaptcha) _captcha.Focus();
+            else if (result.Status == Core.Portal.PortalLoginStatus.InvalidCredentials) _password.Focus();
             return false;
         }
 

@@ -64,7 +64,7 @@ public sealed class ReturnsSync(ReturnsStore store, RiskRadar risks, LeaseLock l
         };
         // The lock is per GSTIN, not per year, so two filing years of one client never sync at
         // once.
-        var acquire = _locks.TryAcquire($"returns-{gstin}", purpose: "returns sync");
+        var acquire = _locks.TryAcquire($"returns-{gstin}", operation: "returns sync");
         if (!acquire.Acquired)
         {
             rec.Status = "busy";
@@ -75,7 +75,7 @@ public sealed class ReturnsSync(ReturnsStore store, RiskRadar risks, LeaseLock l
         }
         // The lease is released only when the method returns, so saving the record, the risk
         // recompute and the audit entry all run under it.
-        using var _ = acquire.Handle!;
+        using var handle = acquire.Handle!;
 
         var R = portal.Hosts.Returns;
         var G = portal.Hosts.Gstr2b;
