@@ -26,6 +26,16 @@ run() { # name command...
   echo $! > "$state/$name.pid"
 }
 
+up() { # name caption port command... : start it if its file is there, wait for its port
+  local name=$1 caption=$2 port=$3; shift 3
+  [ -f "${2}" ] || return 0
+  if (echo > /dev/tcp/127.0.0.1/$port) 2>/dev/null; then
+    echo "stubs: port $port is taken already (an earlier run not stopped?)" >&2; return 1
+  fi
+  run "$name" "$@"
+  wait_port "$port" && echo "$caption"
+}
+
 wait_port() {
   for _ in $(seq 50); do (echo > /dev/tcp/127.0.0.1/$1) 2>/dev/null && return 0; sleep 0.1; done
   echo "stubs: nothing answers on port $1 (see $state/*.log)" >&2; return 1
@@ -35,19 +45,12 @@ start() {
   mkdir -p "$state"
   machine_guid
   # One line each; a stand-in whose file is not there yet is passed over.
-  run vendor $PY "$here/vendor.py" $VENDOR_PORT && wait_port $VENDOR_PORT &&
-    echo "licence server and update feed  http://127.0.0.1:$VENDOR_PORT"
-  [ -f "$here/ocr.py" ] && run ocr $PY "$here/ocr.py" $OCR_PORT && wait_port $OCR_PORT &&
-    echo "OCR relay                       http://127.0.0.1:$OCR_PORT"
-  [ -f "$here/portal.py" ] && run portal $PY "$here/portal.py" $PORTAL_PORT && wait_port $PORTAL_PORT &&
-    echo "GST portal                      http://127.0.0.1:$PORTAL_PORT"
-  [ -f "$here/whatsapp.py" ] && run whatsapp $PY "$here/whatsapp.py" $WHATSAPP_PORT "$state/whatsapp" && wait_port $WHATSAPP_PORT &&
-    echo "WhatsApp Cloud API              http://127.0.0.1:$WHATSAPP_PORT"
-  [ -f "$here/smtp.py" ] && run smtp $PY "$here/smtp.py" $SMTP_PORT "$state/mail" && wait_port $SMTP_PORT &&
-    echo "SMTP                            127.0.0.1:$SMTP_PORT"
-  [ -f "$here/imap.sh" ] && run imap bash "$here/imap.sh" $IMAP_PORT "$state/imap" && wait_port $IMAP_PORT &&
-    echo "IMAP                            127.0.0.1:$IMAP_PORT"
-  return 0
+  up vendor "licence server and update feed  http://127.0.0.1:$VENDOR_PORT" $VENDOR_PORT $PY "$here/vendor.py" $VENDOR_PORT || return 1
+  up ocr "OCR relay                       http://127.0.0.1:$OCR_PORT" $OCR_PORT $PY "$here/ocr.py" $OCR_PORT || return 1
+  up portal "GST portal                      http://127.0.0.1:$PORTAL_PORT" $PORTAL_PORT $PY "$here/portal.py" $PORTAL_PORT || return 1
+  up whatsapp "WhatsApp Cloud API              http://127.0.0.1:$WHATSAPP_PORT" $WHATSAPP_PORT $PY "$here/whatsapp.py" $WHATSAPP_PORT "$state/whatsapp" || return 1
+  up smtp "SMTP                            127.0.0.1:$SMTP_PORT" $SMTP_PORT $PY "$here/smtp.py" $SMTP_PORT "$state/mail" || return 1
+  up imap "IMAP                            127.0.0.1:$IMAP_PORT" $IMAP_PORT bash "$here/imap.sh" $IMAP_PORT "$state/imap" || return 1
 }
 
 stop() {
