@@ -20,11 +20,7 @@ import threading
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
-try:
-    from PIL import Image, ImageDraw
-except ImportError:  # a Python of its own (pyenv) does not see Debian's python3-pil
-    sys.path.append("/usr/lib/python3/dist-packages")
-    from PIL import Image, ImageDraw
+from PIL import Image, ImageDraw
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 STATE = os.environ.get("GSTGUARD_STUBS_DIR", "/tmp/gstguard-stubs")
