@@ -41,7 +41,7 @@ start() {
     echo "GST portal                      http://127.0.0.1:$PORTAL_PORT"
   [ -f "$here/whatsapp.py" ] && run whatsapp python3 "$here/whatsapp.py" $WHATSAPP_PORT "$state/whatsapp" && wait_port $WHATSAPP_PORT &&
     echo "WhatsApp Cloud API              http://127.0.0.1:$WHATSAPP_PORT"
-  [ -f "$here/smtp.py" ] && run smtp python3 "$here/smtp.py" $SMTP_PORT "$state/mail" && wait_port $SMTP_PORT &&
+  [ -f "$here/smtp.py" ] && run smtp /usr/bin/python3 "$here/smtp.py" $SMTP_PORT "$state/mail" && wait_port $SMTP_PORT &&
     echo "SMTP                            127.0.0.1:$SMTP_PORT"
   [ -f "$here/imap.sh" ] && run imap bash "$here/imap.sh" $IMAP_PORT "$state/imap" && wait_port $IMAP_PORT &&
     echo "IMAP                            127.0.0.1:$IMAP_PORT"

@@ -52,16 +52,16 @@ public sealed class Messenger(PracticeSettings settings, PracticeSettingsStore s
 
         using SmtpClient smtp = new() { Timeout = 30000 };
         await smtp.ConnectAsync(settings.Smtp.Host, settings.Smtp.Port,
-            settings.Smtp.Ssl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable, ct);
+            settings.Smtp.Ssl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable, ct).ConfigureAwait(false);
         // An empty user name means the server is used without authentication.
         if (settings.Smtp.User.Length > 0)
         {
-            await smtp.AuthenticateAsync(settings.Smtp.User, store.Unseal(settings.Smtp.PasswordSealed), ct);
+            await smtp.AuthenticateAsync(settings.Smtp.User, store.Unseal(settings.Smtp.PasswordSealed), ct).ConfigureAwait(false);
         }
         // The server's reply to the send is kept, and at most 60 characters of it go into the
         // result.
-        string reply = await smtp.SendAsync(msg, ct);
-        await smtp.DisconnectAsync(quit: true, ct);
+        string reply = await smtp.SendAsync(msg, ct).ConfigureAwait(false);
+        await smtp.DisconnectAsync(quit: true, ct).ConfigureAwait(false);
         return "email accepted (" + Trim(reply, 60) + ")";
     }
 
@@ -96,14 +96,16 @@ public sealed class Messenger(PracticeSettings settings, PracticeSettingsStore s
             },
         };
 
+        // GSTGUARD_WHATSAPP_URL, when set, replaces the graph address's base (a stand-in on this machine).
         using HttpRequestMessage req = new(HttpMethod.Post,
-            "https://graph.facebook.com/v21.0/" + Uri.EscapeDataString(settings.WhatsApp.PhoneNumberId) + "/messages");
+            (Environment.GetEnvironmentVariable("GSTGUARD_WHATSAPP_URL") is { Length: > 0 } graph ? graph : "https://graph.facebook.com")
+            + "/v21.0/" + Uri.EscapeDataString(settings.WhatsApp.PhoneNumberId) + "/messages");
         // The token is unsealed for this one request and is not kept on the instance.
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", store.Unseal(settings.WhatsApp.TokenSealed));
         req.Content = new StringContent(payload.ToJsonString(), Encoding.UTF8, "application/json");
 
-        using HttpResponseMessage res = await Http.SendAsync(req, ct);
-        string body2 = await res.Content.ReadAsStringAsync(ct);
+        using HttpResponseMessage res = await Http.SendAsync(req, ct).ConfigureAwait(false);
+        string body2 = await res.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
         JsonNode? parsed = null;
         // An error body may not be JSON. A parse failure is ignored so the HTTP status still
         // decides success.

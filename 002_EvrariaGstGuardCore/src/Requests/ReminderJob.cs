@@ -63,7 +63,7 @@ public sealed class ReminderJob(
                 {
                     try
                     {
-                        results[rem.Id] = await ProcessAsync(rem, fresh, notice, client, s, mx, nowUtc, ct);
+                        results[rem.Id] = await ProcessAsync(rem, fresh, notice, client, s, mx, nowUtc, ct).ConfigureAwait(false);
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
@@ -181,7 +181,7 @@ public sealed class ReminderJob(
                     (string subject, string body) = ClientRequests.Compose(ctxFor(c.Name), rem.Channel, rem.Tone);
                     try
                     {
-                        outcomes.Add(await mx.SendEmailAsync(c.Email, subject, body, ct));
+                        outcomes.Add(await mx.SendEmailAsync(c.Email, subject, body, ct).ConfigureAwait(false));
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
@@ -223,7 +223,7 @@ public sealed class ReminderJob(
                     try
                     {
                         // The raw phone is passed, and SendWhatsAppAsync normalises it again.
-                        outcomes.Add(await mx.SendWhatsAppAsync(c.Phone, body, ct));
+                        outcomes.Add(await mx.SendWhatsAppAsync(c.Phone, body, ct).ConfigureAwait(false));
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
@@ -255,7 +255,7 @@ public sealed class ReminderJob(
                 {
                     // One message goes to all partners, with addresses comma-joined and split
                     // again by SendEmailAsync. It uses the text without a contact name.
-                    await mx.SendEmailAsync(string.Join(",", partners), rem.Subject, rem.Body, ct);
+                    await mx.SendEmailAsync(string.Join(",", partners), rem.Subject, rem.Body, ct).ConfigureAwait(false);
                     rem.Result = "emailed to partners and shown on the dashboard";
                 }
                 break;
