@@ -1,10 +1,8 @@
 using Evraria.GstGuard.Core;
-using Evraria.GstGuard.Core.Audit;
 using Evraria.GstGuard.Core.Clients;
 using Evraria.GstGuard.Core.Notices;
 using Evraria.GstGuard.Core.Office;
 using Evraria.GstGuard.Core.Requests;
-using Evraria.GstGuard.Core.Storage;
 using MimeKit;
 using Serilog.Core;
 
@@ -18,38 +16,11 @@ public sealed class RequestsTests
     private const string Gupta = "27AAACG1234F1Z4", Mehta = "24AAFCM5678K1Z0";
     private static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.Now);
 
-    /// <summary>The stores and jobs, built as Practice builds them.</summary>
-    private sealed class Desk
-    {
-        public readonly ClientStore Clients;
-        public readonly NoticeStore Notices;
-        public readonly PracticeSettingsStore OfficeSettings;
-        public readonly PracticeUsers Users;
-        public readonly ClientRequests Requests;
-        public readonly ReminderJob Reminders;
-        public readonly MailboxJob Mailbox;
-
-        public Desk()
-        {
-            var paths = AppSettings.Load(Support.TempDir()).CreatePaths();
-            var identity = MachineIdentity.Load(paths);
-            var locks = new LeaseLock(paths, identity, Logger.None, 60, 20);
-            var audit = new AuditLog(paths, identity, Logger.None);
-            Clients = new ClientStore(paths, locks, new Core.Licensing.UnlimitedClientSlots());
-            Notices = new NoticeStore(paths, locks, Logger.None);
-            OfficeSettings = new PracticeSettingsStore(paths, locks);
-            Users = new PracticeUsers(paths, locks);
-            Requests = new ClientRequests(paths, locks, Logger.None);
-            Reminders = new ReminderJob(Clients, Notices, Requests, OfficeSettings, Users, audit, Logger.None);
-            Mailbox = new MailboxJob(paths, Clients, Notices, Requests, OfficeSettings, Users, audit, Logger.None);
-        }
-    }
-
-    private static Desk Office(string whatsAppToken = "stub-whatsapp-token")
+    private static Practice Office(string whatsAppToken = "stub-whatsapp-token")
     {
         Support.StartStubs();
         Environment.SetEnvironmentVariable("GSTGUARD_WHATSAPP_URL", Support.WhatsApp);
-        var p = new Desk();
+        var p = new Practice(AppSettings.Load(Support.TempDir()), Logger.None);
         var s = p.OfficeSettings.Load();
         s.FirmName = "Sharma & Associates";
         s.Smtp = new SmtpSettings { Host = "127.0.0.1", Port = Support.SmtpPort, From = "office@practice.test", User = "office@practice.test", PasswordSealed = p.OfficeSettings.Seal("smtp-password") };
@@ -59,21 +30,21 @@ public sealed class RequestsTests
         return p;
     }
 
-    private static ClientProfile Client(Desk p, string gstin, string name, params ClientContact[] contacts)
+    private static ClientProfile Client(Practice p, string gstin, string name, params ClientContact[] contacts)
     {
         Assert.True(p.Clients.Add(new ClientProfile { Gstin = gstin, LegalName = name, Contacts = [.. contacts] }, "test").Ok);
         return p.Clients.Find(gstin)!;
     }
 
-    private static Notice Notice(Desk p, string gstin, string reference, DateOnly? due) =>
+    private static Notice Notice(Practice p, string gstin, string reference, DateOnly? due) =>
         p.Notices.Create(new Notice { Gstin = gstin, FormType = "ASMT-10", ReferenceNo = reference, Status = "parsed", DueDate = due, AmountTax = 40000 }, "test").Notice!;
 
     /// <summary>The request as NewRequestDialog makes it: the checklist for the notice's form, the office's ladder.</summary>
-    private static (ClientRequest? Request, string? Error) Ask(Desk p, Notice n, ClientProfile c, bool sendNow = true, DateTime? nowUtc = null) =>
+    private static (ClientRequest? Request, string? Error) Ask(Practice p, Notice n, ClientProfile c, DateTime? nowUtc = null) =>
         p.Requests.Create(n, c, Checklist.Suggest(n.FormType, [], "input tax credit").Select(i => new RequestItem { Label = i.Label, Why = i.Why }).ToList(),
-            "", p.OfficeSettings.Load().Escalation, sendNow, "test", nowUtc);
+            "", p.OfficeSettings.Load().Escalation, true, "test", nowUtc);
 
-    private static ClientRequest Stored(Desk p, ClientRequest r) => p.Requests.ForNotice(r.Gstin, r.NoticeId).Single(x => x.Id == r.Id);
+    private static ClientRequest Stored(Practice p, ClientRequest r) => p.Requests.ForNotice(r.Gstin, r.NoticeId).Single(x => x.Id == r.Id);
 
     private static List<MimeMessage> MailTo(string address) =>
         Directory.GetFiles(Path.Combine(Support.StubsState, "mail"), "*.eml").Select(f => MimeMessage.Load(f))
@@ -92,7 +63,7 @@ public sealed class RequestsTests
     [Fact]
     public void A_request_sent_now_emails_the_contact_who_receives_requests_and_Remind_now_does_not_hang()
     {
-        var p = Office();
+        using var p = Office();
         var c = Client(p, "27AABCA1111A1ZR", "Asha Steel Private Limited",
             new ClientContact("Asha Rao", "Accounts", "asha@ashasteel.test", "", true, false),
             new ClientContact("Vikram Rao", "Director", "vikram@ashasteel.test", "", false, true));
@@ -126,7 +97,7 @@ public sealed class RequestsTests
     [Fact]
     public async Task A_due_reminder_is_sent_once_and_marked_and_a_cancelled_request_gets_none()
     {
-        var p = Office();
+        using var p = Office();
         var c = Client(p, "27AABCB2222B1ZI", "Bharat Foods LLP",
             new ClientContact("Bela Shah", "Accounts", "", "98200 11111", true, false));
         var (r, _) = Ask(p, Notice(p, c.Gstin, "ZD270000000003C", Today.AddDays(20)), c);
@@ -150,7 +121,7 @@ public sealed class RequestsTests
     [Fact]
     public async Task WhatsApp_with_a_wrong_token_reports_the_APIs_error()
     {
-        var p = Office(whatsAppToken: "expired-token");
+        using var p = Office(whatsAppToken: "expired-token");
         var c = Client(p, "27AABCC3333C1Z9", "Chetan Motors",
             new ClientContact("Chetan Joshi", "Owner", "", "9820022222", true, false));
         var (r, _) = Ask(p, Notice(p, c.Gstin, "ZD270000000005E", Today.AddDays(20)), c);
@@ -166,13 +137,12 @@ public sealed class RequestsTests
     public async Task A_poll_files_the_reply_against_its_request_makes_a_notice_of_a_forwarded_one_and_leaves_strangers_alone()
     {
         // The only test that polls: the seeded mailbox is read once per run.
-        var p = Office();
+        using var p = Office();
         var gupta = Client(p, Gupta, "Gupta Traders Private Limited",
             new ClientContact("Ramesh Gupta", "Accounts", "accounts@guptatraders.test", "", true, false));
         var mehta = Client(p, Mehta, "Mehta Textiles Private Limited");
-        var staff = p.Users.EnsureCurrent("Priya Sharma");
-        staff.Email = "priya@practice.test";
-        Assert.Null(p.Users.Save(staff, "test"));
+        p.CurrentUser.Email = "priya@practice.test";
+        Assert.Null(p.Users.Save(p.CurrentUser, "test"));
 
         var asmt = Notice(p, Gupta, "ZD271126004512X", Today.AddDays(20));
         var (open, _) = Ask(p, asmt, gupta, nowUtc: DateTime.UtcNow.AddDays(-3));
@@ -196,5 +166,28 @@ public sealed class RequestsTests
         Assert.Equal(["client_documents", "notices_created", "sender_not_allowed"],
             p.Mailbox.Recent().Select(e => e.Result).OrderBy(x => x));
         Assert.Equal("refunds@quick-gst-help.test", p.Mailbox.Recent().Single(e => e.Result == "sender_not_allowed").From);
+    }
+
+    [Fact]
+    public async Task The_digest_goes_once_a_day_and_not_before_half_past_eight()
+    {
+        using var p = Office();
+        var s = p.OfficeSettings.Load();
+        s.Smtp.User = "";
+        Assert.Null(p.OfficeSettings.Save(s, "test"));
+        p.CurrentUser.Email = "partner@practice.test";
+        Assert.Null(p.Users.Save(p.CurrentUser, "test"));
+        var c = Client(p, "27AABCD4444D1Z0", "Deepak Agencies");
+        Notice(p, c.Gstin, "ZD270000000006F", Today.AddDays(2));
+
+        var morning = Today.ToDateTime(new TimeOnly(8, 29));
+        Assert.Equal(0, await p.Digest.TickAsync(morning));
+        Assert.Empty(MailTo("partner@practice.test"));
+        Assert.Equal(1, await p.Digest.TickAsync(morning.AddMinutes(1)));
+        Assert.Equal(0, await p.Digest.TickAsync(morning.AddHours(8)));
+        var digest = Assert.Single(MailTo("partner@practice.test"));
+        Assert.Contains("Due in the next 3 days (1)", digest.TextBody);
+        Assert.Contains("Deepak Agencies · ASMT-10 ZD270000000006F", digest.TextBody);
+        Assert.Equal(1, await p.Digest.TickAsync(morning.AddDays(1).AddMinutes(1)));
     }
 }
