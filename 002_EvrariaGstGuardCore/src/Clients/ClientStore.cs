@@ -78,7 +78,7 @@ public sealed class ClientStore
     {
         var c = profile.Clone();
         c.Gstin = Gstin.Normalize(c.Gstin) ?? "";
-        var problem = Gstin.Check(c.Gstin) ?? Validate(c);
+        var problem = Gstin.Check(c.Gstin);
         if (problem is not null) return new(ClientSaveOutcome.Invalid, problem);
         return Change(all =>
         {
@@ -98,8 +98,6 @@ public sealed class ClientStore
     {
         var c = profile.Clone();
         c.Gstin = Gstin.Normalize(c.Gstin) ?? "";
-        var problem = Validate(c);
-        if (problem is not null) return new(ClientSaveOutcome.Invalid, problem);
         return Change(all =>
         {
             var i = all.FindIndex(x => x.Gstin == c.Gstin);
@@ -160,9 +158,6 @@ public sealed class ClientStore
         Reload();
         return new(ClientSaveOutcome.Saved);
     }
-
-    private static string? Validate(ClientProfile c)
-        => c.LegalName.Trim().Length == 0 ? "Enter the client's legal name." : null;
 
     private static List<ClientProfile> Parse(string? json, string file)
     {
