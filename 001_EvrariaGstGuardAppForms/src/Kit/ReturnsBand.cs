@@ -53,19 +53,27 @@ internal sealed class ReturnsBand : Panel
         _showing = true;
         try
         {
-            _client.BeginUpdate();
-            _client.Items.Clear();
-            _client.Items.Add(new Item("", $"All clients ({clients.Count})"));
-            foreach (var (g, name) in clients) _client.Items.Add(new Item(g, name));
+            var people = new List<object> { new Item("", $"All clients ({clients.Count})") };
+            people.AddRange(clients.Select(c => new Item(c.Gstin, c.LegalName)));
+            Refill(_client, people);
             _client.SelectedIndex = Math.Max(0, clients.ToList().FindIndex(c => c.Gstin == gstin) + 1);
-            _client.EndUpdate();
-            _year.Items.Clear();
-            foreach (var y in years) _year.Items.Add(y);
+            Refill(_year, years.Cast<object>().ToList());
             _year.SelectedItem = fy;
             _info.Text = string.Join(" · ", new[] { client, something, synced }.Where(s => !string.IsNullOrEmpty(s)));
             Sync.Enabled = canSync;
         }
         finally { _showing = false; }
+    }
+
+    /// <summary>
+    /// Refills a picker only when its list changed: Mono's combo box shows no text for the same
+    /// choice made again after a refill.
+    /// </summary>
+    private static void Refill(ComboBox box, List<object> items)
+    {
+        if (box.Items.Cast<object>().SequenceEqual(items)) return;
+        box.Items.Clear();
+        box.Items.AddRange(items.ToArray());
     }
 
     private void Picked()
