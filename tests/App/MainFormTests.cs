@@ -56,6 +56,9 @@ public sealed class MainFormTests
         Application.DoEvents();
     }
 
+    private static IEnumerable<Control> Descendants(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
     private static List<string> Keys(DataGridView grid) =>
         grid.Rows.Cast<DataGridViewRow>().Where(r => r.Visible).Select(r => (string)r.Tag!).ToList();
 
@@ -97,6 +100,19 @@ public sealed class MainFormTests
             Call(form, "PickClient", Acme);
             Go(form, "returns");
             Assert.True(Field<TabControl>(form, "_cockpit").Visible);
+
+            // The rail's help entry opens the help centre at the current page's topic.
+            Go(form, "help");
+            var help = Application.OpenForms.OfType<HelpForm>().Single();
+            var tree = (TreeView)typeof(HelpForm).GetField("_tree", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(help)!;
+            Assert.Equal("returns", tree.SelectedNode.Tag);
+            help.Close();
+
+            // The toggle narrows the rail to its glyphs, and the choice is kept in the settings.
+            var toggle = Descendants(form).OfType<UiKit.SideToggle>().Single();
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(toggle, [EventArgs.Empty]);
+            Assert.Equal(56, toggle.Parent!.Parent!.Width);
+            Assert.True(AppSettings.Load(p.Settings.LocalDataDirectory).SidebarCollapsed);
         });
     }
 
