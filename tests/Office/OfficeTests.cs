@@ -1,0 +1,104 @@
+using Evraria.GstGuard.Core;
+using Evraria.GstGuard.Core.Notices;
+using Evraria.GstGuard.Core.Office;
+using Evraria.GstGuard.Core.Storage;
+using Serilog.Core;
+
+namespace Evraria.GstGuard.Tests.Office;
+
+public sealed class OfficeTests
+{
+    private sealed class Office
+    {
+        public readonly DataPaths Paths = AppSettings.Load(Support.TempDir()).CreatePaths();
+        public readonly PracticeSettingsStore Settings;
+        public readonly PracticeUsers Users;
+        public readonly NoticeStore Notices;
+        public readonly HousekeepingJob Housekeeping;
+
+        public Office()
+        {
+            var locks = new LeaseLock(Paths, MachineIdentity.Load(Paths), Logger.None);
+            Settings = new PracticeSettingsStore(Paths, locks);
+            Users = new PracticeUsers(Paths, locks);
+            Notices = new NoticeStore(Paths, locks, Logger.None);
+            Housekeeping = new HousekeepingJob(Paths, Settings, Notices, Logger.None);
+        }
+    }
+
+    [Fact]
+    public void Practice_settings_saved_with_their_secrets_sealed()
+    {
+        var office = new Office();
+        var s = office.Settings.Load();
+        var elsewhere = office.Settings.Load();
+        s.FirmName = "Rao & Co";
+        s.Smtp.PasswordSealed = office.Settings.Seal("mail-pa55");
+        s.Escalation.RemoveAt(1);
+        Assert.Null(office.Settings.Save(s, "asha"));
+
+        var back = office.Settings.Load();
+        Assert.Equal(("Rao & Co", 4, "mail-pa55"), (back.FirmName, back.Escalation.Count, office.Settings.Unseal(back.Smtp.PasswordSealed)));
+        Assert.DoesNotContain("mail-pa55", File.ReadAllText(Path.Combine(office.Paths.Common, "practice.json")));
+        Assert.Equal("Someone else changed these settings just now. Open them again.", office.Settings.Save(elsewhere, "ravi"));
+
+        // A tampered or foreign blob reads as unset.
+        var tampered = Convert.FromBase64String(back.Smtp.PasswordSealed);
+        tampered[^1] ^= 1;
+        Assert.Equal("", office.Settings.Unseal(Convert.ToBase64String(tampered)));
+        Assert.Equal("", office.Settings.Unseal("bm90IHNlYWxlZA=="));
+    }
+
+    [Fact]
+    public void Users_added_disabled_enabled_and_removed_and_the_last_partner_kept()
+    {
+        var office = new Office();
+        var me = office.Users.EnsureCurrent("Asha Rao");
+        Assert.True(me.IsPartner);
+
+        var meera = new PracticeUser { WindowsAccount = @"OFFICE\meera", Name = "Meera" };
+        Assert.Null(office.Users.Save(meera, "Asha Rao"));
+        Assert.Equal("staff", office.Users.Find(@"office\MEERA")!.Role);
+        meera.Active = false;
+        Assert.Null(office.Users.Save(meera, "Asha Rao"));
+        Assert.False(office.Users.Find(@"OFFICE\meera")!.Active);
+        meera.Active = true;
+        Assert.Null(office.Users.Save(meera, "Asha Rao"));
+        Assert.True(office.Users.Find(@"OFFICE\meera")!.Active);
+        Assert.Null(office.Users.Delete(@"OFFICE\meera", "Asha Rao"));
+        Assert.Equal("That person is no longer on the list.", office.Users.Delete(@"OFFICE\meera", "Asha Rao"));
+
+        me.Role = "staff";
+        Assert.Equal("There must be at least one active partner.", office.Users.Save(me, "Asha Rao"));
+        Assert.Equal("You can't remove yourself.", office.Users.Delete(PracticeUsers.CurrentAccount, "Asha Rao"));
+        Assert.True(Assert.Single(office.Users.All()).IsPartner);
+    }
+
+    [Fact]
+    public void Housekeeping_moves_what_is_past_retention_and_runs_once_a_day()
+    {
+        var office = new Office();
+        var s = office.Settings.Load();
+        s.Retention.ArchiveClosedAfterYears = 1;
+        s.Retention.AuditYears = 2;
+        office.Settings.Save(s, "asha");
+        Notice Closed(int year) => office.Notices.Create(new Notice
+        {
+            Gstin = "27AAPFU0939F1ZV", FormType = "ASMT-10", Status = "closed", OutcomeOn = new DateOnly(year, 6, 1),
+        }, "asha").Notice!;
+        var old = Closed(2024);
+        var recent = Closed(2026);
+        // Audit is kept six years whatever the setting says.
+        foreach (var month in new[] { "2020-11", "2020-12" })
+            Directory.CreateDirectory(Path.Combine(office.Paths.AuditDir, month));
+
+        var now = new DateTime(2026, 12, 15, 10, 0, 0);
+        var r = office.Housekeeping.Tick(now, "GST Guard", "PC1")!;
+        Assert.Equal((1, 1), (r.AuditMonthsRemoved, r.NoticesArchived));
+        Assert.True(Directory.Exists(Path.Combine(office.Housekeeping.ArchiveRoot, "clients", old.Gstin, "notices", old.Id)));
+        Assert.Equal(recent.Id, Assert.Single(office.Notices.ListAll()).Id);
+        Assert.True(Directory.Exists(Path.Combine(office.Paths.AuditDir, "2020-12")));
+        Assert.Equal(r.Summary, office.Housekeeping.Last()!.Summary);
+        Assert.Null(office.Housekeeping.Tick(now.AddHours(3), "GST Guard", "PC2"));
+    }
+}
