@@ -7,7 +7,7 @@ namespace Evraria.GstGuard.Tests.Notices;
 
 public sealed class NoticeStoreTests
 {
-    private static readonly string Pdf = Path.Combine(Support.Root, "tests", "Data", "notice.pdf");
+    private static readonly string Pdf = Path.Combine(Support.Root, "tests", "Data", "asmt10-notice.pdf");
 
     private static (DataPaths Paths, NoticeStore Notices) Store()
     {
@@ -16,25 +16,26 @@ public sealed class NoticeStoreTests
         return (paths, new NoticeStore(paths, locks, Logger.None));
     }
 
-    private static Notice Drc01() => new()
+    // What the ASMT-10 in tests/Data says.
+    private static Notice Asmt10() => new()
     {
-        Gstin = " 27aapfu0939f1zv ", FormType = "DRC-01", ReferenceNo = "ZD2704260001234",
-        IssueDate = new DateOnly(2026, 4, 10), DueDate = new DateOnly(2026, 5, 10), AmountTax = 50000,
+        Gstin = " 29abcde1234f1zw ", FormType = "ASMT-10", ReferenceNo = "ZD2903250012345",
+        IssueDate = new DateOnly(2025, 3, 15), DueDate = new DateOnly(2025, 4, 14), AmountTax = 165500,
     };
 
     [Fact]
     public void Add_a_notice_with_its_pdf_attached()
     {
         var (_, notices) = Store();
-        var created = notices.Create(Drc01(), "asha");
+        var created = notices.Create(Asmt10(), "asha");
         Assert.True(created.Ok, created.Message);
 
         var filed = notices.AddFile(created.Notice!, Pdf, "notice", "asha");
         Assert.True(filed.Ok, filed.Message);
-        var n = Assert.Single(notices.ListForClient("27AAPFU0939F1ZV"));
+        var n = Assert.Single(notices.ListForClient("29ABCDE1234F1ZW"));
         Assert.Equal(2, n.Version);
         var file = Assert.Single(n.Files);
-        Assert.Equal("notice.pdf", file.OriginalName);
+        Assert.Equal("asmt10-notice.pdf", file.OriginalName);
         Assert.Equal(File.ReadAllBytes(Pdf), File.ReadAllBytes(notices.FilePath(n, file)));
 
         // The same bytes under another name are the same document.
@@ -46,7 +47,7 @@ public sealed class NoticeStoreTests
     public void An_edit_is_refused_while_another_pc_holds_the_lease_and_a_stale_copy_conflicts()
     {
         var (paths, notices) = Store();
-        var n = notices.Create(Drc01(), "asha").Notice!;
+        var n = notices.Create(Asmt10(), "asha").Notice!;
         var otherPc = new LeaseLock(paths, new LockIdentity("pc2-id", "FRONT-DESK", "meera"), Logger.None);
         using (otherPc.TryAcquire(NoticeStore.LockKey(n.Id), "edit notice").Handle)
         {
@@ -70,20 +71,20 @@ public sealed class NoticeStoreTests
     public void Validate_refuses_a_filed_reply_without_its_arn_and_other_bad_fields()
     {
         var (_, notices) = Store();
-        var n = notices.Create(Drc01(), "asha").Notice!;
+        var n = notices.Create(Asmt10(), "asha").Notice!;
 
         n.Status = "filed";
         var noArn = notices.Save(n, "asha");
         Assert.Equal(NoticeSaveOutcome.Invalid, noArn.Outcome);
         Assert.Equal("Enter the ARN of the filed reply.", noArn.Message);
-        n.ReplyArn = "AA270426123456X";
+        n.ReplyArn = "AA290425123456X";
         Assert.True(notices.Save(n, "asha").Ok);
 
-        Assert.Equal(NoticeSaveOutcome.Invalid, notices.Create(new Notice { Gstin = "27AAPFU0939F1ZW", FormType = "DRC-01" }, "asha").Outcome);
-        var early = Drc01();
-        early.DueDate = new DateOnly(2026, 4, 9);
+        Assert.Equal(NoticeSaveOutcome.Invalid, notices.Create(new Notice { Gstin = "29ABCDE1234F1ZX", FormType = "ASMT-10" }, "asha").Outcome);
+        var early = Asmt10();
+        early.DueDate = new DateOnly(2025, 3, 14);
         Assert.Equal("The due date is before the issue date.", notices.Create(early, "asha").Message);
-        var form = Drc01();
+        var form = Asmt10();
         form.FormType = "DRC-99";
         Assert.Equal("Pick the notice form.", notices.Create(form, "asha").Message);
     }

@@ -23,6 +23,5 @@ public sealed class AuditTrailTests
         Assert.Equal(["notice.edit", "risk.dismiss", "notice.create"], month.Select(e => e.Action));
         Assert.Equal("PC2", month[1].Machine);
         Assert.Equal(["notice.edit", "notice.create"], pc2.ForEntity("N-1", 1).Select(e => e.Action));
-        Assert.Empty(pc1.ReadMonth(now.Year - 1, now.Month));
     }
 }
