@@ -1,9 +1,6 @@
 using Evraria.GstGuard.Core;
 using Evraria.GstGuard.Core.Clients;
-using Evraria.GstGuard.Core.Licensing;
 using Evraria.GstGuard.Core.Notices;
-using Evraria.GstGuard.Core.Returns;
-using Evraria.GstGuard.Core.Storage;
 using Serilog.Core;
 using static Evraria.GstGuard.Tests.Returns.ReconTests;
 
@@ -14,14 +11,10 @@ public sealed class DashboardTests
     [Fact]
     public void Counts_and_lanes_for_a_folder_with_risks_notices_due_soon_drafts_and_requests()
     {
-        var paths = AppSettings.Load(Support.TempDir()).CreatePaths();
-        var locks = new LeaseLock(paths, MachineIdentity.Load(paths), Logger.None);
-        var clients = new ClientStore(paths, locks, new UnlimitedClientSlots());
-        var notices = new NoticeStore(paths, locks, Logger.None);
-        var returns = new ReturnsStore(paths, Logger.None);
-        var risks = new RiskRadar(paths, locks, returns, Logger.None);
+        using var p = new Practice(AppSettings.Load(Support.TempDir()), Logger.None);
+        var (clients, notices, risks) = (p.Clients, p.Notices, p.Risks);
         clients.Add(new ClientProfile { Gstin = Client, LegalName = "Rao Traders" }, "asha");
-        StoreSyncedMonths(returns);
+        StoreSyncedMonths(p.Returns);
         risks.Recompute(Client, Fy, Today);
         Notice Add(string form, string status, int dueInDays, string owner, decimal tax = 0) => notices.Create(new Notice
         {

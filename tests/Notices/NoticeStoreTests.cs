@@ -9,13 +9,6 @@ public sealed class NoticeStoreTests
 {
     private static readonly string Pdf = Path.Combine(Support.Root, "tests", "Data", "asmt10-notice.pdf");
 
-    private static (DataPaths Paths, NoticeStore Notices) Store()
-    {
-        var paths = AppSettings.Load(Support.TempDir()).CreatePaths();
-        var locks = new LeaseLock(paths, MachineIdentity.Load(paths), Logger.None);
-        return (paths, new NoticeStore(paths, locks, Logger.None));
-    }
-
     // What the ASMT-10 in tests/Data says.
     private static Notice Asmt10() => new()
     {
@@ -26,7 +19,8 @@ public sealed class NoticeStoreTests
     [Fact]
     public void Add_a_notice_with_its_pdf_attached()
     {
-        var (_, notices) = Store();
+        using var p = new Practice(AppSettings.Load(Support.TempDir()), Logger.None);
+        var notices = p.Notices;
         var created = notices.Create(Asmt10(), "asha");
         Assert.True(created.Ok, created.Message);
 
@@ -46,9 +40,10 @@ public sealed class NoticeStoreTests
     [Fact]
     public void An_edit_is_refused_while_another_pc_holds_the_lease_and_a_stale_copy_conflicts()
     {
-        var (paths, notices) = Store();
+        using var p = new Practice(AppSettings.Load(Support.TempDir()), Logger.None);
+        var notices = p.Notices;
         var n = notices.Create(Asmt10(), "asha").Notice!;
-        var otherPc = new LeaseLock(paths, new LockIdentity("pc2-id", "FRONT-DESK", "meera"), Logger.None);
+        var otherPc = new LeaseLock(p.Paths, new LockIdentity("pc2-id", "FRONT-DESK", "meera"), Logger.None);
         using (otherPc.TryAcquire(NoticeStore.LockKey(n.Id), "edit notice").Handle)
         {
             var open = notices.BeginEdit(n);
@@ -70,7 +65,8 @@ public sealed class NoticeStoreTests
     [Fact]
     public void Validate_refuses_a_filed_reply_without_its_arn_and_other_bad_fields()
     {
-        var (_, notices) = Store();
+        using var p = new Practice(AppSettings.Load(Support.TempDir()), Logger.None);
+        var notices = p.Notices;
         var n = notices.Create(Asmt10(), "asha").Notice!;
 
         n.Status = "filed";

@@ -10,8 +10,8 @@ public sealed class AuditTrailTests
     [Fact]
     public void A_month_is_read_from_every_pc_newest_first_past_a_damaged_line()
     {
-        var paths = AppSettings.Load(Support.TempDir()).CreatePaths();
-        var pc1 = new AuditLog(paths, new LockIdentity("pc1", "PC1", "asha"), Logger.None);
+        using var p = new Practice(AppSettings.Load(Support.TempDir()), Logger.None);
+        var (paths, pc1) = (p.Paths, p.Audit);
         var pc2 = new AuditLog(paths, new LockIdentity("pc2", "PC2", "ravi"), Logger.None);
         pc1.Write("asha", "notice.create", "notice", "N-1");
         pc2.Write("ravi", "risk.dismiss", "risk", "R-1", "false alarm");

@@ -1,60 +1,42 @@
 using Evraria.GstGuard.Core;
 using Evraria.GstGuard.Core.Notices;
 using Evraria.GstGuard.Core.Office;
-using Evraria.GstGuard.Core.Storage;
 using Serilog.Core;
 
 namespace Evraria.GstGuard.Tests.Office;
 
 public sealed class OfficeTests
 {
-    private sealed class Office
-    {
-        public readonly DataPaths Paths = AppSettings.Load(Support.TempDir()).CreatePaths();
-        public readonly PracticeSettingsStore Settings;
-        public readonly PracticeUsers Users;
-        public readonly NoticeStore Notices;
-        public readonly HousekeepingJob Housekeeping;
-
-        public Office()
-        {
-            var locks = new LeaseLock(Paths, MachineIdentity.Load(Paths), Logger.None);
-            Settings = new PracticeSettingsStore(Paths, locks);
-            Users = new PracticeUsers(Paths, locks);
-            Notices = new NoticeStore(Paths, locks, Logger.None);
-            Housekeeping = new HousekeepingJob(Paths, Settings, Notices, Logger.None);
-        }
-    }
-
     [Fact]
     public void Practice_settings_saved_with_their_secrets_sealed()
     {
-        var office = new Office();
-        var s = office.Settings.Load();
-        var elsewhere = office.Settings.Load();
+        using var office = new Practice(AppSettings.Load(Support.TempDir()), Logger.None);
+        var s = office.OfficeSettings.Load();
+        var elsewhere = office.OfficeSettings.Load();
         s.FirmName = "Rao & Co";
-        s.Smtp.PasswordSealed = office.Settings.Seal("mail-pa55");
+        s.Smtp.PasswordSealed = office.OfficeSettings.Seal("mail-pa55");
         s.Escalation.RemoveAt(1);
-        Assert.Null(office.Settings.Save(s, "asha"));
+        Assert.Null(office.OfficeSettings.Save(s, "asha"));
 
-        var back = office.Settings.Load();
-        Assert.Equal(("Rao & Co", 4, "mail-pa55"), (back.FirmName, back.Escalation.Count, office.Settings.Unseal(back.Smtp.PasswordSealed)));
+        var back = office.OfficeSettings.Load();
+        Assert.Equal(("Rao & Co", 4, "mail-pa55"), (back.FirmName, back.Escalation.Count, office.OfficeSettings.Unseal(back.Smtp.PasswordSealed)));
         Assert.DoesNotContain("mail-pa55", File.ReadAllText(Path.Combine(office.Paths.Common, "practice.json")));
-        Assert.Equal("Someone else changed these settings just now. Open them again.", office.Settings.Save(elsewhere, "ravi"));
+        Assert.Equal("Someone else changed these settings just now. Open them again.", office.OfficeSettings.Save(elsewhere, "ravi"));
 
         // A tampered or foreign blob reads as unset.
         var tampered = Convert.FromBase64String(back.Smtp.PasswordSealed);
         tampered[^1] ^= 1;
-        Assert.Equal("", office.Settings.Unseal(Convert.ToBase64String(tampered)));
-        Assert.Equal("", office.Settings.Unseal("bm90IHNlYWxlZA=="));
+        Assert.Equal("", office.OfficeSettings.Unseal(Convert.ToBase64String(tampered)));
+        Assert.Equal("", office.OfficeSettings.Unseal("bm90IHNlYWxlZA=="));
     }
 
     [Fact]
     public void Users_added_disabled_enabled_and_removed_and_the_last_partner_kept()
     {
-        var office = new Office();
-        var me = office.Users.EnsureCurrent("Asha Rao");
-        Assert.True(me.IsPartner);
+        using var office = new Practice(AppSettings.Load(Support.TempDir()), Logger.None);
+        // The first person to open the program on a new data folder is its partner.
+        var me = office.CurrentUser;
+        Assert.True(office.IsPartner);
 
         var meera = new PracticeUser { WindowsAccount = @"OFFICE\meera", Name = "Meera" };
         Assert.Null(office.Users.Save(meera, "Asha Rao"));
@@ -77,11 +59,11 @@ public sealed class OfficeTests
     [Fact]
     public void Housekeeping_moves_what_is_past_retention_and_runs_once_a_day()
     {
-        var office = new Office();
-        var s = office.Settings.Load();
+        using var office = new Practice(AppSettings.Load(Support.TempDir()), Logger.None);
+        var s = office.OfficeSettings.Load();
         s.Retention.ArchiveClosedAfterYears = 1;
         s.Retention.AuditYears = 2;
-        office.Settings.Save(s, "asha");
+        office.OfficeSettings.Save(s, "asha");
         Notice Closed(int year) => office.Notices.Create(new Notice
         {
             Gstin = "27AAPFU0939F1ZV", FormType = "ASMT-10", Status = "closed", OutcomeOn = new DateOnly(year, 6, 1),

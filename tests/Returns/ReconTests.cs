@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using Evraria.GstGuard.Core;
 using Evraria.GstGuard.Core.Returns;
-using Evraria.GstGuard.Core.Storage;
 using Serilog.Core;
 
 namespace Evraria.GstGuard.Tests.Returns;
@@ -26,10 +25,9 @@ public sealed class ReconTests
     [Fact]
     public void A_register_reconciled_against_synced_2b_months()
     {
-        var paths = AppSettings.Load(Support.TempDir()).CreatePaths();
-        var returns = new ReturnsStore(paths, Logger.None);
-        var recon = new PurchaseRecon(paths, returns, Logger.None);
-        StoreSyncedMonths(returns, ".gstr2b");
+        using var p = new Practice(AppSettings.Load(Support.TempDir()), Logger.None);
+        var recon = p.Recon;
+        StoreSyncedMonths(p.Returns, ".gstr2b");
 
         var upload = recon.Upload(Client, Fy, Path.Combine(Data, "register.csv"), "asha");
         Assert.Equal(3, upload.Rows.Count);
@@ -66,8 +64,8 @@ public sealed class ReconTests
     [Fact]
     public void Upload_refuses_another_file_type_a_sheet_with_no_header_and_one_with_no_invoices()
     {
-        var paths = AppSettings.Load(Support.TempDir()).CreatePaths();
-        var recon = new PurchaseRecon(paths, new ReturnsStore(paths, Logger.None), Logger.None);
+        using var p = new Practice(AppSettings.Load(Support.TempDir()), Logger.None);
+        var recon = p.Recon;
         var dir = Support.TempDir();
         string Write(string name, string text) { var p = Path.Combine(dir, name); File.WriteAllText(p, text); return p; }
 

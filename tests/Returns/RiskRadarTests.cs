@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using Evraria.GstGuard.Core;
 using Evraria.GstGuard.Core.Returns;
-using Evraria.GstGuard.Core.Storage;
 using Serilog.Core;
 using static Evraria.GstGuard.Tests.Returns.ReconTests;
 
@@ -9,19 +8,18 @@ namespace Evraria.GstGuard.Tests.Returns;
 
 public sealed class RiskRadarTests
 {
-    private static (ReturnsStore Returns, RiskRadar Risks) Radar()
+    private static Practice Synced()
     {
-        var paths = AppSettings.Load(Support.TempDir()).CreatePaths();
-        var locks = new LeaseLock(paths, MachineIdentity.Load(paths), Logger.None);
-        var returns = new ReturnsStore(paths, Logger.None);
-        StoreSyncedMonths(returns);
-        return (returns, new RiskRadar(paths, locks, returns, Logger.None));
+        var p = new Practice(AppSettings.Load(Support.TempDir()), Logger.None);
+        StoreSyncedMonths(p.Returns);
+        return p;
     }
 
     [Fact]
     public void Risks_from_synced_returns_accepted_dismissed_with_a_reason_and_reopened()
     {
-        var (_, risks) = Radar();
+        using var p = Synced();
+        var risks = p.Risks;
         var found = risks.Recompute(Client, Fy, Today);
         // April's GSTR-3B claims 5,000 of ITC against 1,800 in GSTR-2B; May's GSTR-3B is not filed.
         var itc = found.Single(r => r.Kind == "itc_excess");
@@ -42,7 +40,8 @@ public sealed class RiskRadarTests
     [Fact]
     public void A_risk_that_no_longer_holds_is_resolved_unless_decided_and_reopens_when_it_returns()
     {
-        var (returns, risks) = Radar();
+        using var p = Synced();
+        var (returns, risks) = (p.Returns, p.Risks);
         var first = risks.Recompute(Client, Fy, Today);
         risks.Decide(Client, first.Single(r => r.Kind == "itc_excess").Id, "accept", null, "asha");
         var may = JsonNode.Parse(returns.Load(Client, Fy)["052026"]["rolestatus"].ToJsonString())!;
@@ -63,8 +62,8 @@ public sealed class RiskRadarTests
     [Fact]
     public void A_clients_year_built_from_synced_returns()
     {
-        var (returns, _) = Radar();
-        var year = YearSummary.Build(returns, Client, Fy, Today);
+        using var p = Synced();
+        var year = YearSummary.Build(p.Returns, Client, Fy, Today);
 
         Assert.Equal(("M", 3, 3), (year.Filer, year.Docs2B, year.Suppliers2B));
         var april = year.Months[0];

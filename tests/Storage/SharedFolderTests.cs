@@ -21,10 +21,9 @@ public sealed class SharedFolderTests
 
         // A share chosen earlier and gone since: the start-up check fails and a save is refused.
         settings.SharedFolder = gone;
-        var paths = settings.CreatePaths();
-        Assert.False(paths.EnsureRoot());
-        var notices = new NoticeStore(paths, new LeaseLock(paths, MachineIdentity.Load(paths), Logger.None), Logger.None);
-        var saved = notices.Create(new Notice { Gstin = "29ABCDE1234F1ZW", FormType = "ASMT-10" }, "asha");
+        using var p = new Practice(settings, Logger.None);
+        Assert.False(p.Paths.EnsureRoot());
+        var saved = p.Notices.Create(new Notice { Gstin = "29ABCDE1234F1ZW", FormType = "ASMT-10" }, "asha");
         Assert.Equal(NoticeSaveOutcome.ShareUnavailable, saved.Outcome);
     }
 
