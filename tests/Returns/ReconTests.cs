@@ -55,10 +55,23 @@ public sealed class ReconTests
     [Fact]
     public void An_xlsx_register_is_read_from_the_header_row_under_its_title()
     {
-        var (rows, skipped) = RegisterReader.Read(Path.Combine(Data, "register.xlsx"));
-        var row = Assert.Single(rows);
-        Assert.Equal(("TP-78", 3, new DateOnly(2026, 4, 13), 1000m, 180m), (row.Number, row.SourceRow, row.Date!.Value, row.Taxable, row.Tax));
-        Assert.Equal(["Row 4: GSTIN 29AABCT1332L1Z9 is not valid"], skipped);
+        // Reading Excel registers the code-page encodings for the whole AppDomain, after which Mono's
+        // HttpListener (the licensing tests' server) takes no more requests: the read gets its own.
+        var domain = AppDomain.CreateDomain("xlsx", null, AppDomain.CurrentDomain.SetupInformation);
+        try
+        {
+            domain.SetData("path", Path.Combine(Data, "register.xlsx"));
+            domain.DoCallBack(ReadXlsx);
+            Assert.Equal("TP-78 3 2026-04-13 1000 180 | Row 4: GSTIN 29AABCT1332L1Z9 is not valid", domain.GetData("read"));
+        }
+        finally { AppDomain.Unload(domain); }
+    }
+
+    private static void ReadXlsx()
+    {
+        var (rows, skipped) = RegisterReader.Read((string)AppDomain.CurrentDomain.GetData("path"));
+        AppDomain.CurrentDomain.SetData("read", string.Join(" | ", rows.Select(r =>
+            $"{r.Number} {r.SourceRow} {r.Date:yyyy-MM-dd} {r.Taxable} {r.Tax}").Concat(skipped)));
     }
 
     [Fact]
