@@ -8,6 +8,21 @@ namespace Evraria.GstGuard.Tests.Storage;
 public sealed class SharedFolderTests
 {
     [Fact]
+    public void The_first_run_choice_holds_for_every_windows_account_of_the_pc()
+    {
+        string machine = Support.TempDir(), share = Support.TempDir();
+        var first = AppSettings.Load(Support.TempDir(), machine);
+        Assert.False(first.SetupDone);
+        first.SharedFolder = share;
+        first.SetupDone = true;
+        first.Save();
+
+        var other = AppSettings.Load(Support.TempDir(), machine);
+        Assert.True(other.SetupDone);
+        Assert.Equal(Path.Combine(share, "GSTGuard"), other.CreatePaths().Root);
+    }
+
+    [Fact]
     public void A_folder_that_cannot_be_reached_is_refused_and_stores_on_it_say_so()
     {
         var settings = AppSettings.Load(Support.TempDir());
