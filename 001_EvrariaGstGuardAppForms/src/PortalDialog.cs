@@ -88,7 +88,7 @@ internal sealed class PortalDialog : Form
             AutoSize = true, MaximumSize = new Size(640, 0), ForeColor = Theme.Gold, Margin = new Padding(0, 6, 0, 0),
             Text = "Check the username and password before signing in: three wrong attempts lock the client's portal account. GST Guard never retries a sign-in by itself.",
         };
-        _signIn.Controls.Add(new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Dock = DockStyle.Top, Controls = { grid, warn } });
+        _signIn.Controls.Add(new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Controls = { grid, warn } });
 
         FlowLayoutPanel buttons = new() { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Fill };
         buttons.Controls.AddRange([_close, _go]);
