@@ -171,7 +171,7 @@ internal sealed class NoticeDialog : Form
             ("Reply filed on", _filedOn),
             ("Summary", _summary));
 
-        var columns = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
+        var columns = new TableLayoutPanel { AutoSize = true, ColumnCount = 2 };
         right.Margin = new Padding(24, 0, 0, 0);
         columns.Controls.AddRange([left, right]);
 
