@@ -52,6 +52,7 @@ def manifest():
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keeps the connection, as Mono's HttpClient expects; every answer has its length
     def send_json(self, status, obj):
         body = json.dumps(obj).encode()
         self.send_response(status)

@@ -41,6 +41,7 @@ def template_error(p):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keeps the connection, as Mono's HttpClient expects; every answer has its length
     def send_json(self, status, obj):
         body = json.dumps(obj).encode()
         self.send_response(status)
@@ -54,13 +55,14 @@ class Handler(BaseHTTPRequestHandler):
                                           "fbtrace_id": uuid.uuid4().hex[:16]}})
 
     def do_POST(self):
+        raw = self.rfile.read(int(self.headers.get("Content-Length", 0)))  # read whole, so the kept connection stays in step
         m = PATH.match(self.path)
         if not m:
             return self.error(404, "Unknown path components: " + self.path, "OAuthException", 2500)
         if self.headers.get("Authorization", "") != "Bearer " + TOKEN:
             return self.error(401, "Invalid OAuth access token - Cannot parse access token", "OAuthException", 190)
         try:
-            payload = json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))))
+            payload = json.loads(raw)
         except ValueError:
             return self.error(400, "The request body is not JSON", "OAuthException", 100)
         why = template_error(payload)

@@ -34,10 +34,10 @@ public sealed class BackgroundJobsTests
         var bChanged = 0;
         b.RunnerChanged += (_, _) => Interlocked.Increment(ref bChanged);
         b.Start();
-        WaitFor(() => b.OtherRunner is not null && throws >= 2);
+        // Each turn starts the jobs side by side, so both counts are waited for.
+        WaitFor(() => b.OtherRunner is not null && throws >= 2 && runsA >= 2);
         Assert.False(b.IsRunner);
         Assert.Equal("A", b.OtherRunner!.MachineName);
-        Assert.True(runsA >= 2);
         Assert.Equal(0, runsB);
 
         a.Dispose();
