@@ -141,6 +141,35 @@ public sealed class MainFormTests
     }
 
     [Fact]
+    public void A_notice_added_with_its_pdf_and_no_due_date_gets_the_forms_typical_days()
+    {
+        WithWindow(p => AddClient(p, Acme, "Acme Traders"), (form, p) =>
+        {
+            // The dialog is modal: it is filled in and saved once it is open, as a person would.
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (_, _) =>
+            {
+                if (Application.OpenForms.OfType<NoticeDialog>().FirstOrDefault() is not { } d) return;
+                timer.Stop();
+                T F<T>(string name) => (T)typeof(NoticeDialog).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(d)!;
+                var forms = F<ComboBox>("_form");
+                forms.SelectedItem = forms.Items.Cast<Item>().Single(i => i.Code == "ASMT-10");
+                F<TextBox>("_reference").Text = "ZD270326000111";
+                F<DateTimePicker>("_issued").Value = new DateTime(2026, 4, 10);
+                typeof(NoticeDialog).GetField("_attachPath", BindingFlags.NonPublic | BindingFlags.Instance)!
+                    .SetValue(d, Path.Combine(Support.Root, "tests", "Data", "asmt10-notice.pdf"));
+                typeof(NoticeDialog).GetMethod("Accept", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(d, []);
+            };
+            timer.Start();
+            Assert.True(NoticeDialog.AddNew(form, p, Acme));
+
+            var n = Assert.Single(p.Notices.ListForClient(Acme));
+            Assert.Equal((new DateOnly(2026, 5, 10), "computed"), (n.DueDate!.Value, n.DueDateSource));
+            Assert.Equal("notice", Assert.Single(n.Files).Kind);
+        });
+    }
+
+    [Fact]
     public void A_notice_status_changed_from_its_menu_is_saved_and_audited()
     {
         Notice? notice = null;
