@@ -16,7 +16,9 @@ import re
 import subprocess
 import sys
 import tempfile
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from http.server import ThreadingHTTPServer
+
+from jsonhttp import JsonHandler
 
 MODEL = "stand-in (pdftotext and patterns)"
 QUOTA_LIMIT = 500
@@ -148,16 +150,7 @@ def draft_reply(prompt):
     return {"sections": sections, "open_points": open_points}
 
 
-class Handler(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.1"  # keeps the connection, as Mono's HttpClient expects; every answer has its length
-    def send_json(self, status, obj):
-        body = json.dumps(obj).encode()
-        self.send_response(status)
-        self.send_header("Content-Type", "application/json")
-        self.send_header("Content-Length", str(len(body)))
-        self.end_headers()
-        self.wfile.write(body)
-
+class Handler(JsonHandler):
     def do_POST(self):
         global pages_read
         body = self.rfile.read(int(self.headers.get("Content-Length") or 0))

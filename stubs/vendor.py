@@ -11,11 +11,12 @@ file's lines), and GET updates/FILE the file itself.
 """
 import glob
 import hashlib
-import json
 import os
 import sys
 from datetime import datetime, timezone
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from http.server import ThreadingHTTPServer
+
+from jsonhttp import JsonHandler
 
 API = "/api/v1/gstguard"
 REFUSALS = {
@@ -51,16 +52,7 @@ def manifest():
     }
 
 
-class Handler(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.1"  # keeps the connection, as Mono's HttpClient expects; every answer has its length
-    def send_json(self, status, obj):
-        body = json.dumps(obj).encode()
-        self.send_response(status)
-        self.send_header("Content-Type", "application/json")
-        self.send_header("Content-Length", str(len(body)))
-        self.end_headers()
-        self.wfile.write(body)
-
+class Handler(JsonHandler):
     def handle_any(self, method):
         path = self.path.split("?", 1)[0]
         if method == "POST":

@@ -14,7 +14,9 @@ import os
 import re
 import sys
 import uuid
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from http.server import ThreadingHTTPServer
+
+from jsonhttp import JsonHandler
 
 TOKEN = os.environ.get("GSTGUARD_STUB_WHATSAPP_TOKEN") or "stub-whatsapp-token"
 PATH = re.compile(r"^/v[0-9.]+/([^/]+)/messages$")
@@ -40,16 +42,7 @@ def template_error(p):
     return None
 
 
-class Handler(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.1"  # keeps the connection, as Mono's HttpClient expects; every answer has its length
-    def send_json(self, status, obj):
-        body = json.dumps(obj).encode()
-        self.send_response(status)
-        self.send_header("Content-Type", "application/json")
-        self.send_header("Content-Length", str(len(body)))
-        self.end_headers()
-        self.wfile.write(body)
-
+class Handler(JsonHandler):
     def error(self, status, message, kind, code):
         self.send_json(status, {"error": {"message": message, "type": kind, "code": code,
                                           "fbtrace_id": uuid.uuid4().hex[:16]}})
