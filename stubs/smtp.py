@@ -2,8 +2,9 @@
 """Stand-in for the practice's SMTP server (practice.json Smtp), for runs and tests on this machine.
 
 Debian's python3-aiosmtpd on 127.0.0.1: a plain connection, no TLS offered. A sender may log in
-(AUTH PLAIN or LOGIN, any user with a non-empty password) or send without a login. Each message
-is written as it arrived, as an .eml file, to the folder given. Usage: smtp.py PORT FOLDER
+(AUTH PLAIN or LOGIN, as a user:password line of stubs/smtp.passwd; any other login is refused
+with 535) or send without a login. Each message is written as it arrived, as an .eml file, to the
+folder given. Usage: smtp.py PORT FOLDER
 """
 import asyncio
 import os
@@ -30,9 +31,13 @@ class SaveToFolder:
         return "250 Message accepted for delivery as " + name
 
 
+with open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "smtp.passwd"), encoding="utf-8") as f:
+    LOGINS = {tuple(line.rstrip("\n").split(":", 1)) for line in f if ":" in line}
+
+
 def authenticator(server, session, envelope, mechanism, auth_data):
-    ok = isinstance(auth_data, LoginPassword) and auth_data.login and auth_data.password
-    return AuthResult(success=bool(ok), auth_data=auth_data)
+    ok = isinstance(auth_data, LoginPassword) and (auth_data.login.decode(), auth_data.password.decode()) in LOGINS
+    return AuthResult(success=ok, handled=False, auth_data=auth_data)
 
 
 def main():
