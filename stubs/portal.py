@@ -125,8 +125,11 @@ def gstr3b(t, p):
     r = t["returns"].get(p, {}).get("gstr3b")
     if not r:
         return error("RT-3BAS1009", "GSTR-3B has not been filed for this period.")
+    # Tax paid: each head's ITC up to that head's tax, the rest of the tax in cash.
+    used = [min(itc, tax) for itc, tax in zip(r["itc"], r["out"][1:])]
     return {"status": 1, "data": {"ret_period": p, "sup_details": {"osup_det": heads(r["out"])},
-                                  "itc_elg": {"itc_avl": [{"ty": "OTH", **heads(r["itc"])}]}}}
+                                  "itc_elg": {"itc_avl": [{"ty": "OTH", **heads(r["itc"])}]},
+                                  "tt_val": {"tt_itc_pd": sum(used), "tt_csh_pd": sum(r["out"][1:]) - sum(used)}}}
 
 
 def liability(t, p):

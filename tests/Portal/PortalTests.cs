@@ -140,6 +140,10 @@ public sealed class PortalTests
         Assert.Equal("itc_excess", risk.Kind);
         var month = Assert.Single(risk.Months);
         Assert.Equal(("022026", 90000m, 52500m), (month.Period, month.A, month.B));
+        // The year as the Returns page shows it: each month's tax paid from ITC and in cash.
+        var year = YearSummary.Build(_returns, Trader, "2025-26", DateOnly.FromDateTime(DateTime.Today));
+        Assert.Equal((279000m, 166000m, 113000m), (year.Liability, year.PaidFromItc, year.PaidInCash));
+        Assert.Equal([50000m, 18000m, 45000m], year.Months.Where(m => m.Has3B).Select(m => m.PaidInCash));
 
         // A quarterly filer: returns are read for quarter-end months only, through the quarterly GSTR-2B,
         // and the quarter whose GSTR-3B is not filed is overdue.
