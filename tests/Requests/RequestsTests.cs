@@ -40,9 +40,9 @@ public sealed class RequestsTests
         p.Notices.Create(new Notice { Gstin = gstin, FormType = "ASMT-10", ReferenceNo = reference, Status = "parsed", DueDate = due, AmountTax = 40000 }, "test").Notice!;
 
     /// <summary>The request as NewRequestDialog makes it: the checklist for the notice's form, the office's ladder.</summary>
-    private static (ClientRequest? Request, string? Error) Ask(Practice p, Notice n, ClientProfile c, DateTime? nowUtc = null) =>
+    private static (ClientRequest? Request, string? Error) Ask(Practice p, Notice n, ClientProfile c, DateTime? nowUtc = null, string note = "") =>
         p.Requests.Create(n, c, Checklist.Suggest(n.FormType, [], "input tax credit").Select(i => new RequestItem { Label = i.Label, Why = i.Why }).ToList(),
-            "", p.OfficeSettings.Load().Escalation, true, "test", nowUtc);
+            note, p.OfficeSettings.Load().Escalation, true, "test", nowUtc);
 
     private static ClientRequest Stored(Practice p, ClientRequest r) => p.Requests.ForNotice(r.Gstin, r.NoticeId).Single(x => x.Id == r.Id);
 
@@ -71,7 +71,7 @@ public sealed class RequestsTests
         var undated = Ask(p, Notice(p, c.Gstin, "ZD270000000001A", null), c);
         Assert.Equal((null, "Set the notice's reply due date first."), undated);
 
-        var (r, error) = Ask(p, Notice(p, c.Gstin, "ZD270000000002B", Today.AddDays(20)), c);
+        var (r, error) = Ask(p, Notice(p, c.Gstin, "ZD270000000002B", Today.AddDays(20)), c, note: "Include the debit notes from Shree Metals.");
         Assert.Null(error);
         Assert.Equal(["initial_email", "t12_email", "t5_call", "t3_partner"], r!.Reminders.Select(x => x.Step));
 
@@ -90,6 +90,7 @@ public sealed class RequestsTests
         Assert.Contains("ZD270000000002B", mail.Subject);
         Assert.Contains("Dear Asha Rao", mail.TextBody);
         Assert.Contains("Purchase invoices for the period in question", mail.TextBody);
+        Assert.Contains("Include the debit notes from Shree Metals.", mail.TextBody);
         Assert.Empty(MailTo("vikram@ashasteel.test"));
         Assert.Equal("sent", Stored(p, r).Reminders[0].Status);
     }
@@ -100,7 +101,7 @@ public sealed class RequestsTests
         using var p = Office();
         var c = Client(p, "27AABCB2222B1ZI", "Bharat Foods LLP",
             new ClientContact("Bela Shah", "Accounts", "", "98200 11111", true, false));
-        var (r, _) = Ask(p, Notice(p, c.Gstin, "ZD270000000003C", Today.AddDays(20)), c);
+        var (r, _) = Ask(p, Notice(p, c.Gstin, "ZD270000000003C", Today.AddDays(20)), c, note: "Include the debit notes.");
         var (cancelled, _) = Ask(p, Notice(p, c.Gstin, "ZD270000000004D", Today.AddDays(20)), c);
         Assert.Null(p.Requests.Change(c.Gstin, cancelled!.NoticeId, all => { all[0].Status = "cancelled"; return null; }));
 
@@ -114,7 +115,7 @@ public sealed class RequestsTests
         var messages = WhatsAppTo("919820011111");
         Assert.Equal(2, messages.Count);
         Assert.Single(messages, m => m.Contains("reminder: 4 of 4 documents for GST notice ASMT-10 (ZD270000000003C)"));
-        Assert.DoesNotContain(messages, m => m.Contains("ZD270000000004D"));
+        Assert.DoesNotContain(messages, m => m.Contains("ZD270000000004D") || m.Contains("debit notes"));
         Assert.All(Stored(p, cancelled).Reminders, x => Assert.Equal("scheduled", x.Status));
     }
 

@@ -201,6 +201,9 @@ public sealed class ClientRequests
         string how = c.Mailbox.Length > 0
             ? "Please email them to " + c.Mailbox + " (or reply to this message with them attached)."
             : "Please send them to us by email or WhatsApp.";
+        // The note typed for the client goes into the first ask, and only by email: WhatsApp
+        // sends an approved template.
+        string note = channel == "email" && c.Note.Length > 0 ? "\n\n" + c.Note : "";
 
         // Staff-facing channels return here, without a greeting or the firm's name.
         if (channel == "partner_alert")
@@ -219,7 +222,7 @@ public sealed class ClientRequests
         // urgent and adds the stake line.
         string body = tone switch
         {
-            _ when tone <= 1 => $"{greet}, we have received {form} for {c.ClientName}. The reply is due on {due}. To prepare it, please send us the following by {by}:\n{list}\n{how}",
+            _ when tone <= 1 => $"{greet}, we have received {form} for {c.ClientName}. The reply is due on {due}. To prepare it, please send us the following by {by}:\n{list}\n{how}{note}",
             2 => $"{greet}, reminder: {c.Pending} of {c.Total} documents for {form} ({c.ClientName}) are still pending. The reply is due on {due}, {when}. Still needed:\n{list}\n{how}",
             _ => $"{greet}, urgent: {c.Pending} of {c.Total} documents for {form} ({c.ClientName}) are still pending and the reply is due on {due}, {when}.{stake} Still needed:\n{list}\n{how}"
         };

@@ -18,4 +18,5 @@ public sealed record MessageContext(
     IReadOnlyList<string> PendingLabels,
     decimal Amount,
     int SentCount,
-    string Mailbox);
+    string Mailbox,
+    string Note);

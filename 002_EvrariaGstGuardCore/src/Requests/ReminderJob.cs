@@ -132,7 +132,7 @@ public sealed class ReminderJob(
             && r.Channel is "email" or "whatsapp" or "whatsapp_director");
 
         // With no firm name the wording says "Your CA". The reply mailbox is included only when
-        // the mailbox is configured.
+        // the mailbox is configured. The request's note for the client goes along.
         MessageContext ctxFor(string contact) => new(
             s.FirmName.Length > 0 ? s.FirmName : "Your CA",
             client.LegalName, contact, notice.FormType, notice.ReferenceNo,
@@ -140,7 +140,7 @@ public sealed class ReminderJob(
             req.Total, req.Pending,
             req.Items.Where(i => i.IsPending).Select(i => i.Label).ToList(),
             notice.AmountTotal, sent,
-            s.Mailbox.Configured ? s.Mailbox.User : "");
+            s.Mailbox.Configured ? s.Mailbox.User : "", req.Message);
         // The message without a contact name; call tasks and partner alerts carry this one.
         (rem.Subject, rem.Body) = ClientRequests.Compose(ctxFor(""), rem.Channel, rem.Tone);
 
