@@ -106,8 +106,8 @@ internal sealed partial class MainForm
         using var dlg = new SaveFileDialog { Filter = "CSV (*.csv)|*.csv", FileName = $"purchases-vs-2b-{_rGstin}-{_rFy}.csv" };
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         // This writes all reconciliation lines, not only the filtered or capped rows in the grid.
-        // Encoding.UTF8 writes a byte-order mark at the start of the file.
-        File.WriteAllText(dlg.FileName, PurchaseRecon.Csv(recon.Lines), System.Text.Encoding.UTF8);
+        // The text already starts with its byte-order mark, so the encoding writes none of its own.
+        File.WriteAllText(dlg.FileName, PurchaseRecon.Csv(recon.Lines), new System.Text.UTF8Encoding(false));
     }
 
     // ------------------------------------------------------------- review -
@@ -181,13 +181,10 @@ internal sealed partial class MainForm
             row.Cells["state"].Style.ForeColor = Shell.TagColors(i.Tag).Fore;
             row.Cells["state"].Style.Font = Theme.Bold;
         });
-        foreach (System.Windows.Forms.DataGridViewRow r in _reviewGrid.Rows)
-        {
-            // After refilling, each row's Tag is set again from the first item with the same
-            // title.
-            var it = _reviewItems.FirstOrDefault(x => r.Cells["title"].Value as string == x.Title);
-            if (it is not null) r.Tag = it.Target;
-        }
+        // After refilling, each row's Tag is set to its own item's target: the rows stand in
+        // _reviewItems order.
+        for (var k = 0; k < _reviewGrid.Rows.Count; k++)
+            _reviewGrid.Rows[k].Tag = _reviewItems[k].Target;
         // The header filter is reapplied so the refilled rows obey the current selection.
         _reviewFilter?.Apply();
         // The badge is blank rather than "0" when the queue is empty.

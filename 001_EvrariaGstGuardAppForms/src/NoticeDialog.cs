@@ -341,6 +341,7 @@ internal sealed class NoticeDialog : Form
         _error.Text = "";
         _read.Enabled = false;
         UseWaitCursor = true;
+        var shown = _attachment.Text;
         _attachment.Text = "Reading the notice…";
 
         try
@@ -486,9 +487,10 @@ internal sealed class NoticeDialog : Form
         finally
         {
             // Runs on every exit, including the early returns, so the button and cursor are always
-            // restored.
+            // restored, and after a failed read the line shows what it showed before.
             _read.Enabled = true;
             UseWaitCursor = false;
+            if (_attachment.Text == "Reading the notice…") _attachment.Text = shown;
         }
     }
 

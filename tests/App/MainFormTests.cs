@@ -6,6 +6,7 @@ using Evraria.GstGuard.Core.Clients;
 using Evraria.GstGuard.Core.Notices;
 using Evraria.GstGuard.Core.Office;
 using Evraria.GstGuard.Core.Requests;
+using Evraria.GstGuard.Tests.Returns;
 
 namespace Evraria.GstGuard.Tests.App;
 
@@ -39,6 +40,12 @@ public sealed class MainFormTests
         thread.Start();
         thread.Join();
         if (failure is not null) throw new Exception(failure.Message, failure);
+    }
+
+    /// <summary>A UI thread's context that hands each posted continuation to the test to run.</summary>
+    private sealed class Queued(System.Collections.Concurrent.BlockingCollection<Action> posted) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => posted.Add(() => d(state));
     }
 
     private static T Field<T>(MainForm form, string name) =>
@@ -113,6 +120,15 @@ public sealed class MainFormTests
             typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(toggle, [EventArgs.Empty]);
             Assert.Equal(56, toggle.Parent!.Parent!.Width);
             Assert.True(AppSettings.Load(p.Settings.LocalDataDirectory).SidebarCollapsed);
+
+            // Two notices of one client to confirm: two rows with one title, each opening its own notice.
+            var parsed = new[] { "ZD2703260002", "ZD2703260003" }.Select(reference => p.Notices.Create(new Notice
+                { Gstin = Acme, FormType = "ASMT-10", ReferenceNo = reference, Status = "parsed" }, "me").Notice!.Id).ToList();
+            Call(form, "RefreshAll");
+            Go(form, "review");
+            var review = Field<List<Evraria.GstGuard.Core.DashItem>>(form, "_reviewItems");
+            Assert.Equal(review.Select(i => i.Target), Keys(Field<DataGridView>(form, "_reviewGrid")));
+            Assert.Equal(parsed.Select(id => $"notice:{Acme}/{id}").OrderBy(t => t), review.Where(i => i.Title == "Confirm the notice · Acme Traders").Select(i => i.Target).OrderBy(t => t));
         });
     }
 
@@ -146,6 +162,8 @@ public sealed class MainFormTests
         WithWindow(p => AddClient(p, Acme, "Acme Traders"), (form, p) =>
         {
             // The dialog is modal: it is filled in and saved once it is open, as a person would.
+            string? before = null;
+            (string Line, string Error) afterRead = default;
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (_, _) =>
             {
@@ -158,14 +176,58 @@ public sealed class MainFormTests
                 F<DateTimePicker>("_issued").Value = new DateTime(2026, 4, 10);
                 typeof(NoticeDialog).GetField("_attachPath", BindingFlags.NonPublic | BindingFlags.Instance)!
                     .SetValue(d, Path.Combine(Support.Root, "tests", "Data", "asmt10-notice.pdf"));
+                // Reading needs a licence, which this PC has not: the read fails and the line goes back.
+                var line = F<Label>("_attachment");
+                before = line.Text;
+                // Mono posts await continuations to the first test's UI thread: here they are run on this one.
+                var posted = new System.Collections.Concurrent.BlockingCollection<Action>();
+                var ui = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(new Queued(posted));
+                var read = (Task)typeof(NoticeDialog).GetMethod("ReadWithAiAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(d, [])!;
+                SynchronizationContext.SetSynchronizationContext(ui);
+                while (!read.IsCompleted && posted.TryTake(out var next, 10000)) next();
+                afterRead = (line.Text, F<Label>("_error").Text);
                 typeof(NoticeDialog).GetMethod("Accept", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(d, []);
             };
             timer.Start();
             Assert.True(NoticeDialog.AddNew(form, p, Acme));
+            Assert.Equal((before, "Reading notices needs an active GST Guard licence on this PC."), afterRead);
 
             var n = Assert.Single(p.Notices.ListForClient(Acme));
             Assert.Equal((new DateOnly(2026, 5, 10), "computed"), (n.DueDate!.Value, n.DueDateSource));
             Assert.Equal("notice", Assert.Single(n.Files).Kind);
+        });
+    }
+
+    [Fact]
+    public void Purchases_vs_2b_exports_every_line_with_one_byte_order_mark()
+    {
+        WithWindow(p =>
+        {
+            AddClient(p, ReconTests.Client, "Kaveri Steels");
+            ReconTests.StoreSyncedMonths(p.Returns, ".gstr2b");
+            p.Recon.Upload(ReconTests.Client, ReconTests.Fy, Path.Combine(Support.Root, "tests", "Data", "register.csv"), "me");
+        }, (form, p) =>
+        {
+            typeof(MainForm).GetField("_rFy", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, ReconTests.Fy);
+            Call(form, "PickClient", ReconTests.Client);
+            Go(form, "recon");
+            // Mono's Save dialog is a form of its own: the file name is typed in and Save clicked.
+            var file = Path.Combine(Support.TempDir(), "recon.csv");
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += (_, _) =>
+            {
+                if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Save As") is not { } d) return;
+                timer.Stop();
+                Descendants(d).OfType<ComboBox>().Single(c => c.Text.EndsWith(".csv") && !c.Text.StartsWith("CSV")).Text = file;
+                Descendants(d).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+            };
+            timer.Start();
+            Call(form, "ExportRecon");
+
+            var bytes = File.ReadAllBytes(file);
+            Assert.Equal([0xEF, 0xBB, 0xBF, (byte)'R'], bytes.Take(4));
+            Assert.Equal(5, File.ReadAllLines(file).Length);
         });
     }
 
