@@ -54,6 +54,16 @@ public sealed class OfficeTests
         Assert.Equal("There must be at least one active partner.", office.Users.Save(me, "Asha Rao"));
         Assert.Equal("You can't remove yourself.", office.Users.Delete(PracticeUsers.CurrentAccount, "Asha Rao"));
         Assert.True(Assert.Single(office.Users.All()).IsPartner);
+
+        // A damaged list is never written over: a save is refused, and whoever opens the program
+        // meanwhile is staff for the session only.
+        var file = Path.Combine(office.Paths.Common, "users.json");
+        File.WriteAllText(file, "[{\"WindowsAccount\": \"OFFICE\\\\asha\", \"Na");
+        meera.Role = "partner";
+        Assert.Equal("The list of people on the data folder is damaged, so nothing was changed.", office.Users.Save(meera, "Asha Rao"));
+        using (var reopened = new Practice(office.Settings, Logger.None))
+            Assert.False(reopened.IsPartner);
+        Assert.Equal("[{\"WindowsAccount\": \"OFFICE\\\\asha\", \"Na", File.ReadAllText(file));
     }
 
     [Fact]

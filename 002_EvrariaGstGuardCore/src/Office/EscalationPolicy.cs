@@ -187,8 +187,9 @@ public sealed class PracticeSettingsStore
             if (!System.IO.File.Exists(KeyFile)) AtomicFile.WriteAllText(KeyFile, Convert.ToBase64String(fresh));
         });
         // The key is read back rather than returning fresh, because another caller may have
-        // written first.
-        return Convert.FromBase64String(AtomicFile.ReadAllText(KeyFile, 5)!.Trim());
+        // written first. None yet means another PC held the lock throughout.
+        return Convert.FromBase64String(AtomicFile.ReadAllText(KeyFile, 5)?.Trim()
+            ?? throw new IOException("Another PC is creating the practice key. Try again in a moment."));
     }
 
     /// <summary>

@@ -13,6 +13,7 @@ namespace Evraria.GstGuard.Core.Office;
 public sealed class PracticeUsers
 {
     private const string LockKey = "users";
+    private const string Damaged = "The list of people on the data folder is damaged, so nothing was changed.";
 
     private readonly DataPaths _paths;
     private readonly LeaseLock _locks;
@@ -34,6 +35,16 @@ public sealed class PracticeUsers
         catch (JsonException) { return []; }
     }
 
+    /// <summary>
+    /// The list on file, or null when the file won't parse. The changes below write nothing over
+    /// such a file, so a half-written or damaged list never costs the people on it.
+    /// </summary>
+    private List<PracticeUser>? Stored()
+    {
+        try { return AtomicFile.ReadJson<List<PracticeUser>>(File) ?? []; }
+        catch (JsonException) { return null; }
+    }
+
     public PracticeUser? Find(string account)
         => All().FirstOrDefault(u => u.WindowsAccount.Equals(account, StringComparison.OrdinalIgnoreCase));
 
@@ -48,7 +59,8 @@ public sealed class PracticeUsers
         PracticeUser? me = null;
         _locks.Run(LockKey, LockKey, () =>
         {
-            var all = All().ToList();
+            var all = Stored();
+            if (all is null) return;
             // Looked up again under the lock so two PCs opening the app at once can't both add the
             // same account.
             me = all.FirstOrDefault(u => u.WindowsAccount.Equals(account, StringComparison.OrdinalIgnoreCase));
@@ -65,8 +77,8 @@ public sealed class PracticeUsers
             all.Add(me);
             AtomicFile.WriteJson(File, all);
         }, TimeSpan.FromSeconds(10));
-        // Me is still null here only when the lock was not taken; the staff entry returned then is
-        // never written to the file.
+        // Me is still null here only when the lock was not taken or the file is damaged; the staff
+        // entry returned then is never written to the file.
         return me ?? new PracticeUser { WindowsAccount = account, Name = displayName, Role = "staff" };
     }
 
@@ -84,7 +96,8 @@ public sealed class PracticeUsers
         string? error = null;
         var got = _locks.Run(LockKey, LockKey, () =>
         {
-            var all = All().ToList();
+            var all = Stored();
+            if (all is null) { error = Damaged; return; }
             if (all.RemoveAll(u => u.WindowsAccount.Equals(account, StringComparison.OrdinalIgnoreCase)) == 0)
             { error = "That person is no longer on the list."; return; }
             // Checked on the in-memory list after removal, so a refused delete writes nothing.
@@ -102,7 +115,8 @@ public sealed class PracticeUsers
         string? error = null;
         var got = _locks.Run(LockKey, LockKey, () =>
         {
-            var all = All().ToList();
+            var all = Stored();
+            if (all is null) { error = Damaged; return; }
             var idx = all.FindIndex(u => u.WindowsAccount.Equals(user.WindowsAccount, StringComparison.OrdinalIgnoreCase));
             if (idx < 0)
             {
