@@ -71,6 +71,13 @@ public sealed class RequestsTests
         var undated = Ask(p, Notice(p, c.Gstin, "ZD270000000001A", null), c);
         Assert.Equal((null, "Set the notice's reply due date first."), undated);
 
+        // A notice whose requests file won't parse keeps it: a new request for it is refused.
+        var damaged = Notice(p, c.Gstin, "ZD270000000009X", Today.AddDays(20));
+        var file = Path.Combine(p.Paths.NoticeDir(c.Gstin, damaged.Id), "requests.json");
+        File.WriteAllText(file, "[{\"Id\": \"r1\"");
+        Assert.Equal((null, "This notice's requests file is damaged, so nothing was changed."), Ask(p, damaged, c));
+        Assert.Equal("[{\"Id\": \"r1\"", File.ReadAllText(file));
+
         var (r, error) = Ask(p, Notice(p, c.Gstin, "ZD270000000002B", Today.AddDays(20)), c, note: "Include the debit notes from Shree Metals.");
         Assert.Null(error);
         Assert.Equal(["initial_email", "t12_email", "t5_call", "t3_partner"], r!.Reminders.Select(x => x.Step));
@@ -150,7 +157,13 @@ public sealed class RequestsTests
         var (later, _) = Ask(p, Notice(p, Gupta, "ZD271126009999Z", Today.AddDays(30)), gupta);
         Assert.Null(p.Requests.Change(Gupta, later!.NoticeId, all => { all[0].Status = "cancelled"; return null; }));
 
-        Assert.Equal(3, await p.Mailbox.PollAsync());
+        // The reply can't be filed at first (a file stands where its notice's files go): it stays
+        // unread, and the next poll files it.
+        var blocked = p.Paths.NoticeFilesDir(Gupta, asmt.Id);
+        File.WriteAllText(blocked, "");
+        Assert.Equal(2, await p.Mailbox.PollAsync());
+        File.Delete(blocked);
+        Assert.Equal(1, await p.Mailbox.PollAsync());
         Assert.Equal(0, await p.Mailbox.PollAsync());
 
         var inbox = Assert.Single(Stored(p, open!).Inbox);

@@ -70,7 +70,11 @@ public sealed class ClientRequests
         string? error = null;
         LeaseLockResult r = _locks.Run(LockKey(noticeId), "client requests", () =>
         {
-            List<ClientRequest> all = ForNotice(gstin, noticeId);
+            // Read without ForNotice's fallback: a file that won't parse is left as it is, not
+            // replaced by a list that has lost every earlier request.
+            List<ClientRequest> all;
+            try { all = AtomicFile.ReadJson<List<ClientRequest>>(File(gstin, noticeId)) ?? new List<ClientRequest>(); }
+            catch (JsonException) { error = "This notice's requests file is damaged, so nothing was changed."; return; }
             error = change(all);
             // The list is re-read inside the lease, so another PC's earlier write is kept. Nothing
             // is written when the callback returns an error.

@@ -89,7 +89,9 @@ public sealed class MailboxJob
             }
             catch (Exception ex) when (ex is IOException or InvalidOperationException)
             {
+                // Left unread, so the next poll tries it again.
                 _log.Warning(ex, "mailbox: a message could not be handled");
+                continue;
             }
 
             await folder.AddFlagsAsync(uid, MessageFlags.Seen, true, ct);
@@ -116,7 +118,10 @@ public sealed class MailboxJob
         var from = msg.From.Mailboxes.FirstOrDefault()?.Address?.ToLowerInvariant() ?? "";
         var subject = msg.Subject ?? "";
 
-        var entry = HandleCore(msg, s, from, subject);
+        MailboxEntry entry;
+        // A message that fails part-way loses its marker, so a later poll handles it again.
+        try { entry = HandleCore(msg, s, from, subject); }
+        catch { File.Delete(seenDir); throw; }
         try
         {
             File.AppendAllText(Path.Combine(Dir, $"{DateTime.UtcNow:yyyy-MM}.jsonl"),
@@ -173,7 +178,8 @@ public sealed class MailboxJob
                     foreach (var f in files)
                     {
                         var result = _notices.AddFile(notice, f.Item2, f.Item1, "client-document", "email " + from);
-                        if (result.Ok) notice = result.Notice!;
+                        if (!result.Ok) continue;
+                        notice = result.Notice!;
                         var stored = notice.Files.LastOrDefault(x => x.OriginalName == Path.GetFileName(f.Item1))?.StoredName;
                         if (stored is not null)
                             filed.Add(new InboxFile { StoredName = stored, OriginalName = f.Item1, From = from, Subject = subject, ReceivedAtUtc = DateTime.UtcNow });

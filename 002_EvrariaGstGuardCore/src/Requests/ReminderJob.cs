@@ -79,6 +79,7 @@ public sealed class ReminderJob(
 
                 // Writes results only over steps that are still scheduled. A step that another run
                 // has already settled keeps its own result.
+                List<Reminder> stored = [];
                 string? error = requests.Change(client.Gstin, req.NoticeId, all =>
                 {
                     ClientRequest? cur = all.FirstOrDefault(r => r.Id == req.Id);
@@ -92,6 +93,7 @@ public sealed class ReminderJob(
                             && cur.Reminders[i].Status == "scheduled")
                         {
                             cur.Reminders[i] = fixedRem;
+                            stored.Add(fixedRem);
                         }
                     }
                     return null;
@@ -103,9 +105,9 @@ public sealed class ReminderJob(
                     continue;
                 }
 
-                // Writes one audit entry per processed step, with an action such as
+                // Writes one audit entry per step whose result was stored, with an action such as
                 // "reminder.sent" or "reminder.skipped".
-                foreach (Reminder rem in results.Values)
+                foreach (Reminder rem in stored)
                 {
                     handled++;
                     audit?.Write("GST Guard", "reminder." + rem.Status, "notice", req.NoticeId, $"{rem.Step} · {rem.Channel} · {rem.Result}");
