@@ -1,6 +1,8 @@
 using Evraria.GstGuard.Core.Jobs;
 using Evraria.GstGuard.Core.Storage;
+using Serilog;
 using Serilog.Core;
+using Serilog.Events;
 
 namespace Evraria.GstGuard.Tests.Jobs;
 
@@ -45,5 +47,31 @@ public sealed class BackgroundJobsTests
         Assert.Null(b.OtherRunner);
         Assert.Equal(2, bChanged);
         b.Dispose();
+    }
+
+    /// <summary>Runs an action when a PC logs its take-over of a stale lock: after it has read the
+    /// lock, before it takes it.</summary>
+    private sealed class OnTakeover(Action act) : ILogEventSink
+    {
+        public void Emit(LogEvent e) { if (e.MessageTemplate.Text.StartsWith("lease-lock: taking over")) act(); }
+    }
+
+    [Fact]
+    public void Two_PCs_that_find_one_stale_lock_do_not_both_take_it()
+    {
+        var paths = new DataPaths(Support.TempDir(), "");
+        Directory.CreateDirectory(paths.LocksDir);
+        // A PC that stopped long ago left its lock behind.
+        File.WriteAllText(paths.LockFile("jobs"), """{"MachineName":"C","Token":"old","HeartbeatUtc":"2026-01-01T00:00:00Z","LeaseSeconds":30}""");
+        var a = new LeaseLock(paths, new LockIdentity("A", "A", "user"), Logger.None);
+        LeaseLockResult? first = null;
+        // A takes it over between B's look at it and B's own take-over.
+        var b = new LeaseLock(paths, new LockIdentity("B", "B", "user"),
+            new LoggerConfiguration().WriteTo.Sink(new OnTakeover(() => first ??= a.TryAcquire("jobs", "jobs"))).CreateLogger());
+        var second = b.TryAcquire("jobs", "jobs");
+        Assert.True(first!.Acquired);
+        Assert.Equal(LockOutcome.Busy, second.Outcome);
+        Assert.Equal("A", second.Holder.MachineName);
+        first.Handle.Dispose();
     }
 }

@@ -103,7 +103,7 @@ public sealed class LeaseLock
                     if (!File.Exists(file)) { Pause(attempt); continue; }  // racing delete - retry
                     // present but unreadable: no owner to heartbeat, so the file's age is the only stale signal.
                     if (FileAgeSeconds(file) < _leaseSeconds) { Pause(attempt); continue; }
-                    if (TrySteal(file, dto)) return Held(key, file, dto.Token, operation, now);
+                    if (TrySteal(file, dto, null)) return Held(key, file, dto.Token, operation, now);
                     continue;
                 }
                 // An unparseable heartbeat falls back to now, giving age 0, so the holder counts
@@ -125,7 +125,7 @@ public sealed class LeaseLock
                 _logger.Information("lease-lock: taking over stale lock {Key} from {Machine} (last heartbeat {Hb})",
                     key, existing.MachineName, existing.HeartbeatUtc);
                 // A failed take-over falls through to the next attempt.
-                if (TrySteal(file, dto)) return Held(key, file, dto.Token, operation, now);
+                if (TrySteal(file, dto, existing.Token)) return Held(key, file, dto.Token, operation, now);
             }
         }
 
@@ -213,16 +213,28 @@ public sealed class LeaseLock
     private static bool Owns(LockFileDto d, string token) => d != null && d.Token == token;
 
     /// <summary>
-    /// Take over a stale lock: overwrite the file, then check it now carries our token.
+    /// Take over a stale lock: move the file aside, check it is the stale lock that was read
+    /// (<paramref name="staleToken"/>, null for an unreadable one), then create ours as for a free lock.
     /// </summary>
-    private bool TrySteal(string path, LockFileDto dto)
+    private bool TrySteal(string path, LockFileDto dto, string staleToken)
     {
+        var aside = $"{path}.{Guid.NewGuid():N}.stale";
         try
         {
-            // The read-back decides: a PC that finds another token in the file after writing does
-            // not hold the lock.
-            AtomicFile.WriteAllText(path, JsonSerializer.Serialize(dto, JsonOpts));
-            return Owns(ReadDto(path), dto.Token);
+            // Only one PC can move a given file, and CreateNew only succeeds for one, so two PCs
+            // that found the same stale lock never both hold it.
+            File.Move(path, aside);
+            if (ReadDto(aside)?.Token != staleToken)
+            {
+                // Another PC took the lock over first: its lock goes back in place.
+                File.Move(aside, path);
+                return false;
+            }
+            File.Delete(aside);
+            using (var fs = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var sw = new StreamWriter(fs))
+                sw.Write(JsonSerializer.Serialize(dto, JsonOpts));
+            return true;
         }
         catch (Exception ex)
         {

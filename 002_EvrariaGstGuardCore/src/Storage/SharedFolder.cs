@@ -28,7 +28,8 @@ public static class SharedFolder
         var target = Path.GetFullPath(folder).TrimEnd('\\');
         // Both paths go through GetFullPath and lose any trailing backslash, so relative forms and
         // a trailing separator compare the same.
-        if (target.StartsWith(local, StringComparison.OrdinalIgnoreCase))
+        if (target.Equals(local, StringComparison.OrdinalIgnoreCase)
+            || target.StartsWith(local + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             return "That folder is inside this PC's own data folder. Pick a folder on " +
                    "the office network.";
 
