@@ -1,3 +1,4 @@
+using System.Net.Http;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Validation;
 using Evraria.GstGuard.Core;
@@ -84,6 +85,18 @@ public sealed class ReplyDraftsTests
         var refused = new NoticeReader("http://127.0.0.1:9", () => none?.Token).Read(Pdf);
         Assert.False(refused.Ok);
         Assert.Contains("licence", refused.Message);
+
+        // An answer with an amount as text, or a name as a number, is a failed read, not a crash.
+        var odd = new NoticeReader(Support.OcrRelay, () => Licence?.Token,
+            new Answer("""{"success":true,"data":{"officer":7,"amount_tax":"1,20,000"}}""")).Read(Pdf);
+        Assert.False(odd.Ok);
+    }
+
+    /// <summary>A relay whose every answer is the given JSON.</summary>
+    private sealed class Answer(string json) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(json) });
     }
 
     [Fact]

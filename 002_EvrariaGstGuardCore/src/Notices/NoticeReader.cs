@@ -68,7 +68,8 @@ public sealed class NoticeReader
             using var response = _http.Send(request);
             using var stream = response.Content.ReadAsStream();
             // Parsed before the status is checked, so a refusal still carries its errorMessage and
-            // quota. A non-JSON body throws JsonException, which is caught below.
+            // quota. A non-JSON body throws JsonException, and a value of the wrong JSON kind (an
+            // amount sent as text, say) InvalidOperationException; both are caught below.
             var body = JsonNode.Parse(stream) as JsonObject;
             var quota = body?["quota"] as JsonObject;
             var used = quota?["used"]?.GetValue<int>();
@@ -88,9 +89,10 @@ public sealed class NoticeReader
             return new(true, null, Parse(body["data"] as JsonObject, body), used, limit);
         }
         catch (Exception ex) when (
-            ex is HttpRequestException or TaskCanceledException or IOException or JsonException)
+            ex is HttpRequestException or TaskCanceledException or IOException or JsonException
+                or InvalidOperationException)
         {
-            // No quota figures here, since the relay's answer was never read.
+            // No quota figures here, since the relay's answer was never read or could not be used.
             return new(false,
                 "The notice couldn't be sent for reading. Check the internet connection, or enter the fields by hand.", null);
         }

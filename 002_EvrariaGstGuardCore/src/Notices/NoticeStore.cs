@@ -245,6 +245,7 @@ public sealed class NoticeStore
         // The same temp-and-move the shared files use, so a crash does not leave
         // a truncated PDF where a good one was going to be.
         var tmp = $"{dest}.{Environment.MachineName}.{Guid.NewGuid():N}.tmp";
+        var existed = File.Exists(dest);
         writeTemp(tmp);
         File.Move(tmp, dest, overwrite: true);
 
@@ -256,8 +257,12 @@ public sealed class NoticeStore
             AddedBy = actor,
         });
         // Goes through the version check, so the notice passed in must be the version currently on
-        // disk.
-        return Save(n, actor, held);
+        // disk. A refused save takes back the file it brought, so none is left unlisted (a share
+        // gone meanwhile keeps it).
+        var saved = Save(n, actor, held);
+        try { if (!saved.Ok && !existed) File.Delete(dest); }
+        catch (IOException) { }
+        return saved;
     }
 
     /// <summary>

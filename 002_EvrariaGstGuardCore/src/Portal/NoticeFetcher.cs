@@ -281,7 +281,7 @@ public sealed class NoticeFetcher
             PortalNotes = notes,
             // Honest about where the file went: imported from the portal with it, or the row exists
             // and the next check completes it.
-            Status = closedBecause != null ? "closed" : item.HasFile ? "received" : "parsed",
+            Status = closedBecause != null ? "closed" : pdf != null ? "received" : "parsed",
             Outcome = closedBecause ?? "",
             OutcomeOn = closedBecause == null ? null : _today(),
         };
