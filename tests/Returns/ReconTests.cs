@@ -75,7 +75,7 @@ public sealed class ReconTests
     }
 
     [Fact]
-    public void Upload_refuses_another_file_type_a_sheet_with_no_header_and_one_with_no_invoices()
+    public void Upload_finds_the_columns_by_title_and_refuses_another_file_type_a_sheet_with_no_header_and_one_with_no_invoices()
     {
         using var p = new Practice(AppSettings.Load(Support.TempDir()), Logger.None);
         var recon = p.Recon;
@@ -89,5 +89,9 @@ public sealed class ReconTests
         Assert.Equal("No invoices found under the header row.", Assert.Throws<InvalidDataException>(
             () => recon.Upload(Client, Fy, Write("b.csv", "GSTIN,Invoice No,Taxable\n,,\n"), "asha")).Message);
         Assert.Null(recon.ActiveUpload(Client, Fy));
+
+        // A supplier's invoice number column is the number, whatever the party column is called.
+        var row = recon.Upload(Client, Fy, Write("c.csv", "GSTIN,Supplier Invoice No,Trade Name,Taxable\n27AAPFU0939F1ZV,SI-9,Acme,100\n"), "asha").Rows.Single();
+        Assert.Equal(("SI-9", "Acme"), (row.Number, row.Party));
     }
 }

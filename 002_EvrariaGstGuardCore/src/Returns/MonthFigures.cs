@@ -3,7 +3,7 @@ namespace Evraria.GstGuard.Core.Returns;
 /// <summary>One <b>month unit</b> (or quarter unit, for quarterly filers) on the reconciliation
 /// sheet.</summary>
 public sealed record MonthFigures(
-    string Period,           // "MM-YYYY" — month filers; "YYYY-Qn" — quarterly filers
+    string Period,           // "MMyyyy" (see Periods), for quarterly filers too
     string Label,            // for the heading, e.g. "Jun 2025"
     bool Synced,             // had a ledger sync for this period
     bool QrmpGap,            // quarterly filer, but the ledger had only one month this period

@@ -33,15 +33,15 @@ public static class RegisterReader
 
     /// <summary>
     /// Cell text is lower-cased before matching, so the patterns need no IgnoreCase. Order matters:
-    /// earlier keys claim a column first, so "Supplier GSTIN" goes to gstin and party takes another
-    /// column.
+    /// earlier keys claim a column first, so "Supplier GSTIN" goes to gstin, "Supplier Invoice No"
+    /// to number and "Supplier Invoice Date" to date, and party takes another column.
     /// </summary>
     private static readonly (string Key, Regex Pat)[] Headers =
     [
         ("gstin",   new Regex(@"gstin|gst\s*no|gst\s*number|supplier\s*gst|party\s*gst")),
-        ("party",   new Regex(@"party|supplier|vendor|customer|name")),
         ("number",  new Regex(@"invoice\s*(no|number|#)|bill\s*(no|number)|inv\.?\s*no|voucher\s*no|document\s*no|doc\s*no")),
         ("date",    new Regex(@"invoice\s*date|bill\s*date|inv\.?\s*date|doc(ument)?\s*date|^date$")),
+        ("party",   new Regex(@"party|supplier|vendor|customer|name")),
         ("taxable", new Regex(@"taxable|assessable|value\s*before\s*tax")),
         ("igst",    new Regex(@"igst|integrated")),
         ("cgst",    new Regex(@"cgst|central")),

@@ -58,9 +58,10 @@ public sealed class RiskRadar
             RoleStatus? role = per.TryGetValue("rolestatus", out var rs) ? RoleStatus.Parse(rs) : null;
             var gstr3b = per.TryGetValue("gstr3b", out var g3) ? g3["data"] : null;
             var autoPop = per.TryGetValue("gstr3b_auto", out var ap) ? ap["data"]?["r3bautopop"]?["liabitc"] : null;
-            decimal? itc3B = (autoPop?["elgitc"] as JsonObject)?.Where(kv => kv.Key.StartsWith("itc4a", StringComparison.Ordinal))
+            // The pre-populated 3B's eligible ITC is what GSTR-2B offers; the filed 3B's is the claim.
+            decimal? itc2B = (autoPop?["elgitc"] as JsonObject)?.Where(kv => kv.Key.StartsWith("itc4a", StringComparison.Ordinal))
                 .Sum(kv => Tax(kv.Value?["subtotal"]));
-            decimal? itc2B = (gstr3b?["itc_elg"]?["itc_avl"] as JsonArray)?.Sum(n => Tax(n));
+            decimal? itc3B = (gstr3b?["itc_elg"]?["itc_avl"] as JsonArray)?.Sum(n => Tax(n));
             var cell = autoPop?["sup_details"]?["osup_3_1a"];
             // Null rather than 0 when the cell is absent, so a missing pre-populate never reads as
             // a zero liability.
@@ -71,7 +72,7 @@ public sealed class RiskRadar
             // as overdue.
             bool qrmpGap = role?.Filer == "Q" && !Periods.IsQuarterEnd(p);
             return new MonthFigures(p, Periods.Label(p), role is not null, qrmpGap, role?.Filer,
-                DueFor("GSTR1", ref role), DueFor("GSTR3B", ref role), outward, liability, itc3B, itc2B);
+                DueFor("GSTR1", ref role), DueFor("GSTR3B", ref role), outward, liability, itc2B, itc3B);
         }).ToList();
     }
 
