@@ -53,7 +53,7 @@ sealed partial class MainForm : Form
     {
         // The row's Tag holds the client's GSTIN. An out-of-range row or an unknown GSTIN gives an
         // empty menu.
-        var c = row < _clientGrid.Rows.Count ? _p.Clients.Find((string)_clientGrid.Rows[row].Tag!) : null;
+        var c = row >= 0 && row < _clientGrid.Rows.Count ? _p.Clients.Find((string)_clientGrid.Rows[row].Tag!) : null;
         var m = new ContextMenuStrip { Font = Theme.Body };
         if (c is null) return m;
         m.Items.Add("Edit…", null, (_, _) => EditClient(row));

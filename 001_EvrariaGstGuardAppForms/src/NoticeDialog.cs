@@ -415,7 +415,8 @@ internal sealed class NoticeDialog : Form
                 SetDate(_issued, reading.IssueDate);
 
             // A portal due date is kept only while its source is still "portal". A date entered by
-            // hand or computed gives way to the one read from the document.
+            // hand or computed gives way to the one read from the document. With none read, a date
+            // entered by hand (saved so, or changed in this dialog) stays; any other is cleared.
             if (fromPortal && _notice.DueDateSource == "portal" && _notice.DueDate is not null)
             {
                 if (reading.DueDate is not null && reading.DueDate != _notice.DueDate)
@@ -430,7 +431,7 @@ internal sealed class NoticeDialog : Form
                 _notice.DueDate = reading.DueDate;
                 _notice.DueDateSource = "notice";
             }
-            else
+            else if (_notice.DueDateSource != "manual" && GetDate(_due) == _notice.DueDate)
                 _due.Checked = false;
 
             // These four fields are overwritten even when the reading is empty, unlike reference,

@@ -187,9 +187,16 @@ internal sealed class RequestDialog : Form
             if (note.Length > 0) i.ReviewNote = note;
             i.UpdatedAtUtc = DateTime.UtcNow;
             // The request only completes when no item is pending and none is still "received"
-            // awaiting review. Completing it cancels every planned reminder.
+            // awaiting review. Completing it cancels every planned reminder; an item set back
+            // reopens it with those of them still ahead.
             if (r.Items.All(i => !i.IsPending && i.Status != "received"))
             { r.Status = "complete"; r.ClosedAtUtc = DateTime.UtcNow; CancelPlanned(r, "all documents in"); }
+            else if (r.Status == "complete")
+            {
+                r.Status = "open"; r.ClosedAtUtc = null;
+                foreach (var x in r.Reminders.Where(x => x.Status == "cancelled" && x.Result == "all documents in" && x.ScheduledForUtc > DateTime.UtcNow))
+                { x.Status = "scheduled"; x.Result = ""; }
+            }
             return null;
         }, "request.item_" + status, item.Label + (note.Length > 0 ? " · " + note : ""));
         if (item.Kind == "approval")

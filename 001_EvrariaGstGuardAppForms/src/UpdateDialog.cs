@@ -63,7 +63,8 @@ namespace Evraria.GstGuard.App.Forms
             // Later doubles as Cancel during a download. Cancelling the token ends it, and
             // InstallAsync swallows the resulting OperationCanceledException.
             _later.Click += (_, _) => { _cts.Cancel(); Close(); };
-            FormClosed += (_, _) => _cts.Dispose();
+            // Closing the window any other way cancels a running download too.
+            FormClosed += (_, _) => { _cts.Cancel(); _cts.Dispose(); };
         }
 
         private async Task InstallAsync()

@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using Evraria.GstGuard.App.Forms;
 using Evraria.GstGuard.Core;
 using Evraria.GstGuard.Core.Clients;
+using Evraria.GstGuard.Core.Licensing;
 using Evraria.GstGuard.Core.Notices;
 using Evraria.GstGuard.Core.Office;
 using Evraria.GstGuard.Core.Requests;
@@ -16,7 +17,7 @@ public sealed class MainFormTests
     private const string Acme = "27AAPFU0939F1ZV", Bright = "29AAGCB7383J1Z4";
 
     /// <summary>Builds a Practice and the window on a dedicated STA thread, shows it, runs the test, closes it.</summary>
-    private static void WithWindow(Action<Practice> seed, Action<MainForm, Practice> test)
+    private static void WithWindow(Action<Practice> seed, Action<MainForm, Practice> test, Licence? licence = null)
     {
         Exception? failure = null;
         var thread = new Thread(() =>
@@ -26,7 +27,8 @@ public sealed class MainFormTests
                 var settings = AppSettings.Load(Support.TempDir());
                 // The update check, 8 s after Shown, finds nothing listening here.
                 settings.LicenceServerUrl = "http://127.0.0.1:1";
-                using var p = new Practice(settings, Serilog.Core.Logger.None);
+                settings.OcrRelayUrl = Support.OcrRelay;
+                using var p = new Practice(settings, Serilog.Core.Logger.None, null, licence);
                 seed(p);
                 using var form = new MainForm(p);
                 form.Show();
@@ -43,9 +45,25 @@ public sealed class MainFormTests
     }
 
     /// <summary>A UI thread's context that hands each posted continuation to the test to run.</summary>
-    private sealed class Queued(System.Collections.Concurrent.BlockingCollection<Action> posted) : SynchronizationContext
+    internal sealed class Queued(System.Collections.Concurrent.BlockingCollection<Action> posted) : SynchronizationContext
     {
         public override void Post(SendOrPostCallback d, object? state) => posted.Add(() => d(state));
+
+        /// <summary>Calls a dialog's async method on this thread and runs what it posts back here
+        /// until it ends: Mono posts await continuations to the first test's UI thread. A control
+        /// the method shows for the first time would install that context again, hence AutoInstall.</summary>
+        public static void Run(Form dialog, string method, Action? then = null)
+        {
+            var posted = new System.Collections.Concurrent.BlockingCollection<Action>();
+            var ui = Current;
+            SetSynchronizationContext(new Queued(posted));
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            var task = (Task)dialog.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(dialog, [])!;
+            WindowsFormsSynchronizationContext.AutoInstall = true;
+            SetSynchronizationContext(ui);
+            then?.Invoke();
+            while (!task.IsCompleted && posted.TryTake(out var next, 10000)) next();
+        }
     }
 
     private static T Field<T>(MainForm form, string name) =>
@@ -153,49 +171,123 @@ public sealed class MainFormTests
             Assert.Equal(new[] { Acme, "29ABCDE1234F1ZW" }, Keys(grid).OrderBy(k => k).ToList());
             Field<CheckBox>(form, "_showArchived").Checked = true;
             Assert.Contains(Bright, Keys(grid));
+            // A row that isn't one, such as the header's, gets an empty menu.
+            using var none = (ContextMenuStrip)Call(form, "ClientMenu", -1)!;
+            Assert.Empty(none.Items);
         });
     }
+
+    /// <summary>Adds a notice for Acme through its dialog: the dialog is modal, so it is filled in
+    /// by <paramref name="fill"/> and saved once it is open, as a person would.</summary>
+    private static bool AddThroughDialog(MainForm form, Practice p, Action<NoticeDialog> fill)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<NoticeDialog>().FirstOrDefault() is not { } d) return;
+            timer.Stop();
+            fill(d);
+            typeof(NoticeDialog).GetMethod("Accept", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(d, []);
+        };
+        timer.Start();
+        return NoticeDialog.AddNew(form, p, Acme);
+    }
+
+    private static T Of<T>(NoticeDialog d, string name) =>
+        (T)typeof(NoticeDialog).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(d)!;
+
+    private static void Attach(NoticeDialog d, string path) =>
+        typeof(NoticeDialog).GetField("_attachPath", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(d, path);
 
     [Fact]
     public void A_notice_added_with_its_pdf_and_no_due_date_gets_the_forms_typical_days()
     {
         WithWindow(p => AddClient(p, Acme, "Acme Traders"), (form, p) =>
         {
-            // The dialog is modal: it is filled in and saved once it is open, as a person would.
             string? before = null;
             (string Line, string Error) afterRead = default;
-            var timer = new System.Windows.Forms.Timer { Interval = 50 };
-            timer.Tick += (_, _) =>
+            Assert.True(AddThroughDialog(form, p, d =>
             {
-                if (Application.OpenForms.OfType<NoticeDialog>().FirstOrDefault() is not { } d) return;
-                timer.Stop();
-                T F<T>(string name) => (T)typeof(NoticeDialog).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(d)!;
-                var forms = F<ComboBox>("_form");
+                var forms = Of<ComboBox>(d, "_form");
                 forms.SelectedItem = forms.Items.Cast<Item>().Single(i => i.Code == "ASMT-10");
-                F<TextBox>("_reference").Text = "ZD270326000111";
-                F<DateTimePicker>("_issued").Value = new DateTime(2026, 4, 10);
-                typeof(NoticeDialog).GetField("_attachPath", BindingFlags.NonPublic | BindingFlags.Instance)!
-                    .SetValue(d, Path.Combine(Support.Root, "tests", "Data", "asmt10-notice.pdf"));
+                Of<TextBox>(d, "_reference").Text = "ZD270326000111";
+                Of<DateTimePicker>(d, "_issued").Value = new DateTime(2026, 4, 10);
+                Attach(d, Path.Combine(Support.Root, "tests", "Data", "asmt10-notice.pdf"));
                 // Reading needs a licence, which this PC has not: the read fails and the line goes back.
-                var line = F<Label>("_attachment");
-                before = line.Text;
-                // Mono posts await continuations to the first test's UI thread: here they are run on this one.
-                var posted = new System.Collections.Concurrent.BlockingCollection<Action>();
-                var ui = SynchronizationContext.Current;
-                SynchronizationContext.SetSynchronizationContext(new Queued(posted));
-                var read = (Task)typeof(NoticeDialog).GetMethod("ReadWithAiAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(d, [])!;
-                SynchronizationContext.SetSynchronizationContext(ui);
-                while (!read.IsCompleted && posted.TryTake(out var next, 10000)) next();
-                afterRead = (line.Text, F<Label>("_error").Text);
-                typeof(NoticeDialog).GetMethod("Accept", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(d, []);
-            };
-            timer.Start();
-            Assert.True(NoticeDialog.AddNew(form, p, Acme));
+                before = Of<Label>(d, "_attachment").Text;
+                Queued.Run(d, "ReadWithAiAsync");
+                afterRead = (Of<Label>(d, "_attachment").Text, Of<Label>(d, "_error").Text);
+            }));
             Assert.Equal((before, "Reading notices needs an active GST Guard licence on this PC."), afterRead);
 
             var n = Assert.Single(p.Notices.ListForClient(Acme));
             Assert.Equal((new DateOnly(2026, 5, 10), "computed"), (n.DueDate!.Value, n.DueDateSource));
             Assert.Equal("notice", Assert.Single(n.Files).Kind);
+        });
+    }
+
+    /// <summary>A one-page PDF whose text layer is the lines, for the OCR relay stand-in to read.</summary>
+    private static string TextPdf(params string[] lines)
+    {
+        var text = "BT /F1 11 Tf 50 790 Td 16 TL " + string.Join(" ", lines.Select(l => $"({l}) Tj T*")) + " ET";
+        var path = Path.Combine(Support.TempDir(), "notice.pdf");
+        File.WriteAllText(path, "%PDF-1.4\n1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n"
+            + "2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj\n"
+            + "3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >> endobj\n"
+            + "4 0 obj << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> endobj\n"
+            + $"5 0 obj << /Length {text.Length} >> stream\n{text}\nendstream endobj\ntrailer << /Root 1 0 R >>\n%%EOF\n");
+        return path;
+    }
+
+    [Fact]
+    public void A_due_date_entered_by_hand_stays_when_the_notice_read_has_none()
+    {
+        Support.StartStubs();
+        var scan = TextPdf("FORM GST ASMT-10", "GSTIN: " + Acme);
+        WithWindow(p => AddClient(p, Acme, "Acme Traders"), (form, p) =>
+        {
+            Assert.True(AddThroughDialog(form, p, d =>
+            {
+                var due = Of<DateTimePicker>(d, "_due");
+                due.Value = DateTime.Today.AddDays(20);
+                due.Checked = true;
+                Attach(d, scan);
+                Queued.Run(d, "ReadWithAiAsync");
+                Assert.StartsWith("Read 1 page(s)", Of<Label>(d, "_attachment").Text);
+            }));
+            var n = Assert.Single(p.Notices.ListForClient(Acme));
+            Assert.Equal(("ASMT-10", DateOnly.FromDateTime(DateTime.Today.AddDays(20)), "manual"), (n.FormType, n.DueDate!.Value, n.DueDateSource));
+        }, new Licence { Token = "test-token" });
+    }
+
+    [Fact]
+    public void A_completed_request_opens_again_with_its_reminders_still_ahead_when_an_item_is_set_back()
+    {
+        ClientRequest? r = null;
+        WithWindow(p =>
+        {
+            AddClient(p, Acme, "Acme Traders");
+            r = p.Requests.Create(AddNotice(p), p.Clients.Find(Acme)!, [new RequestItem { Label = "Purchase register" }],
+                "", EscalationStep.Default(), true, "me").request;
+        }, (form, p) =>
+        {
+            using var d = new RequestDialog(p, Acme, r!.NoticeId, r.Id);
+            d.Show();
+            void Set(string label)
+            {
+                using var menu = (ContextMenuStrip)typeof(RequestDialog).GetMethod("ItemMenu", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(d, [0])!;
+                menu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == label).PerformClick();
+            }
+            ClientRequest Stored() => p.Requests.ForNotice(Acme, r.NoticeId).Single();
+
+            Set("Accept: document is fine");
+            Assert.Equal("complete", Stored().Status);
+            Assert.DoesNotContain(Stored().Reminders, x => x.Status == "scheduled");
+            Set("Back to pending");
+            var ahead = r.Reminders.Where(x => x.ScheduledForUtc > DateTime.UtcNow).Select(x => x.Id).ToList();
+            Assert.NotEmpty(ahead);
+            Assert.Equal("open", Stored().Status);
+            Assert.Equal(ahead, Stored().Reminders.Where(x => x.Status == "scheduled").Select(x => x.Id));
         });
     }
 

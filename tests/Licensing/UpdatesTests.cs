@@ -1,4 +1,8 @@
+using System.Reflection;
+using System.Windows.Forms;
+using Evraria.GstGuard.App.Forms;
 using Evraria.GstGuard.Core.Licensing;
+using Evraria.GstGuard.Tests.App;
 
 namespace Evraria.GstGuard.Tests.Licensing;
 
@@ -28,5 +32,29 @@ public sealed class UpdatesTests
         await Assert.ThrowsAsync<InvalidOperationException>(
             () => updates.DownloadAsync(tampered, new Progress<double>(), CancellationToken.None));
         Assert.False(File.Exists(path));
+    }
+
+    [Fact]
+    public void Closing_the_update_dialog_during_the_download_stops_it()
+    {
+        Support.StartStubs();
+        string? status = null;
+        var ui = new Thread(() =>
+        {
+            try
+            {
+                var updates = new Updates(Support.Vendor);
+                using var d = new UpdateDialog(updates, updates.LatestAsync().GetAwaiter().GetResult());
+                d.Show();
+                // Closed with the window's own button while the installer downloads: nothing is started.
+                MainFormTests.Queued.Run(d, "InstallAsync", d.Close);
+                status = ((Label)typeof(UpdateDialog).GetField("_status", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(d)!).Text;
+            }
+            catch (Exception ex) { status = ex.ToString(); }
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        ui.Join();
+        Assert.Equal("Downloading…", status);
     }
 }
