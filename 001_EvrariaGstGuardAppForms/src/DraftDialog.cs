@@ -131,7 +131,7 @@ internal sealed class DraftDialog : Form
         _sections.SelectedIndexChanged += (_, _) => ShowSection();
         _saveSection.Click += (_, _) => SaveSection();
         _text.TextChanged += (_, _) =>
-            _saveSection.Enabled = _sections.SelectedItem is DraftSection s && _text.Text.Trim() != s.Text;
+            _saveSection.Enabled = _sections.SelectedItem is DraftSection s && _text.Text.Replace("\r\n", "\n").Trim() != s.Text;
         var parts = new Panel
         {
             Dock = DockStyle.Left,
@@ -428,7 +428,8 @@ internal sealed class DraftDialog : Form
         else
         {
             // With no parts there is no ShowSection, so the text box shows the draft's error
-            // instead.
+            // instead, under no part's heading.
+            _secTitle.Text = _secMeta.Text = "";
             _text.Text = _d.Error;
         }
         RenderChecks();

@@ -116,7 +116,8 @@ internal sealed class HButton : Button
         if (Focused && ShowFocusCues)
         {
             using var pen = new Pen(Color.FromArgb(120, Blue)) { DashStyle = DashStyle.Dot };
-            g.DrawPath(pen, Shell.Round(Rectangle.Inflate(rect, -3, -3), radius - 2));
+            using var cue = Shell.Round(Rectangle.Inflate(rect, -3, -3), radius - 2);
+            g.DrawPath(pen, cue);
         }
     }
 

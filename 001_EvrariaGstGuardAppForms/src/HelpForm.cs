@@ -144,9 +144,11 @@ internal sealed class HelpForm : Form
             var m = Theme.Mark;
             if (m is not null)
                 e.Graphics.DrawImage(m, new Rectangle(14, 10, 36, 36));
-            TextRenderer.DrawText(e.Graphics, "GST Guard", new Font("Segoe UI Semibold", 12f),
+            using var name = new Font("Segoe UI Semibold", 12f);
+            using var guide = new Font("Segoe UI", 8.5f);
+            TextRenderer.DrawText(e.Graphics, "GST Guard", name,
                 new Point(56, 8), Color.White);
-            TextRenderer.DrawText(e.Graphics, "User guide", new Font("Segoe UI", 8.5f),
+            TextRenderer.DrawText(e.Graphics, "User guide", guide,
                 new Point(57, 30), Theme.Teal);
         };
         split.Panel1.Controls.Add(_tree);

@@ -384,7 +384,8 @@ internal sealed partial class MainForm : Form
             e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             using var pen = new Pen(System.Drawing.ColorTranslator.FromHtml("#2a4470"), 2);
             // One pixel short on each side keeps the 2px border inside the clipped region.
-            e.Graphics.DrawPath(pen, Shell.Round(new Rectangle(0, 0, sheet.Width - 1, sheet.Height - 1), 14));
+            using var edge = Shell.Round(new Rectangle(0, 0, sheet.Width - 1, sheet.Height - 1), 14);
+            e.Graphics.DrawPath(pen, edge);
         };
         sheet.Controls.Add(_content);      // the current page, and its crumb
         outer.Controls.Add(sheet);

@@ -37,6 +37,8 @@ internal static class Polish
         // Add fails for a control already wrapped, so repeated Fields calls never widen the margin
         // twice or stack handlers.
         if (!Fielded.Add(c) || c.Parent is not { } parent) return;
+        // A closed window's controls leave the sets, so they are not kept alive.
+        c.Disposed += (_, _) => Fielded.Remove(c);
 
         if (c is TextBox t) t.BorderStyle = BorderStyle.None;
         else if (c is NumericUpDown n) n.BorderStyle = BorderStyle.None;
@@ -60,7 +62,11 @@ internal static class Polish
         c.VisibleChanged += (_, _) => parent.Invalidate();
 
         // One Paint handler per container, however many fields it holds.
-        if (Painting.Add(parent)) parent.Paint += PaintFields;
+        if (Painting.Add(parent))
+        {
+            parent.Paint += PaintFields;
+            parent.Disposed += (_, _) => Painting.Remove(parent);
+        }
         parent.Invalidate();
     }
 

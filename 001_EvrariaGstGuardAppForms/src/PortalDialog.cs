@@ -69,9 +69,11 @@ internal sealed class PortalDialog : Form
         Label intro = new()
         {
             AutoSize = true, MaximumSize = new Size(640, 0), ForeColor = Theme.Muted, Margin = new Padding(0, 0, 0, 10),
-            Text = $"{client.DisplayName} · {client.Gstin}\n" + (refetch is null
-                ? "Reads \"Notices and Orders\" on the GST portal and brings every item in: new ones for staff to confirm, items older than 90 days and approval orders straight to Closed (with the reason). Nothing is marked as read on the portal."
-                : "Downloads the files this notice is missing from the GST portal."),
+            Text = $"{client.DisplayName} · {client.Gstin}\n" + (refetch is not null
+                ? "Downloads the files this notice is missing from the GST portal."
+                : _mode == Mode.SyncReturns
+                ? "Reads this client's returns (this and last financial year) from the GST portal for Risk Radar, Returns and Purchases vs GSTR-2B."
+                : "Reads \"Notices and Orders\" on the GST portal and brings every item in: new ones for staff to confirm, items older than 90 days and approval orders straight to Closed (with the reason). Nothing is marked as read on the portal."),
         };
 
         TableLayoutPanel grid = new() { AutoSize = true, ColumnCount = 2 };
@@ -152,6 +154,7 @@ internal sealed class PortalDialog : Form
     {
         // Clear the old image and typed text first, so an answer to a previous captcha is never
         // submitted with a new one.
+        _captchaImage.Image?.Dispose();
         _captchaImage.Image = null;
         _captcha.Text = "";
         try

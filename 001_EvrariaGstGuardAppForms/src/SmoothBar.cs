@@ -87,7 +87,7 @@ internal sealed class SmoothBar : Control
                         Positions = [0, 0.5f, 1],
                     },
                 };
-                Region clip = g.Clip;
+                using Region clip = g.Clip;
                 // Clip to the fill's pill so the sweep never shows outside the filled part; the
                 // previous clip is restored straight after.
                 g.SetClip(f);
