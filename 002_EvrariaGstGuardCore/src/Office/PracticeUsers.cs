@@ -27,13 +27,9 @@ public sealed class PracticeUsers
     /// </summary>
     public static string CurrentAccount => $"{Environment.UserDomainName}\\{Environment.UserName}";
 
-    public IReadOnlyList<PracticeUser> All()
-    {
-        // A file that won't parse reads as an empty list instead of throwing, so callers see no
-        // users rather than an exception.
-        try { return AtomicFile.ReadJson<List<PracticeUser>>(File) ?? []; }
-        catch (JsonException) { return []; }
-    }
+    // A file that won't parse reads as an empty list instead of throwing, so callers see no
+    // users rather than an exception.
+    public IReadOnlyList<PracticeUser> All() => Stored() ?? [];
 
     /// <summary>
     /// The list on file, or null when the file won't parse. The changes below write nothing over

@@ -26,8 +26,13 @@ public sealed class ClientRequests
 
     public static string LockKey(string noticeId) => "requests-" + noticeId;
 
-    /// <summary>Every document request for one notice.</summary>
+    /// <summary>Every document request for one notice. A damaged record reads as none, so it
+    /// does not take the notices page down with it.</summary>
     public List<ClientRequest> ForNotice(string gstin, string noticeId)
+        => Stored(gstin, noticeId) ?? new List<ClientRequest>();
+
+    /// <summary>The notice's requests on file, or null (logged) when the file won't parse.</summary>
+    private List<ClientRequest>? Stored(string gstin, string noticeId)
     {
         try
         {
@@ -36,9 +41,8 @@ public sealed class ClientRequests
         }
         catch (JsonException ex)
         {
-            // A damaged record must not take the notices page down with it.
             _log.Warning(ex, "requests: damaged file for {Notice}", noticeId);
-            return new List<ClientRequest>();
+            return null;
         }
     }
 
@@ -72,9 +76,8 @@ public sealed class ClientRequests
         {
             // Read without ForNotice's fallback: a file that won't parse is left as it is, not
             // replaced by a list that has lost every earlier request.
-            List<ClientRequest> all;
-            try { all = AtomicFile.ReadJson<List<ClientRequest>>(File(gstin, noticeId)) ?? new List<ClientRequest>(); }
-            catch (JsonException) { error = "This notice's requests file is damaged, so nothing was changed."; return; }
+            List<ClientRequest>? all = Stored(gstin, noticeId);
+            if (all is null) { error = "This notice's requests file is damaged, so nothing was changed."; return; }
             error = change(all);
             // The list is re-read inside the lease, so another PC's earlier write is kept. Nothing
             // is written when the callback returns an error.

@@ -80,11 +80,7 @@ public sealed class LeaseLock
             var dto = NewDto(Guid.NewGuid().ToString("N"), operation, now, now);
             try
             {
-                // CreateNew fails when the file exists, which makes creating it the atomic test
-                // that the lock was free.
-                using (var fs = new FileStream(file, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-                using (var sw = new StreamWriter(fs))
-                    sw.Write(JsonSerializer.Serialize(dto, JsonOpts));
+                CreateNew(file, dto);
                 return Held(key, file, dto.Token, operation, now);
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
@@ -213,6 +209,17 @@ public sealed class LeaseLock
     private static bool Owns(LockFileDto d, string token) => d != null && d.Token == token;
 
     /// <summary>
+    /// Writes a lock file. CreateNew fails when the file exists, which makes creating it the
+    /// atomic test that the lock was free.
+    /// </summary>
+    private static void CreateNew(string path, LockFileDto dto)
+    {
+        using var fs = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+        using var sw = new StreamWriter(fs);
+        sw.Write(JsonSerializer.Serialize(dto, JsonOpts));
+    }
+
+    /// <summary>
     /// Take over a stale lock: move the file aside, check it is the stale lock that was read
     /// (<paramref name="staleToken"/>, null for an unreadable one), then create ours as for a free lock.
     /// </summary>
@@ -231,9 +238,7 @@ public sealed class LeaseLock
                 return false;
             }
             File.Delete(aside);
-            using (var fs = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            using (var sw = new StreamWriter(fs))
-                sw.Write(JsonSerializer.Serialize(dto, JsonOpts));
+            CreateNew(path, dto);
             return true;
         }
         catch (Exception ex)
