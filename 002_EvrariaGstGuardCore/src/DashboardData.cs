@@ -137,12 +137,12 @@ public static class DashboardData
         // known days left sorts last within its severity.
         var dated = new List<(DashItem Item, int? Left, int Sev)>();
         var notActedOn = 0;
-        decimal lakhsOpen = 0;
+        decimal demand = 0;
         foreach (var n in open)
         {
             // Adds the amounts of every notice that counts as open, whether or not it produced a
             // dashboard item.
-            if (n.IsOpen) lakhsOpen += n.AmountTotal;
+            if (n.IsOpen) demand += n.AmountTotal;
             var verdict = Classify(n, requests(n), today);
             if (verdict is null) continue;
             var (sev, cls, title, detail, act) = verdict.Value;
@@ -182,7 +182,7 @@ public static class DashboardData
         {
             ["high"] = 0, ["medium"] = 1, ["deadline"] = 2, ["low"] = 3,
         };
-        DashItem Best(Returns.Risk r)
+        DashItem RiskItem(Returns.Risk r)
         {
             // An unrecognised severity shows as Low with no style class.
             var (sev, cls, label) = r.Severity switch
@@ -199,35 +199,35 @@ public static class DashboardData
                 "liability_short" => "Tax in GSTR-1 is more than paid in GSTR-3B",
                 _ => "Returns not filed",
             };
-            var what2 = what + (r.Amount > 0 ? " by " + Returns.Money.Short(r.Amount) : "") +
+            var meta = what + (r.Amount > 0 ? " by " + Returns.Money.Short(r.Amount) : "") +
                 " · FY " + r.Fy;
-            return new DashItem(names.GetValueOrDefault(r.Gstin) ?? r.Gstin, what2, sev, cls, label,
+            return new DashItem(names.GetValueOrDefault(r.Gstin) ?? r.Gstin, meta, sev, cls, label,
                 "See fix", Target: $"risk:{r.Gstin}/{r.Id}",
                 ExtraTags: [Returns.RiskRadar.PeriodCount(r.Months)]);
         }
 
         // An unrecognised severity ranks 4, after low. Within a rank, the larger amount comes
         // first.
-        var high = openRisks.OrderBy(r => sevRank.GetValueOrDefault(r.Severity, 4))
+        var risks = openRisks.OrderBy(r => sevRank.GetValueOrDefault(r.Severity, 4))
             .ThenByDescending(r => r.Amount)
-            .Select(Best)
+            .Select(RiskItem)
             .ToList();
 
         // The exposure total sums every open risk passed in. The Open count leaves out issued
         // orders as well as closed notices.
         return new Dashboard(
-            Risks: high,
+            Risks: risks,
             FollowUps: deadlines,
             Suggestions: newOnes,
             Kpis: new DashKpis(
-                Risks: high.Count,
+                Risks: risks.Count,
                 RiskAmount: openRisks.Sum(r => r.Amount),
                 NeedingAction: deadlines.Count,
                 DueSoon: notActedOn,
                 Suggestions: newOnes.Count,
                 WaitingClients: waiting.Sent,
                 WaitingDocs: waiting.Overdue,
-                Demand: lakhsOpen,
+                Demand: demand,
                 OpenCount: open.Count(n => n.Status != "closed" && n.Status != "order_issued"),
                 PortalStale: portalStale));
     }
