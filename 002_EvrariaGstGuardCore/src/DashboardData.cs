@@ -2,7 +2,7 @@ using Evraria.GstGuard.Core.Notices;
 namespace Evraria.GstGuard.Core;
 
 /// <summary>
-/// The <c>STATE_DASHBOARD</c> model: the three dashboard queues from live data.
+/// The dashboard model: the three dashboard queues from live data.
 /// Pure and testable; the workbench formats it for display.
 /// </summary>
 public static class DashboardData
