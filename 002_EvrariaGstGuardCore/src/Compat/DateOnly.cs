@@ -9,24 +9,24 @@ namespace System;
 [JsonConverter(typeof(DateOnlyJsonConverter))]
 public readonly struct DateOnly : IComparable<DateOnly>, IEquatable<DateOnly>, IFormattable
 {
-    private readonly int _day;
+    private readonly int _dayNumber;
 
-    private DateOnly(int dayNumber) => _day = dayNumber;
+    private DateOnly(int dayNumber) => _dayNumber = dayNumber;
 
     public DateOnly(int year, int month, int day) : this((int)(new DateTime(year, month, day).Ticks / TimeSpan.TicksPerDay)) { }
 
     public static DateOnly MinValue => new(0);
     public static DateOnly MaxValue => FromDateTime(DateTime.MaxValue);
 
-    public int DayNumber => _day;
-    private DateTime Date => new((long)_day * TimeSpan.TicksPerDay);
+    public int DayNumber => _dayNumber;
+    private DateTime Date => new((long)_dayNumber * TimeSpan.TicksPerDay);
     public int Year => Date.Year;
     public int Month => Date.Month;
     public int Day => Date.Day;
     public DayOfWeek DayOfWeek => Date.DayOfWeek;
 
     public static DateOnly FromDateTime(DateTime d) => new((int)(d.Ticks / TimeSpan.TicksPerDay));
-    public DateOnly AddDays(int days) => new(_day + days);
+    public DateOnly AddDays(int days) => new(_dayNumber + days);
     public DateOnly AddMonths(int months) => FromDateTime(Date.AddMonths(months));
     public DateOnly AddYears(int years) => FromDateTime(Date.AddYears(years));
     public DateTime ToDateTime(TimeOnly time) => Date + time.ToTimeSpan();
@@ -42,16 +42,16 @@ public readonly struct DateOnly : IComparable<DateOnly>, IEquatable<DateOnly>, I
         return ok;
     }
 
-    public int CompareTo(DateOnly other) => _day.CompareTo(other._day);
-    public bool Equals(DateOnly other) => _day == other._day;
+    public int CompareTo(DateOnly other) => _dayNumber.CompareTo(other._dayNumber);
+    public bool Equals(DateOnly other) => _dayNumber == other._dayNumber;
     public override bool Equals(object? obj) => obj is DateOnly d && Equals(d);
-    public override int GetHashCode() => _day;
-    public static bool operator ==(DateOnly a, DateOnly b) => a._day == b._day;
-    public static bool operator !=(DateOnly a, DateOnly b) => a._day != b._day;
-    public static bool operator <(DateOnly a, DateOnly b) => a._day < b._day;
-    public static bool operator >(DateOnly a, DateOnly b) => a._day > b._day;
-    public static bool operator <=(DateOnly a, DateOnly b) => a._day <= b._day;
-    public static bool operator >=(DateOnly a, DateOnly b) => a._day >= b._day;
+    public override int GetHashCode() => _dayNumber;
+    public static bool operator ==(DateOnly a, DateOnly b) => a._dayNumber == b._dayNumber;
+    public static bool operator !=(DateOnly a, DateOnly b) => a._dayNumber != b._dayNumber;
+    public static bool operator <(DateOnly a, DateOnly b) => a._dayNumber < b._dayNumber;
+    public static bool operator >(DateOnly a, DateOnly b) => a._dayNumber > b._dayNumber;
+    public static bool operator <=(DateOnly a, DateOnly b) => a._dayNumber <= b._dayNumber;
+    public static bool operator >=(DateOnly a, DateOnly b) => a._dayNumber >= b._dayNumber;
 
     public override string ToString() => ToString("d", null);
     public string ToString(string? format) => ToString(format, null);
