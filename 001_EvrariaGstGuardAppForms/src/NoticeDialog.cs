@@ -363,7 +363,7 @@ internal sealed class NoticeDialog : Form
             }
 
             // Say so when the notice is addressed to someone other than this client.
-            var abouts = "";
+            var remarks = "";
             if (reading.Gstin.Length > 0)
             {
                 _notice.GstinOnNotice = reading.Gstin;
@@ -374,10 +374,10 @@ internal sealed class NoticeDialog : Form
                 if (found is not null && !found.Archived)
                     Pick(_client, reading.Gstin);
                 else if (_isNew)
-                    abouts = " The GSTIN on the notice (" + reading.Gstin
+                    remarks = " The GSTIN on the notice (" + reading.Gstin
                         + (reading.TaxpayerName.Length > 0 ? ", " + reading.TaxpayerName : "") + ") is not a client yet: add it on the Clients tab.";
                 else if (reading.Gstin != _notice.Gstin)
-                    abouts = " Note: the notice is addressed to " + reading.Gstin + ", not this client.";
+                    remarks = " Note: the notice is addressed to " + reading.Gstin + ", not this client.";
             }
 
             // For a notice taken from the GST portal, the portal's values are kept and the fields
@@ -474,13 +474,13 @@ internal sealed class NoticeDialog : Form
                 control.BackColor = reading.Uncertain.Contains(name) || differs.Contains(name) ? Uncertain : SystemColors.Window;
 
             if (differs.Count > 0)
-                abouts += " The notice differs from the GST portal on: " + string.Join(", ", differs.Select(d => d.Replace('_', ' '))) + ". The portal's values are kept; check them against the document.";
+                remarks += " The notice differs from the GST portal on: " + string.Join(", ", differs.Select(d => d.Replace('_', ' '))) + ". The portal's values are kept; check them against the document.";
 
             _attachment.Text = $"Read {reading.Pages} page(s): {reading.Issues.Count} issue(s). Check every field, especially the shaded ones, then Save."
                 + (read.QuotaLimit is int limit ? $" ({read.QuotaUsed} of {limit} pages used this month.)" : "");
 
-            if (abouts.Length > 0)
-                _error.Text = abouts.Trim();
+            if (remarks.Length > 0)
+                _error.Text = remarks.Trim();
 
             // A new notice has no id until it is saved, hence "(new)".
             _practice.Audit.Write(_practice.Actor, "notice.read", "notice", _isNew ? "(new)" : _notice.Id, $"{reading.FormType} {reading.Pages} page(s)");
