@@ -151,8 +151,8 @@ internal sealed class DraftDialog : Form
         });
 
         // The working text: the part being written, and the save button for it.
-        var add = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(16, 8, 16, 8) };
-        var all = new FlowLayoutPanel
+        var work = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(16, 8, 16, 8) };
+        var saveBar = new FlowLayoutPanel
         {
             Dock = DockStyle.Bottom,
             Height = 52,
@@ -160,7 +160,7 @@ internal sealed class DraftDialog : Form
             FlowDirection = FlowDirection.RightToLeft,
             BackColor = Color.White,
         };
-        all.Controls.Add(_saveSection);
+        saveBar.Controls.Add(_saveSection);
         var textHost = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(1) };
         textHost.Paint += (_, e) =>
         {
@@ -168,11 +168,11 @@ internal sealed class DraftDialog : Form
             e.Graphics.DrawRectangle(pen, 0, 0, textHost.Width - 1, textHost.Height - 1);
         };
         textHost.Controls.Add(_text);
-        add.Controls.Add(textHost);
-        add.Controls.Add(all);
-        add.Controls.Add(_secMeta);
+        work.Controls.Add(textHost);
+        work.Controls.Add(saveBar);
+        work.Controls.Add(_secMeta);
         // Added last, the title docks topmost with the meta line under it.
-        add.Controls.Add(_secTitle);
+        work.Controls.Add(_secTitle);
 
         // The checklist, alongside: a third of the window, clamped to something readable.
         var checks = new Panel { Dock = DockStyle.Right, Width = 440, BackColor = Theme.Paper };
@@ -203,7 +203,7 @@ internal sealed class DraftDialog : Form
         };
 
         // The text fills what is left between the parts list and the checklist.
-        _body.Controls.Add(add);
+        _body.Controls.Add(work);
         _body.Controls.Add(checks);
         _body.Controls.Add(parts);
 
@@ -805,11 +805,11 @@ internal sealed class DraftDialog : Form
             {
                 // The notice is fetched afresh after the wait and saved, rather than saving n,
                 // which was read before it.
-                var nn = _p.Notices.Get(_gstin, _noticeId);
-                if (nn is not null)
+                var latest = _p.Notices.Get(_gstin, _noticeId);
+                if (latest is not null)
                 {
-                    nn.Status = "preparing";
-                    _p.Notices.Save(nn, _p.Actor);
+                    latest.Status = "preparing";
+                    _p.Notices.Save(latest, _p.Actor);
                 }
             }
             Changed = true;
