@@ -106,7 +106,7 @@ public static class NoticeAnalysis
                 figures = $"Tax as per GSTR-1 for FY {fy} is {Money.Short(Total(m => m.Liab1))}; tax declared in GSTR-3B is {Money.Short(Total(m => m.Liab3b))}";
             }
 
-            decimal gap = Math.Round(finding.Months.Sum(m => m.Item3));
+            decimal gap = Math.Round(finding.Months.Sum(m => m.Amount));
             finding.ReturnsGap = gap;
             finding.Interest = InterestTill(finding.Months, today);
             decimal dept = finding.Dept;

@@ -21,8 +21,8 @@ public sealed class IssueFinding
     /// <summary>"duplicate", "revenue-mismatch" or "other".</summary>
     public string Type { get; init; } = "other";
 
-    /// <summary>(year, department, amount) for the month.</summary>
-    public List<(string Year, string Dept, decimal Amount)> Months { get; } = new();
+    /// <summary>(period, label, amount) for the month.</summary>
+    public List<(string Period, string Label, decimal Amount)> Months { get; } = new();
 
     public decimal Dept { get; init; }
 
@@ -56,5 +56,5 @@ public sealed record NoticeAnalysisResult(
     DateTime? SyncedAtUtc,
     int MonthsWithData,
     IReadOnlyList<IssueFinding> Issues,
-    (int Found, int Total)? Strength,
+    (int ProvedPct, int OpenPct)? Strength,
     ReconResult? Recon);
