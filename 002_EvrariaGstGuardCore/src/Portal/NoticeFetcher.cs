@@ -231,7 +231,7 @@ public sealed class NoticeFetcher
             // Deleted between the listing and here: treated like any new notice below.
         }
 
-        var (import, dropped) = ImportDecision(item, _today());
+        var (import, reason) = ImportDecision(item, _today());
         if (import)
         {
             await ImportAsync(gstin, portal, raw, item, actor, ct);
@@ -240,7 +240,7 @@ public sealed class NoticeFetcher
 
         // Recorded closed so the mirror still shows what was sent, with the reason visible in the app.
         var when = new[] { item.IssueDate, item.DueDate }.Where(d => d != null).Max();
-        var outcome = dropped == "informational"
+        var outcome = reason == "informational"
             ? "For information: the portal shows this as an approval of the client's own application. Closed when fetched from the GST portal."
             : $"Closed when fetched from the GST portal: issued and due more than {RecentDays} days earlier (last date {when:dd-MM-yyyy}). Reopen it if it is still pending.";
         // A closed notice is still imported in full, files included.
@@ -334,8 +334,8 @@ public sealed class NoticeFetcher
     {
         // Only a file of kind "notice" counts; missing attachments show up through the notes
         // alone.
-        var file = n.Files.Any(f => f.Kind == "notice");
-        if (item.HasFile && !file) return true;
+        var hasNoticeFile = n.Files.Any(f => f.Kind == "notice");
+        if (item.HasFile && !hasNoticeFile) return true;
         // Retries depend on this wording: the failure notes written by ImportAsync and
         // RefetchCoreAsync must keep matching DownloadNote, or a notice whose file is still owed
         // is never tried again.
