@@ -48,7 +48,7 @@ internal sealed class ReturnsBand : Panel
     /// filer and the last sync. Raises no Changed.
     /// </summary>
     public void Show(IReadOnlyList<(string Gstin, string LegalName)> clients, string? gstin, IReadOnlyList<string> years,
-        string fy, string client, string? something, string synced, bool canSync)
+        string fy, string client, string? filer, string synced, bool canSync)
     {
         _showing = true;
         try
@@ -59,7 +59,7 @@ internal sealed class ReturnsBand : Panel
             _client.SelectedIndex = Math.Max(0, clients.ToList().FindIndex(c => c.Gstin == gstin) + 1);
             Refill(_year, years.Cast<object>().ToList());
             _year.SelectedItem = fy;
-            _info.Text = string.Join(" · ", new[] { client, something, synced }.Where(s => !string.IsNullOrEmpty(s)));
+            _info.Text = string.Join(" · ", new[] { client, filer, synced }.Where(s => !string.IsNullOrEmpty(s)));
             Sync.Enabled = canSync;
         }
         finally { _showing = false; }
