@@ -23,7 +23,7 @@ internal static class Polish
         {
             if (c is DataGridView or HButton) continue;       // they draw their own borders
 
-            if (c is TextBox row && row.ReadOnly && row.Multiline) continue;
+            if (c is TextBox box && box.ReadOnly && box.Multiline) continue;
             if (c is TextBox or ComboBox or NumericUpDown or DateTimePicker) Field(c);
             else Fields(c);
         }
