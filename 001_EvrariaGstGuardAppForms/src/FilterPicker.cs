@@ -206,8 +206,7 @@ internal sealed class FilterPicker : Control
                 // Width is limited so the detail text stops short of the 130 px count column on
                 // the right.
                 TextRenderer.DrawText(g, o.Detail, Theme.Body, new Rectangle(row.X + 34, row.Y + 30, row.Width - 150, 22), Theme.Muted, TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
-                string line = FilterPicker.Line(o);
-                TextRenderer.DrawText(g, line, Theme.Bold, new Rectangle(row.Right - 130, row.Y + 8, 120, 22), FilterPicker.Tint(o.Tone, 1.4f), TextFormatFlags.NoPrefix | TextFormatFlags.Right);
+                TextRenderer.DrawText(g, FilterPicker.Line(o), Theme.Bold, new Rectangle(row.Right - 130, row.Y + 8, 120, 22), FilterPicker.Tint(o.Tone, 1.4f), TextFormatFlags.NoPrefix | TextFormatFlags.Right);
             }
         }
     }
