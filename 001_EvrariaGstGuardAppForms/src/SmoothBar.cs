@@ -68,11 +68,11 @@ internal sealed class SmoothBar : Control
             return;
         }
 
-        GraphicsPath f = Pill(new RectangleF(0, 0, fill, track.Height));
+        GraphicsPath fillShape = Pill(new RectangleF(0, 0, fill, track.Height));
         try
         {
             using LinearGradientBrush grad = new(new RectangleF(0, 0, Math.Max(1, track.Width), track.Height), Theme.Teal, Theme.Blue, 0f);
-            g.FillPath(grad, f);
+            g.FillPath(grad, fillShape);
             if (_value < 1)
             {
                 // x runs from -80 (sweep fully left of the fill) to fill. For example, phase 1 and
@@ -90,14 +90,14 @@ internal sealed class SmoothBar : Control
                 using Region clip = g.Clip;
                 // Clip to the fill's pill so the sweep never shows outside the filled part; the
                 // previous clip is restored straight after.
-                g.SetClip(f);
+                g.SetClip(fillShape);
                 g.FillRectangle(shine, sweep);
                 g.Clip = clip;
             }
         }
         finally
         {
-            f?.Dispose();
+            fillShape?.Dispose();
         }
     }
 }
