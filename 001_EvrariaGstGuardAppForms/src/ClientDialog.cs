@@ -32,14 +32,14 @@ internal sealed class ClientDialog : Form
         _error = new Label { AutoSize = true, ForeColor = Danger, MaximumSize = new Size(480, 0) };
 
         var grid = new TableLayoutPanel { AutoSize = true, ColumnCount = 2 };
-        static void Put(string caption, Control c, ref TableLayoutPanel g)
+        static void Put(string caption, Control c, TableLayoutPanel g)
         { g.Controls.Add(Caption(caption)); g.Controls.Add(c); }
 
         var gstinRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = Padding.Empty };
         gstinRow.Controls.AddRange(new Control[] { _gstin, _gstinInfo });
-        Put("GSTIN", gstinRow, ref grid);
-        Put("Legal name", _legal, ref grid);
-        Put("Trade name", _trade, ref grid);
+        Put("GSTIN", gstinRow, grid);
+        Put("Legal name", _legal, grid);
+        Put("Trade name", _trade, grid);
 
         _contacts.Dock = DockStyle.None;
         _contacts.Size = new Size(620, 150);
@@ -59,9 +59,9 @@ internal sealed class ClientDialog : Form
         _contacts.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.True;
         _contacts.RowTemplate.Cells.Clear();
         Shell.Tips.SetToolTip(_contacts, "Requests: gets document requests and reminders. Escalation: gets the firmer WhatsApp near the due date (usually the director).");
-        Put("Contacts", _contacts, ref grid);
+        Put("Contacts", _contacts, grid);
 
-        Put("Notes", _notes, ref grid);
+        Put("Notes", _notes, grid);
 
         _gstin.TextChanged += (_, _) => ShowGstinInfo();
 
