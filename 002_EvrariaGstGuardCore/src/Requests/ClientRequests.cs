@@ -128,9 +128,9 @@ public sealed class ClientRequests
         // A draft has no reminders. The plan is only made when sending.
         if (sendNow) r.Reminders = Plan(due, client, escalation, now);
 
-        string? werr = Change(notice.Gstin, notice.Id, all => { all.Add(r); return null; });
+        string? writeError = Change(notice.Gstin, notice.Id, all => { all.Add(r); return null; });
         // On a write error the request is not returned, even though it was built.
-        return werr != null ? (null, werr) : (r, null);
+        return writeError != null ? (null, writeError) : (r, null);
     }
 
     /// <summary>The date the client is asked to send by: five days before the
@@ -156,7 +156,7 @@ public sealed class ClientRequests
         bool hasWa = contacts.Any(c => c.ReceivesRequests && c.Phone.Length > 0);
         bool hasBoss = contacts.Any(c => c.ReceivesEscalation && c.Phone.Length > 0);
 
-        Reminder R(string step, string channel, int tone, DateTime at) => new()
+        Reminder NewReminder(string step, string channel, int tone, DateTime at) => new()
         {
             Id = step + "-" + Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(3)).ToLowerInvariant(),
             Step = step, Channel = channel, Tone = tone, ScheduledForUtc = at
@@ -165,9 +165,9 @@ public sealed class ClientRequests
         var plan = new List<Reminder>();
         // Email and WhatsApp can both go out at once. A call task is planned only when neither
         // channel has a contact.
-        if (hasMail) plan.Add(R("initial_email", "email", 1, nowUtc));
-        if (hasWa) plan.Add(R("initial_whatsapp", "whatsapp", 1, nowUtc));
-        if (plan.Count == 0) plan.Add(R("initial_call", "call_task", 1, nowUtc));
+        if (hasMail) plan.Add(NewReminder("initial_email", "email", 1, nowUtc));
+        if (hasWa) plan.Add(NewReminder("initial_whatsapp", "whatsapp", 1, nowUtc));
+        if (plan.Count == 0) plan.Add(NewReminder("initial_call", "call_task", 1, nowUtc));
 
         foreach (EscalationStep step in escalation)
         {
@@ -182,7 +182,7 @@ public sealed class ClientRequests
             if (step.Channel == "email" && !hasMail) continue;
             if (step.Channel == "whatsapp" && !hasWa) continue;
             if (step.Channel == "whatsapp_director" && !hasBoss) continue;
-            plan.Add(R(step.Step, step.Channel, step.Tone, at));
+            plan.Add(NewReminder(step.Step, step.Channel, step.Tone, at));
         }
         return plan;
     }

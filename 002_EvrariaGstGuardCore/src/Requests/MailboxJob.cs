@@ -109,10 +109,10 @@ public sealed class MailboxJob
             id = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
                 Encoding.UTF8.GetBytes(msg.ToString())));
 
-        var seenDir = Path.Combine(Dir, "seen", DataPaths.SafeSegment(
+        var seenMarker = Path.Combine(Dir, "seen", DataPaths.SafeSegment(
             Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(id)))[..32]));
-        Directory.CreateDirectory(Path.GetDirectoryName(seenDir)!);
-        try { using (new FileStream(seenDir, FileMode.CreateNew)) { } }
+        Directory.CreateDirectory(Path.GetDirectoryName(seenMarker)!);
+        try { using (new FileStream(seenMarker, FileMode.CreateNew)) { } }
         catch (IOException) { return new MailboxEntry(DateTime.UtcNow, "", msg.Subject ?? "", "already_handled", ""); }
 
         var from = msg.From.Mailboxes.FirstOrDefault()?.Address?.ToLowerInvariant() ?? "";
@@ -121,7 +121,7 @@ public sealed class MailboxJob
         MailboxEntry entry;
         // A message that fails part-way loses its marker, so a later poll handles it again.
         try { entry = HandleCore(msg, s, from, subject); }
-        catch { File.Delete(seenDir); throw; }
+        catch { File.Delete(seenMarker); throw; }
         try
         {
             File.AppendAllText(Path.Combine(Dir, $"{DateTime.UtcNow:yyyy-MM}.jsonl"),
@@ -185,7 +185,7 @@ public sealed class MailboxJob
                             filed.Add(new InboxFile { StoredName = stored, OriginalName = f.Item1, From = from, Subject = subject, ReceivedAtUtc = DateTime.UtcNow });
                     }
 
-                    var st = _requests.Change(client.Gstin, open.NoticeId, all =>
+                    var error = _requests.Change(client.Gstin, open.NoticeId, all =>
                     {
                         var r = all.FirstOrDefault(x => x.Id == open.Id);
                         if (r is null) return "gone";
@@ -195,7 +195,7 @@ public sealed class MailboxJob
 
                     _audit?.Write("Responses inbox", "request.documents_emailed", "notice", open.NoticeId,
                         $"{filed.Count} file(s) from {from}");
-                    return Done(st is null ? "client_documents" : "failed", $"{filed.Count} file(s) for {client.LegalName}{(st is not null ? ": " + st : "")}");
+                    return Done(error is null ? "client_documents" : "failed", $"{filed.Count} file(s) for {client.LegalName}{(error is not null ? ": " + error : "")}");
                 }
             }
         }

@@ -105,11 +105,11 @@ public sealed class Messenger(PracticeSettings settings, PracticeSettingsStore s
         req.Content = new StringContent(payload.ToJsonString(), Encoding.UTF8, "application/json");
 
         using HttpResponseMessage res = await Http.SendAsync(req, ct).ConfigureAwait(false);
-        string body2 = await res.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+        string responseText = await res.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
         JsonNode? parsed = null;
         // An error body may not be JSON. A parse failure is ignored so the HTTP status still
         // decides success.
-        try { parsed = JsonNode.Parse(body2); } catch (System.Text.Json.JsonException) { }
+        try { parsed = JsonNode.Parse(responseText); } catch (System.Text.Json.JsonException) { }
         if (!res.IsSuccessStatusCode)
         {
             // Prefers the Graph error message and falls back to the bare status, e.g. "HTTP 401".

@@ -148,7 +148,7 @@ public sealed class ReminderJob(
 
         // Email and WhatsApp go to every contact who receives requests; the director channel goes
         // to the contacts who receive escalations.
-        string H(ClientContact c) => $"{c.Name} <{(rem.Channel == "email" ? c.Email : c.Phone)}>";
+        string Addressee(ClientContact c) => $"{c.Name} <{(rem.Channel == "email" ? c.Email : c.Phone)}>";
 
         // A channel not listed here leaves the status as "scheduled", so the step comes up again
         // every tick.
@@ -159,7 +159,7 @@ public sealed class ReminderJob(
                 List<ClientContact> to = contacts.Where(c => c.ReceivesRequests && c.Email.Length > 0).ToList();
                 // The recipient list is recorded even when the step is then skipped or left
                 // manual.
-                rem.Recipient = string.Join(", ", to.Select(H));
+                rem.Recipient = string.Join(", ", to.Select(Addressee));
                 if (to.Count == 0)
                 {
                     rem.Status = "skipped";
@@ -203,7 +203,7 @@ public sealed class ReminderJob(
                 // contacts. Only numbers that WaNumber accepts qualify.
                 List<ClientContact> to = contacts.Where(c => (rem.Channel == "whatsapp" ? c.ReceivesRequests : c.ReceivesEscalation)
                     && Messenger.WaNumber(c.Phone) is not null).ToList();
-                rem.Recipient = string.Join(", ", to.Select(H));
+                rem.Recipient = string.Join(", ", to.Select(Addressee));
                 if (to.Count == 0)
                 {
                     rem.Status = "skipped";
