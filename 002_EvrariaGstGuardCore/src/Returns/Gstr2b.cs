@@ -53,11 +53,11 @@ public static class Gstr2b
                 Number  = d["inum"]?.ToString() ?? d["ntnum"]?.ToString() ?? d["nt_num"]?.ToString() ?? d["docnum"]?.ToString() ?? "",
                 Amends  = d["oinum"]?.ToString() ?? d["ontnum"]?.ToString(),
                 Date    = Periods.Dmy(d["dt"]?.ToString()),
-                Taxable = sign * N(d["txval"]),
-                Igst    = sign * N(d["igst"]),
-                Cgst    = sign * N(d["cgst"]),
-                Sgst    = sign * N(d["sgst"]),
-                Cess    = sign * N(d["cess"]),
+                Taxable = sign * Num(d["txval"]),
+                Igst    = sign * Num(d["igst"]),
+                Cgst    = sign * Num(d["cgst"]),
+                Sgst    = sign * Num(d["sgst"]),
+                Cess    = sign * Num(d["cess"]),
                 ItcAvailable = d["itcavl"]?.ToString() ?? "",
             });
         }
@@ -94,7 +94,7 @@ public static class Gstr2b
     /// A missing or unparseable amount counts as 0. The invariant culture reads "1,234.50" as
     /// 1234.50.
     /// </summary>
-    private static decimal N(JsonNode? n) =>
+    private static decimal Num(JsonNode? n) =>
         n != null && decimal.TryParse(n.ToString(), System.Globalization.NumberStyles.Number,
             System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0m;
 }

@@ -79,29 +79,29 @@ public static class RegisterReader
         var rows = new List<InvoiceRow>(); var skipped = new List<string>();
         for (int r = headerIdx + 1; r < table.Count; r++)
         {
-            var c = table[r];
-            var gstinCell = Text(C(map, c, "gstin"));
+            var row = table[r];
+            var gstinCell = Text(Cell(map, row, "gstin"));
             // When Normalize returns null, the raw text is kept upper-cased, so the skip message
             // shows what was in the cell.
             var gstin = Gstin.Normalize(gstinCell) ?? gstinCell.ToUpperInvariant();
 
-            var party = Text(C(map, c, "party"));
-            var num = Text(C(map, c, "number"));
+            var party = Text(Cell(map, row, "party"));
+            var number = Text(Cell(map, row, "number"));
 
             // The order of these checks decides which single reason a row gets. Rows with neither
             // GSTIN nor number are dropped without a message.
-            if (gstin.Length == 0 && num.Length == 0) continue;              // blank row
+            if (gstin.Length == 0 && number.Length == 0) continue;              // blank row
             // r + 1 is the 1-based row number within the table that was read.
             if (gstin.Length == 0) { skipped.Add($"Row {r + 1}: no GSTIN (unregistered supplier)"); continue; }
             if (!Gstin.IsValid(gstin)) { skipped.Add($"Row {r + 1}: GSTIN {gstin} is not valid"); continue; }
-            if (num.Length == 0) { skipped.Add($"Row {r + 1}: no invoice number"); continue; }
+            if (number.Length == 0) { skipped.Add($"Row {r + 1}: no invoice number"); continue; }
 
             rows.Add(new InvoiceRow
             {
                 SourceRow = r + 1, Gstin = gstin, Party = Trunc(party, 200),
-                Number = Trunc(num, 60), Date = ToDate(C(map, c, "date")),
-                Taxable = Num(C(map, c, "taxable")), Igst = Num(C(map, c, "igst")),
-                Cgst = Num(C(map, c, "cgst")), Sgst = Num(C(map, c, "sgst")), Cess = Num(C(map, c, "cess")),
+                Number = Trunc(number, 60), Date = ToDate(Cell(map, row, "date")),
+                Taxable = Num(Cell(map, row, "taxable")), Igst = Num(Cell(map, row, "igst")),
+                Cgst = Num(Cell(map, row, "cgst")), Sgst = Num(Cell(map, row, "sgst")), Cess = Num(Cell(map, row, "cess")),
             });
         }
         return (rows, skipped);
@@ -110,7 +110,7 @@ public static class RegisterReader
     /// <summary>
     /// A missing column, or a row shorter than the header, reads as null and so as "" or 0.
     /// </summary>
-    private static object? C(Dictionary<string,int> map, List<object?> row, string k) =>
+    private static object? Cell(Dictionary<string,int> map, List<object?> row, string k) =>
         map.TryGetValue(k, out var i) && i < row.Count ? row[i] : null;
 
     // ---- file reading ---------------------------------------------------------

@@ -77,15 +77,15 @@ public sealed class ReturnsSync(ReturnsStore store, RiskRadar risks, LeaseLock l
         // recompute and the audit entry all run under it.
         using var handle = acquire.Handle!;
 
-        var R = portal.Hosts.Returns;
-        var G = portal.Hosts.Gstr2b;
+        var returnsHost = portal.Hosts.Returns;
+        var gstr2bHost = portal.Hosts.Gstr2b;
         string? filer = null;
         try
         {
             foreach (var p in Periods.PastMonths(fy, _today()))
             {
                 rec.Periods++;
-                var role = await portal.GetJsonAsync($"{R}/returns/auth/api/rolestatus?rtn_prd={p}", ct: ct);
+                var role = await portal.GetJsonAsync($"{returnsHost}/returns/auth/api/rolestatus?rtn_prd={p}", ct: ct);
                 (bool ok, _, _) = Outcome(role);
                 // If a month's filing status can't be read, the month is noted and nothing else is
                 // read for it.
@@ -97,13 +97,13 @@ public sealed class ReturnsSync(ReturnsStore store, RiskRadar risks, LeaseLock l
                 // The portal's own account of the period leads: GSTR-3B is read only where the portal lists one.
                 if (filer == "Q" && !Periods.IsQuarterEnd(p)) continue;
                 if (!rs.Returns.ContainsKey("GSTR3B")) continue;
-                var s3b = await portal.GetJsonAsync($"{R}/returns/auth/api/gstr3b/summary?rtn_prd={p}", ct: ct);
+                var s3b = await portal.GetJsonAsync($"{returnsHost}/returns/auth/api/gstr3b/summary?rtn_prd={p}", ct: ct);
                 var (s3bOk, s3bErr, s3bMsg) = Outcome(s3b);
                 if (s3bOk && s3b is not null) { _store.Save(gstin, fy, p, "gstr3b", s3b); rec.Fetched++; }
                 else if (s3bErr != "RT-3BAS1009") rec.Notes.Add($"{Periods.Label(p)}: GSTR-3B {s3bErr} {s3bMsg ?? "not available"}".Replace("  ", " "));
                 await Optional(rec, p, "GSTR-1/2B figures", async () =>
                 {
-                    var l = await portal.GetJsonAsync($"{R}/returns/auth/api/gstr3b/getr1r3bliab?retPeriod={p}", ct: ct);
+                    var l = await portal.GetJsonAsync($"{returnsHost}/returns/auth/api/gstr3b/getr1r3bliab?retPeriod={p}", ct: ct);
                     if (!Outcome(l).Ok || l is null) return;
                     _store.Save(gstin, fy, p, "gstr3b_auto", l);
                     rec.Fetched++;
@@ -111,8 +111,8 @@ public sealed class ReturnsSync(ReturnsStore store, RiskRadar risks, LeaseLock l
                 await Optional(rec, p, "GSTR-2B invoices", async () =>
                 {
                     var url = filer == "Q"
-                        ? $"{G}/gstr2b/auth/api/gstr2bq/getdata?itcprd={p}"
-                        : $"{G}/gstr2b/auth/api/gstr2b/getjson?rtnprd={p}";
+                        ? $"{gstr2bHost}/gstr2b/auth/api/gstr2bq/getdata?itcprd={p}"
+                        : $"{gstr2bHost}/gstr2b/auth/api/gstr2b/getjson?rtnprd={p}";
                     var b = await portal.GetJsonAsync(url, ct: ct);
                     var (ok2b, code, msg) = Outcome(b);
                     if (ok2b && b is not null) { _store.Save(gstin, fy, p, "gstr2b", b); rec.Fetched++; }

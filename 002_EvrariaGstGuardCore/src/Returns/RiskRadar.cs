@@ -48,10 +48,10 @@ public sealed class RiskRadar
     /// <summary>The year's months in order, from stored snapshots only.</summary>
     public IReadOnlyList<MonthFigures> Monthly(string gstin, string fy)
     {
-        var by = _returns.Load(gstin, fy);
+        var byPeriod = _returns.Load(gstin, fy);
         return Periods.FyMonths(fy).Select(p =>
         {
-            by.TryGetValue(p, out var per);
+            byPeriod.TryGetValue(p, out var per);
             // A period with no snapshot gets an empty map, so every figure below comes out null
             // and Compute skips that month instead of reading it as zero.
             per ??= new Dictionary<string, JsonNode>();

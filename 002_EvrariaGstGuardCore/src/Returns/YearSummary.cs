@@ -44,7 +44,7 @@ public sealed class YearSummary
     public static YearSummary Build(ReturnsStore store, string gstin, string fy,
         DateOnly today)
     {
-        Dictionary<string, Dictionary<string, JsonNode>> on = store.Load(gstin, fy);
+        Dictionary<string, Dictionary<string, JsonNode>> stored = store.Load(gstin, fy);
         var y = new YearSummary { Fy = fy, Filer = store.Filer(gstin),
                                   LastFetchedUtc = store.LastFetchedUtc(gstin, fy) };
 
@@ -55,7 +55,7 @@ public sealed class YearSummary
         foreach (string p in Periods.FyMonths(fy))
         {
             var m = new MonthSummary { Period = p };
-            on.TryGetValue(p, out var docs);
+            stored.TryGetValue(p, out var docs);
             // A month with no folder still gets a summary, with Synced left false.
             docs ??= new();
 
@@ -76,8 +76,8 @@ public sealed class YearSummary
                 }
             }
 
-            if (docs.TryGetValue("gstr3b", out var i3)
-                && i3["data"] is JsonObject b)
+            if (docs.TryGetValue("gstr3b", out var gstr3b)
+                && gstr3b["data"] is JsonObject b)
             {
                 m.Has3B = true;
                 if (b["sup_details"] is JsonObject sup)
@@ -118,8 +118,8 @@ public sealed class YearSummary
             }
 
             // GSTR-1's own tax and filing date come from GSTR-3B-AUTO.
-            if (docs.TryGetValue("gstr3b_auto", out var ia)
-                && ia["data"]?["r3bautopop"] is JsonObject a)
+            if (docs.TryGetValue("gstr3b_auto", out var autoPop)
+                && autoPop["data"]?["r3bautopop"] is JsonObject a)
             {
                 // 3B-AUTO’s date is DD/MM/YYYY.
                 if (Periods.Dmy(a["r1fildt"]?.ToString()) is { } fd)
@@ -132,16 +132,16 @@ public sealed class YearSummary
                     m.Liability1 = Num(tp["iamt"]) + Num(tp["camt"]) + Num(tp["samt"]) + Num(tp["csamt"]);
             }
 
-            if (docs.TryGetValue("gstr2b", out var i2))
+            if (docs.TryGetValue("gstr2b", out var gstr2b))
             {
                 m.Has2B = true;
-                List<InvoiceRow> rows = Gstr2b.Parse(i2, p);
+                List<InvoiceRow> rows = Gstr2b.Parse(gstr2b, p);
                 m.Docs2B = rows.Count;
                 m.Suppliers2B = rows.Select(r => r.Gstin).Distinct(StringComparer.OrdinalIgnoreCase).Count();
                 foreach (InvoiceRow r in rows)
                     suppliers.Add(r.Gstin);
                 // ITCSUMM when the portal sent it, else the same thing read off rows.
-                if ((i2["data"] ?? i2)?["itcsumm"]?["itcavl"] is JsonObject avl)
+                if ((gstr2b["data"] ?? gstr2b)?["itcsumm"]?["itcavl"] is JsonObject avl)
                 {
                     // Sign by section: othersup counts against the total.
                     string[] cols = ["igst", "cgst", "sgst", "cess"];
