@@ -153,8 +153,8 @@ public sealed class MailboxJob
 
         var files = msg.Attachments.OfType<MimeKit.MimePart>()
             .Where(p => p.ContentType.MimeType is "application/pdf" or "image/png" or "image/jpeg" or "image/webp")
-            .Select(p => { using var ms = new MemoryStream(); p.Content?.DecodeTo(ms); return (p.FileName ?? "document.pdf", ms.ToArray(), p.ContentType.MimeType == "application/pdf"); })
-            .Where(f => f.Item3 || f.Item2.Length >= MinImageBytes)
+            .Select(p => { using var ms = new MemoryStream(); p.Content?.DecodeTo(ms); return (Name: p.FileName ?? "document.pdf", Data: ms.ToArray(), IsPdf: p.ContentType.MimeType == "application/pdf"); })
+            .Where(f => f.IsPdf || f.Data.Length >= MinImageBytes)
             .Take(10)
             .ToList();
 
@@ -177,12 +177,12 @@ public sealed class MailboxJob
                     var filed = new List<InboxFile>();
                     foreach (var f in files)
                     {
-                        var result = _notices.AddFile(notice, f.Item2, f.Item1, "client-document", "email " + from);
+                        var result = _notices.AddFile(notice, f.Data, f.Name, "client-document", "email " + from);
                         if (!result.Ok) continue;
                         notice = result.Notice!;
-                        var stored = notice.Files.LastOrDefault(x => x.OriginalName == Path.GetFileName(f.Item1))?.StoredName;
+                        var stored = notice.Files.LastOrDefault(x => x.OriginalName == Path.GetFileName(f.Name))?.StoredName;
                         if (stored is not null)
-                            filed.Add(new InboxFile { StoredName = stored, OriginalName = f.Item1, From = from, Subject = subject, ReceivedAtUtc = DateTime.UtcNow });
+                            filed.Add(new InboxFile { StoredName = stored, OriginalName = f.Name, From = from, Subject = subject, ReceivedAtUtc = DateTime.UtcNow });
                     }
 
                     var error = _requests.Change(client.Gstin, open.NoticeId, all =>
@@ -220,9 +220,9 @@ public sealed class MailboxJob
             }, "email " + from);
             if (!result.Ok) continue;
 
-            var file = _notices.AddFile(result.Notice!, f.Item2, f.Item1, "notice", "email " + from);
+            var file = _notices.AddFile(result.Notice!, f.Data, f.Name, "notice", "email " + from);
             created++;
-            _audit?.Write("Responses inbox", "notice.from_email", "notice", result.Notice!.Id, $"{f.Item1} from {from}");
+            _audit?.Write("Responses inbox", "notice.from_email", "notice", result.Notice!.Id, $"{f.Name} from {from}");
             if (!file.Ok) _log.Warning("mailbox: notice created without its file: {Error}", file.Message);
         }
 

@@ -142,7 +142,7 @@ public sealed class RiskRadar
             {
                 // Skipped when the status is "FIL", when no due date is known, or when the due
                 // date is today or later. Only a date strictly before today counts.
-                if (due is not { } dv || dv.Item1 == "FIL" || dv.Item2 is not { } d || d >= today) continue;
+                if (due is not { } dv || dv.status == "FIL" || dv.when is not { } d || d >= today) continue;
                 overdue.Add(new RiskMonth { Period = r.Period, Label = r.PeriodLabel, Return = rt, Due = d, Months = r.MonthsCovered });
             }
         }

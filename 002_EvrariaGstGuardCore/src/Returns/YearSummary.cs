@@ -68,11 +68,11 @@ public sealed class YearSummary
                 m.QrmpGap = role.Filer == "Q" && !Periods.IsQuarterEnd(p);
                 if (role.Returns.TryGetValue("GSTR1", out var r1))
                 {
-                    m.Gstr1Listed = true; m.Gstr1Filed = r1.Item1 == "FIL"; m.Gstr1Due = r1.Item2;
+                    m.Gstr1Listed = true; m.Gstr1Filed = r1.Status == "FIL"; m.Gstr1Due = r1.Due;
                 }
                 if (role.Returns.TryGetValue("GSTR3B", out var r3))
                 {
-                    m.Gstr3bListed = true; m.Gstr3bFiled = r3.Item1 == "FIL"; m.Gstr3bDue = r3.Item2;
+                    m.Gstr3bListed = true; m.Gstr3bFiled = r3.Status == "FIL"; m.Gstr3bDue = r3.Due;
                 }
             }
 
