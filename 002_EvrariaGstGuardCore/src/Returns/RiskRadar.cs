@@ -72,7 +72,7 @@ public sealed class RiskRadar
             // as overdue.
             bool qrmpGap = role?.Filer == "Q" && !Periods.IsQuarterEnd(p);
             return new MonthFigures(p, Periods.Label(p), role is not null, qrmpGap, role?.Filer,
-                DueFor("GSTR1", ref role), DueFor("GSTR3B", ref role), outward, liability, itc2B, itc3B);
+                DueFor("GSTR1", role), DueFor("GSTR3B", role), outward, liability, itc2B, itc3B);
         }).ToList();
     }
 
@@ -316,6 +316,6 @@ public sealed class RiskRadar
         return guard.Acquired ? error : "Another PC is updating this client's risks. Try again in a moment.";
     }
 
-    private static (string, DateOnly?)? DueFor(string ty, ref RoleStatus? role) =>
+    private static (string, DateOnly?)? DueFor(string ty, RoleStatus? role) =>
         role?.Returns.TryGetValue(ty, out var v) == true ? v : null;
 }
