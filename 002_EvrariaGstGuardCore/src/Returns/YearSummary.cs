@@ -201,7 +201,7 @@ public sealed class YearSummary
 
         // Flags only when GSTR-1 tax exceeds 3B liability by more than 1,000. A 3B higher than
         // GSTR-1 is never reported here.
-        foreach (MonthSummary m in Months.Where(m => m.Liability1 is { } l && m.Has3B && l - m.Liability > 1000))
+        foreach (MonthSummary m in Months.Where(m => m.Liability1 is { } l && m.Has3B && l - m.Liability > RiskRadar.Tolerance))
             Insights.Add(new Insight($"{Mon(m)}: GSTR-1 tax {Money.Short(m.Liability1!.Value - m.Liability)} more than 3B", "problem", m.Period));
 
         // The balance estimate comes from the last month with a 3B, which is not necessarily the
