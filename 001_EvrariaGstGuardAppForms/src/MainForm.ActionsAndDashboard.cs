@@ -243,7 +243,7 @@ sealed partial class MainForm : Form
         // A client counts as stale unless its last check came back "ok" or "partial" within
         // the last 7 days - a failed or wrong-login check said nothing about the portal.
         int portalStale = _clients.Where(c => !c.Archived).Count(c =>
-        { var k = _lastChecks.GetValueOrDefault(c.Gstin); return k is null || k.Status is not ("ok" or "partial") || k.StartedAtUtc < DateTime.UtcNow.AddDays(-7); });
+        { var last = _lastChecks.GetValueOrDefault(c.Gstin); return last is null || last.Status is not ("ok" or "partial") || last.StartedAtUtc < DateTime.UtcNow.AddDays(-7); });
         var allOpen = _allRequests.Where(r => r.Status == "open").ToList();
         // "open" counts distinct GSTINs that still owe something, not requests. "docs" sums the
         // pending documents across all of those requests.
@@ -258,8 +258,8 @@ sealed partial class MainForm : Form
         int h = DateTime.Now.Hour;
         // Before 12:00 is morning, 12:00 to 16:59 afternoon, and 17:00 onward evening.
         _greeting.Text = (h < 12 ? "Good morning" : h < 17 ? "Good afternoon" : "Good evening") + ", " + FirstName(_p.Actor);
-        int nc = _clients.Count(c => !c.Archived);
-        _greetingSub.Text = $"{DateTime.Today:dddd, d MMM yyyy} · Everything that needs your attention across {nc} client GSTIN{(nc == 1 ? "" : "s")}";
+        int activeClients = _clients.Count(c => !c.Archived);
+        _greetingSub.Text = $"{DateTime.Today:dddd, d MMM yyyy} · Everything that needs your attention across {activeClients} client GSTIN{(activeClients == 1 ? "" : "s")}";
         _bannerOn = rows.Kpis.PortalStale > 0;
         _banner.Text = $"{rows.Kpis.PortalStale} client{(rows.Kpis.PortalStale == 1 ? "" : "s")} not checked on the GST portal in the last 7 days. " +
             "New notices there are not in GST Guard until you check.   Check the GST portal →";

@@ -70,7 +70,7 @@ internal sealed partial class MainForm : Form
                 c.LegalName,
                 c.Gstin,
                 last is not null ? last.StartedAtUtc.ToLocalTime().ToString("dd-MM-yyyy HH:mm") : "Never",
-                last is { } c2 ? PortalCheck.StatusLabel(c2.Status) + " · " + c2.Summary : "",
+                last is { } check ? PortalCheck.StatusLabel(check.Status) + " · " + check.Summary : "",
                 _p.PortalLogins.Get(c.Gstin) is { } login
                     ? login.Username + (login.Password is not null ? " · password saved" : "")
                     : "No");

@@ -110,9 +110,9 @@ internal sealed partial class MainForm : Form
         _requestGrid.Columns.Add("tasks", "To do");
         _requestGrid.Columns["client"].FillWeight = 180f; _requestGrid.Columns["next"].FillWeight = 160f;
         Theme.AddKebab(_requestGrid, row =>
-        { var menu = new ContextMenuStrip { Font = Theme.Body }; var r0 = RequestAt(row); if (r0 is null) return menu;
-          menu.Items.Add("Open…", null, (_, _) => OpenRequest(r0));
-          menu.Items.Add("Open the notice…", null, (_, _) => { var nn = _p.Notices.Get(r0.Gstin, r0.NoticeId); if (nn is not null) OpenNotice(nn); });
+        { var menu = new ContextMenuStrip { Font = Theme.Body }; var request = RequestAt(row); if (request is null) return menu;
+          menu.Items.Add("Open…", null, (_, _) => OpenRequest(request));
+          menu.Items.Add("Open the notice…", null, (_, _) => { var notice = _p.Notices.Get(request.Gstin, request.NoticeId); if (notice is not null) OpenNotice(notice); });
           return menu; });
         _requestGrid.CellDoubleClick += (_, e) => { var r = RequestAt(e.RowIndex); if (r is not null) OpenRequest(r); };
         host.Controls.Add(_requestGrid);
@@ -139,7 +139,7 @@ internal sealed partial class MainForm : Form
         var notices = _notices.ToDictionary(n => n.Id);
         // These cases map to the item order added to the filter above, so change both together. No
         // selection falls through to All.
-        IEnumerable<Core.Requests.ClientRequest> f = _requestFilter.SelectedIndex switch
+        IEnumerable<Core.Requests.ClientRequest> filtered = _requestFilter.SelectedIndex switch
         {
             0 => _allRequests.Where(r => r.Status == "open"),
             1 => _allRequests.Where(r => r.Status == "open" && r.Pending > 0),
@@ -147,7 +147,7 @@ internal sealed partial class MainForm : Form
             3 => _allRequests.Where(r => r.Status == "open" && NeedsAction(r)),
             _ => _allRequests,
         };
-        var rows = f.OrderBy(r => r.DueDate).ToList();
+        var rows = filtered.OrderBy(r => r.DueDate).ToList();
         var today = DateOnly.FromDateTime(DateTime.Today);
         Keep(_requestGrid, rows, r => r.Id, (row, r) =>
         {

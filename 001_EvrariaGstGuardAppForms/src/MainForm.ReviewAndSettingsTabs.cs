@@ -289,13 +289,13 @@ internal sealed partial class MainForm
         Theme.AddKebab(_usersGrid, UserMenu);
         _usersGrid.CellDoubleClick += (_, e) =>
         { if (e.RowIndex >= 0 && _p.IsPartner) EditUser((string)_usersGrid.Rows[e.RowIndex].Tag!); };
-        var itself = Theme.Primary("Add a person");
+        var addPerson = Theme.Primary("Add a person");
         // Settings are reloaded only when the dialog returns OK.
-        itself.Click += (_, _) => { using var add = new UserDialog(_p, null); if (add.ShowDialog(this) == DialogResult.OK) LoadSettings(); };
-        _partnerOnly.Add(itself);
+        addPerson.Click += (_, _) => { using var add = new UserDialog(_p, null); if (add.ShowDialog(this) == DialogResult.OK) LoadSettings(); };
+        _partnerOnly.Add(addPerson);
         var (users, uRows) = Ui.Card("Users",
             "People are recognised by their Windows account, so there is no extra password. Anyone who opens GST Guard is added as staff; partners approve reply drafts, change these settings and get partner alerts. Use ⋮ to edit, disable or remove someone.",
-            820, itself);
+            820, addPerson);
         uRows.Controls.Add(_usersGrid); uRows.SetColumnSpan(_usersGrid, 2);
         var usersTab = tab("Users", users); tabs.TabPages.Add(usersTab);
         FullWidth(usersTab, users, _usersGrid);

@@ -68,7 +68,7 @@ internal sealed partial class MainForm : Form
         List<string> years = [.. wellKnown.Concat(_rGstin is null ? Array.Empty<string>() : _p.Returns.Years(_rGstin)).Distinct().OrderByDescending(y => y)];
         // An unknown year falls back to the newest one in the list.
         if (!years.Contains(_rFy)) _rFy = years[0];
-        string? something = null;
+        string? filer = null;
         string client, synced;
         if (_rGstin is null)
         {
@@ -81,14 +81,14 @@ internal sealed partial class MainForm : Form
             // First cannot fail here, because the check above cleared _rGstin when it was not
             // among the listed clients.
             client = clients.First(c => c.Gstin == _rGstin).LegalName;
-            something = _p.Returns.Filer(_rGstin) switch { "Q" => "Quarterly (QRMP) filer", "M" => "Monthly filer", _ => "" };
+            filer = _p.Returns.Filer(_rGstin) switch { "Q" => "Quarterly (QRMP) filer", "M" => "Monthly filer", _ => "" };
             // The first entry returned is the one shown as the latest sync.
             var last = _p.Returns.Syncs(_rGstin).FirstOrDefault();
             synced = last is null ? "● Not synced yet"
                 : $"● Synced {last.StartedAtUtc.ToLocalTime():dd MMM HH:mm}{(last.Status is "ok" or "partial" ? "" : " (failed)")}";
         }
         foreach (ReturnsBand band in _bands)
-            band.Show(clients, _rGstin, years, _rFy, client, something, synced, _rGstin is not null);
+            band.Show(clients, _rGstin, years, _rFy, client, filer, synced, _rGstin is not null);
     }
 
     private void ShowReturnsPages()

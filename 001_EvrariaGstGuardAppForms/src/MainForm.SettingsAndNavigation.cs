@@ -420,8 +420,8 @@ internal sealed partial class MainForm : Form
         foreach (var (k, p) in _pages) p.Visible = k == key;
         _content.ResumeLayout();
         _current = key;
-        string go = key == "mailbox" ? "requests" : key;   // the mailbox log sits under Requests
-        foreach (var (k, n) in _nav) n.Selected = k == go;
+        string navKey = key == "mailbox" ? "requests" : key;   // the mailbox log sits under Requests
+        foreach (var (k, n) in _nav) n.Selected = k == navKey;
         // These pages reload their data on every visit, not just the first.
         if (key == "audit") LoadAudit();
         if (key == "dash") ShowDashboard();

@@ -217,9 +217,9 @@ internal sealed partial class MainForm
 
         void Place()
         {
-            int p = view.ClientSize.Width;
-            up.Location = new Point(p / 2 - up.Width / 2, 3);
-            down.Location = new Point(p / 2 - down.Width / 2, view.ClientSize.Height - down.Height - 3);
+            int width = view.ClientSize.Width;
+            up.Location = new Point(width / 2 - up.Width / 2, 3);
+            down.Location = new Point(width / 2 - down.Width / 2, view.ClientSize.Height - down.Height - 3);
             // The list slides up by the offset rather than using a scrollbar.
             list.Location = new Point(0, -offset);
             up.Visible = offset > 0;
