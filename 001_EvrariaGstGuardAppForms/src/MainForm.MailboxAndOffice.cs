@@ -149,33 +149,33 @@ internal sealed partial class MainForm : Form
         var vault = Theme.Secondary("Open data folder");
         vault.Click += (_, _) => OpenFolder(_p.Paths.Root);
         var (dataSection, data) = Ui.Card("Data folder", "Clients, notices and their documents, returns, portal checks and the audit trail. Every PC in the office, and every Windows user on this computer (for example on a VM), works on the same data folder.", 820, change, vault);
-        _o["folder"] = Ui.Row(data, "Location", 820);
-        _o["mode"] = Ui.Row(data, "Used by", 820);
-        _o["reach"] = Ui.Row(data, "Status", 820);
+        _officeLabels["folder"] = Ui.Row(data, "Location", 820);
+        _officeLabels["mode"] = Ui.Row(data, "Used by", 820);
+        _officeLabels["reach"] = Ui.Row(data, "Status", 820);
 
         var logs = Theme.Secondary("Open log folder");
         logs.Click += (_, _) => OpenFolder(_p.Paths.LogDirectory);
         var updates = Theme.Primary("Check for updates");
         updates.Click += async (_, _) => await CheckForUpdatesAsync(quiet: false);
         var (machineSection, machine) = Ui.Card("This computer", "Settings, logs, the licence and saved GST portal logins stay with each Windows user on each computer (passwords encrypted for that user) and never go on the data folder.", 820, updates, logs);
-        _o["version"] = Ui.Row(machine, "GST Guard version", 820);
-        _o["updates"] = Ui.Row(machine, "Updates", 820);
-        _o["pc"] = Ui.Row(machine, "Computer", 820);
-        _o["user"] = Ui.Row(machine, "Windows user", 820);
-        _o["jobs"] = Ui.Row(machine, "Background jobs", 820);
-        _o["logins"] = Ui.Row(machine, "Portal logins saved", 820);
+        _officeLabels["version"] = Ui.Row(machine, "GST Guard version", 820);
+        _officeLabels["updates"] = Ui.Row(machine, "Updates", 820);
+        _officeLabels["pc"] = Ui.Row(machine, "Computer", 820);
+        _officeLabels["user"] = Ui.Row(machine, "Windows user", 820);
+        _officeLabels["jobs"] = Ui.Row(machine, "Background jobs", 820);
+        _officeLabels["logins"] = Ui.Row(machine, "Portal logins saved", 820);
 
         var (licenceSection, lic) = Ui.Card("Licence", "GST Guard is licensed by client companies (GSTINs): each client takes a slot. Archiving a client doesn't free its slot. Plans, renewals and more slots are arranged with Evraria.", 820);
-        _o["customer"] = Ui.Row(lic, "Licensed to", 820);
-        _o["plan"] = Ui.Row(lic, "Plan", 820);
-        _o["ends"] = Ui.Row(lic, "Valid until", 820);
+        _officeLabels["customer"] = Ui.Row(lic, "Licensed to", 820);
+        _officeLabels["plan"] = Ui.Row(lic, "Plan", 820);
+        _officeLabels["ends"] = Ui.Row(lic, "Valid until", 820);
         lic.Controls.Add(new Label { Text = "Client slots", ForeColor = Theme.Muted, AutoSize = true, Margin = new Padding(3, 5, 8, 5) });
         var slotsRow = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Margin = Padding.Empty };
-        _o["slots"] = new Label { AutoSize = true, ForeColor = Theme.Navy, Margin = new Padding(3, 5, 3, 2) };
-        slotsRow.Controls.AddRange([_o["slots"], _slotsMeter, _unlicensed]);
+        _officeLabels["slots"] = new Label { AutoSize = true, ForeColor = Theme.Navy, Margin = new Padding(3, 5, 3, 2) };
+        slotsRow.Controls.AddRange([_officeLabels["slots"], _slotsMeter, _unlicensed]);
         lic.Controls.Add(slotsRow);
-        _o["seats"] = Ui.Row(lic, "People at once", 820);
-        _o["ocr"] = Ui.Row(lic, "Notices read with AI", 820);
+        _officeLabels["seats"] = Ui.Row(lic, "People at once", 820);
+        _officeLabels["ocr"] = Ui.Row(lic, "Notices read with AI", 820);
 
         tabs.TabPages.Add(Tab("Data folder", dataSection));
         tabs.TabPages.Add(Tab("This computer", machineSection));
@@ -195,33 +195,33 @@ internal sealed partial class MainForm : Form
 
     private void UpdateOffice()
     {
-        // UpdateOffice can run before BuildOfficeTab has filled _o. Without this return, the
+        // UpdateOffice can run before BuildOfficeTab has filled _officeLabels. Without this return, the
         // lookups below would throw KeyNotFoundException.
-        if (_o.Count == 0) return;
+        if (_officeLabels.Count == 0) return;
         // A local data folder counts as reachable. Only a shared folder is checked on disk.
         var reachable = !_p.Paths.IsShared || Directory.Exists(_p.Paths.SharedFolder);
-        _o["folder"].Text = _p.Paths.Root;
-        _o["mode"].Text = _p.Paths.IsShared ? "Every PC in the office (shared network folder)" : "Every Windows user on this computer";
-        _o["reach"].Text = reachable ? "● Connected" : "● Can't be reached: check the office network";
-        _o["reach"].ForeColor = reachable ? Ui.Good : Theme.Danger;
+        _officeLabels["folder"].Text = _p.Paths.Root;
+        _officeLabels["mode"].Text = _p.Paths.IsShared ? "Every PC in the office (shared network folder)" : "Every Windows user on this computer";
+        _officeLabels["reach"].Text = reachable ? "● Connected" : "● Can't be reached: check the office network";
+        _officeLabels["reach"].ForeColor = reachable ? Ui.Good : Theme.Danger;
 
-        _o["version"].Text = Updates.Current;
+        _officeLabels["version"].Text = Updates.Current;
         // Only fills an empty label, so text already set there, such as a check result, is kept.
-        if (_o["updates"].Text.Length == 0) _o["updates"].Text = "Not checked yet";
+        if (_officeLabels["updates"].Text.Length == 0) _officeLabels["updates"].Text = "Not checked yet";
 
-        _o["pc"].Text = _p.Identity.MachineName;
-        _o["user"].Text = _p.Identity.UserName;
-        _o["jobs"].Text = _p.Jobs.IsRunner ? "Run here (reminders, mailbox, portal checks)" : _p.Jobs.OtherRunner is { } other ? $"Run on {other.MachineName} ({other.UserName}); taken over here if that stops" : "Not started yet";
+        _officeLabels["pc"].Text = _p.Identity.MachineName;
+        _officeLabels["user"].Text = _p.Identity.UserName;
+        _officeLabels["jobs"].Text = _p.Jobs.IsRunner ? "Run here (reminders, mailbox, portal checks)" : _p.Jobs.OtherRunner is { } other ? $"Run on {other.MachineName} ({other.UserName}); taken over here if that stops" : "Not started yet";
         var logins = _clients.Count(c => _p.PortalLogins.Get(c.Gstin) != null);
-        _o["logins"].Text = logins == 0 ? "None" : $"{logins} of {_clients.Count} clients";
+        _officeLabels["logins"].Text = logins == 0 ? "None" : $"{logins} of {_clients.Count} clients";
 
         var lic = _p.Licence;
         if (lic == null)
         {
-            _o["customer"].Text = "No licence: development run";
-            _o["customer"].ForeColor = Theme.Gold;
+            _officeLabels["customer"].Text = "No licence: development run";
+            _officeLabels["customer"].ForeColor = Theme.Gold;
             foreach (var key in (string[])["plan", "ends", "slots", "seats", "ocr"])
-                _o[key].Text = "—";
+                _officeLabels[key].Text = "—";
             _slotsMeter.Visible = false;
             return;
         }
@@ -229,17 +229,17 @@ internal sealed partial class MainForm : Form
         // and the count shows as "?".
         var server = _p.Slots as ServerClientSlots;
         var today = DateOnly.FromDateTime(DateTime.Today);
-        _o["customer"].Text = lic.CustomerName;
-        _o["plan"].Text = lic.Plan;
+        _officeLabels["customer"].Text = lic.CustomerName;
+        _officeLabels["plan"].Text = lic.Plan;
         // Null when there is no end date. Lifted comparisons with null are false, so "days < 30"
         // then leaves the label navy. Example: 12 days left shows "12 days left" in red.
         var days = lic.EndsOn?.DayNumber - today.DayNumber;
-        _o["ends"].Text = lic.EndsOn == null ? "—" : $"{lic.EndsOn:dd-MM-yyyy} · {(days < 0 ? "ended" : $"{days} days left")}";
-        _o["ends"].ForeColor = days < 30 ? Theme.Danger : Theme.Navy;
+        _officeLabels["ends"].Text = lic.EndsOn == null ? "—" : $"{lic.EndsOn:dd-MM-yyyy} · {(days < 0 ? "ended" : $"{days} days left")}";
+        _officeLabels["ends"].ForeColor = days < 30 ? Theme.Danger : Theme.Navy;
         var used = server?.Used;
         // A MaxClients of zero or less means no limit. Example: 7 used of 10 reads "7 of 10 used"
         // and the meter shows 0.7.
-        _o["slots"].Text = lic.MaxClients <= 0
+        _officeLabels["slots"].Text = lic.MaxClients <= 0
             ? (used == null ? "No limit" : $"{used} used · no limit")
             : (used == null ? $"? of {lic.MaxClients} used" : $"{used} of {lic.MaxClients} used");
         _slotsMeter.Visible = used != null && lic.MaxClients > 0;
@@ -248,8 +248,8 @@ internal sealed partial class MainForm : Form
         _unlicensed.Visible = (server?.Unlicensed?.Count ?? 0) > 0;
         if (_unlicensed.Visible)
             _unlicensed.Text = "Not covered by the plan: " + string.Join(", ", server.Unlicensed) + ". A larger plan is needed for these clients.";
-        _o["seats"].Text = $"Up to {lic.MaxSeats}";
-        _o["ocr"].Text = $"{lic.MonthlyOcrPages} pages a month";
+        _officeLabels["seats"].Text = $"Up to {lic.MaxSeats}";
+        _officeLabels["ocr"].Text = $"{lic.MonthlyOcrPages} pages a month";
     }
 
     private async Task CheckForUpdatesAsync(bool quiet)

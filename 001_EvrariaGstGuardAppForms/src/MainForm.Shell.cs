@@ -337,7 +337,7 @@ internal sealed partial class MainForm
     private void SetUpdateLine(string text, Color color)
     {
         // This does nothing when the dashboard's update label is not on screen.
-        if (_o.TryGetValue("updates", out var label))
+        if (_officeLabels.TryGetValue("updates", out var label))
         {
             label.Text = text;
             label.ForeColor = color;

@@ -70,7 +70,7 @@ internal sealed partial class MainForm : Form
     private IReadOnlyList<Core.Requests.MailboxEntry> _mailRows = Array.Empty<Core.Requests.MailboxEntry>();
 
     // ── settings ──────────────────
-    private readonly Dictionary<string, Label> _o = new();
+    private readonly Dictionary<string, Label> _officeLabels = new();
     private readonly Ui.Meter _slotsMeter = new();
     private readonly Label _unlicensed = new()
     { AutoSize = true, ForeColor = Theme.Danger, MaximumSize = new Size(560, 0), Visible = false };
