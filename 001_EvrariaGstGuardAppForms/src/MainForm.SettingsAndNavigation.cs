@@ -119,14 +119,14 @@ internal sealed partial class MainForm : Form
             // Assigning only on a real change avoids a pointless relayout on every resize.
             if (card.Width != w) card.Width = w;
         };
-        tab.VisibleChanged += (_, _) => AdoptRedesign(tab, card, grid);
+        tab.VisibleChanged += (_, _) => FitOnFirstShow(tab, card, grid);
     }
 
     /// <summary>
     /// The first time the tab shows (only then is its size real): the card is squared off, the grid
     /// is held at the card's width with its fixed width as the least, and the card is fitted to the tab.
     /// </summary>
-    private static void AdoptRedesign(TabPage tab, Panel card, Control grid)
+    private static void FitOnFirstShow(TabPage tab, Panel card, Control grid)
     {
         if (!tab.Visible || grid.MinimumSize.Width > 0) return;
         card.Region = null;
