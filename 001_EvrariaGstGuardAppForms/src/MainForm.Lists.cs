@@ -1,5 +1,4 @@
 using Evraria.GstGuard.Core;
-using Evraria.GstGuard.Core.Audit;
 using Evraria.GstGuard.Core.Clients;
 using Evraria.GstGuard.Core.Notices;
 using Evraria.GstGuard.Core.Portal;
@@ -251,7 +250,7 @@ internal sealed partial class MainForm : Form
     {
         var q = _auditSearch.Text.Trim();
         var filtered = q.Length == 0
-            ? (IReadOnlyList<AuditEntry>)_auditRows
+            ? _auditRows
             : _auditRows.Where(e => e.Actor.Contains(q, StringComparison.OrdinalIgnoreCase)
                 || e.Action.Contains(q, StringComparison.OrdinalIgnoreCase)
                 || e.EntityId.Contains(q, StringComparison.OrdinalIgnoreCase)

@@ -12,7 +12,7 @@ internal sealed partial class MainForm : Form
     private void ShowRegisterCore()
     {
         if (_rGstin is null) { _register = null; _regSummary.Text = "Pick a client at top right to see or upload its purchase register."; _regMonths.SetMonths([]); _regGrid.Rows.Clear(); _regPager.SetTotal(0); return; }
-        _register = _p.Recon.ActiveUpload(_rGstin, _rFy!);
+        _register = _p.Recon.ActiveUpload(_rGstin, _rFy);
         if (_register is null)
         {
             _regSummary.Text = $"No purchase register for FY {_rFy} yet. Upload the client's register from any accounting software (Excel or CSV): GSTIN, invoice number, invoice date, taxable value, IGST / CGST / SGST. \"Download template\" has the columns.";
@@ -27,7 +27,7 @@ internal sealed partial class MainForm : Form
             + $"tax {Money.Short(tax)}{(reg.Skipped.Count > 0 ? $" · {reg.Skipped.Count} row(s) skipped" : "")}";
         // Rows with no date are counted in no month, so the month counts can add up to less than
         // the invoice total.
-        _regMonths.SetMonths(Periods.FyMonths(_rFy!).Select(p => (p, reg.Rows.Count(x => x.Date is { } d && Periods.Of(d) == p))).ToList());
+        _regMonths.SetMonths(Periods.FyMonths(_rFy).Select(p => (p, reg.Rows.Count(x => x.Date is { } d && Periods.Of(d) == p))).ToList());
         ShowRegisterRows(resetPage: true);
     }
 
