@@ -43,7 +43,7 @@ internal sealed partial class MainForm : Form
         FillSchedule(s.Escalation);
         // The floor is six years, so a stored figure below six is shown as six, and the next
         // retention save writes six back.
-        _keepAudit.Value = Math.Clamp(s.Retention.AuditYears, 6, 30);
+        _keepAudit.Value = Math.Clamp(s.Retention.AuditYears, RetentionSettings.MinAuditYears, 30);
         _keepHistory.Value = Math.Clamp(s.Retention.HistoryMonths, 1, 120);
         _keepMail.Value = Math.Clamp(s.Retention.MailboxLogMonths, 1, 120);
         // Zero is allowed here, unlike the other retention fields.

@@ -190,7 +190,7 @@ internal sealed partial class MainForm : Form
     /// The control limits entries to 6–30 and starts at 8, so nothing below 6 can be entered from
     /// this screen.
     /// </summary>
-    private readonly NumericUpDown _keepAudit = new() { Width = 80, Minimum = 6, Maximum = 30, Value = 8 };
+    private readonly NumericUpDown _keepAudit = new() { Width = 80, Minimum = Core.Office.RetentionSettings.MinAuditYears, Maximum = 30, Value = 8 };
     private readonly NumericUpDown _keepHistory = new() { Width = 80, Minimum = 1, Maximum = 120, Value = 24 };
     private readonly NumericUpDown _keepMail = new() { Width = 80, Minimum = 1, Maximum = 120, Value = 12 };
     /// <summary>
