@@ -6,8 +6,8 @@ using Evraria.GstGuard.Core.Requests;
 namespace Evraria.GstGuard.App.Forms;
 
 /// <summary>
-/// The practice's home. A sidebar names what the practice does — the GST & VAT
-/// job, Clients, Communications, Files, Admin — and cards and tables show the
+/// The practice's home. A sidebar names what the practice does — Practice,
+/// Returns & ITC, Setup — and cards and tables show the
 /// clients beneath it. Everything else (invoice →, export, on-screen forms) is
 /// how you act on a client, not a destination of its own.
 /// </summary>

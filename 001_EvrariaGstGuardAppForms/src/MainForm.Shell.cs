@@ -333,10 +333,10 @@ internal sealed partial class MainForm
         _ => true
     };
 
-    /// <summary>Sets the dashboard's update line, if it is on screen.</summary>
+    /// <summary>Sets the Office setup update line, if it is on screen.</summary>
     private void SetUpdateLine(string text, Color color)
     {
-        // This does nothing when the dashboard's update label is not on screen.
+        // This does nothing when the Office setup update label is not on screen.
         if (_officeLabels.TryGetValue("updates", out var label))
         {
             label.Text = text;
