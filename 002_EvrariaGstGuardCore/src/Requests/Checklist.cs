@@ -1,4 +1,4 @@
-using R = System.Text.RegularExpressions.RegexOptions;
+using System.Text.RegularExpressions;
 
 namespace Evraria.GstGuard.Core.Requests;
 
@@ -26,21 +26,21 @@ public static class Checklist
     };
 
     /// <summary>Extras keyed off what the issues mention.</summary>
-    private static readonly (System.Text.RegularExpressions.Regex Re, (string, string)[] Extra)[] Keyword = new[]
+    private static readonly (Regex Re, (string, string)[] Extra)[] Keyword = new[]
     {
-        (new System.Text.RegularExpressions.Regex(@"itc|input tax|2a|2b|16\(2\)|credit", R.IgnoreCase),
+        (new Regex(@"itc|input tax|2a|2b|16\(2\)|credit", RegexOptions.IgnoreCase),
         new[] { ("Purchase invoices for the period in question", "Proves the input tax credit claimed"), ("Bank statements showing payment to suppliers", "Payment within 180 days is a condition for ITC"), ("Supplier confirmations / ledger reconciliation", "Shows supplier has reported and paid the tax") }),
-        (new System.Text.RegularExpressions.Regex(@"gstr-?1|outward|sales|turnover|liabilit", R.IgnoreCase),
+        (new Regex(@"gstr-?1|outward|sales|turnover|liabilit", RegexOptions.IgnoreCase),
         new[] { ("Sales register for the period", "Reconciles GSTR-1 with GSTR-3B"), ("Credit notes and amendments issued", "Explains differences between returns") }),
-        (new System.Text.RegularExpressions.Regex(@"e-?way|eway", R.IgnoreCase),
+        (new Regex(@"e-?way|eway", RegexOptions.IgnoreCase),
         new[] { ("E-way bills with the related invoices", "Matches e-way bill values with GSTR-1") }),
-        (new System.Text.RegularExpressions.Regex(@"rcm|reverse charge", R.IgnoreCase),
+        (new Regex(@"rcm|reverse charge", RegexOptions.IgnoreCase),
         new[] { ("Details of reverse-charge purchases and tax paid in cash", "RCM must be paid in cash in GSTR-3B") }),
-        (new System.Text.RegularExpressions.Regex(@"cancel+ed|non-?existent|fake|bogus", R.IgnoreCase),
+        (new Regex(@"cancel+ed|non-?existent|fake|bogus", RegexOptions.IgnoreCase),
         new[] { ("Proof of goods received (GRN, transport documents, stock register)", "Shows the purchase was genuine") }),
-        (new System.Text.RegularExpressions.Regex(@"export|refund|lut|zero.?rated", R.IgnoreCase),
+        (new Regex(@"export|refund|lut|zero.?rated", RegexOptions.IgnoreCase),
         new[] { ("Shipping bills and BRC/FIRC", "Evidence of export") }),
-        (new System.Text.RegularExpressions.Regex(@"interest|late|delay", R.IgnoreCase),
+        (new Regex(@"interest|late|delay", RegexOptions.IgnoreCase),
         new[] { ("Challans (DRC-03 / PMT-06) for tax and interest already paid", "Reduces or settles the demand") }),
     };
 
