@@ -436,7 +436,7 @@ internal sealed partial class MainForm : Form
     {
         var (page, stack) = Ui.Page(title, what);
         var card = Ui.Card("Coming to the Windows edition",
-            $"This screen is in the SaaS edition and is being ported (tracker {trackerItem}).", 820).Item1;
+            $"This screen is in the SaaS edition and is being ported (tracker {trackerItem}).", 820).Card;
         stack.Controls.Add(card);
         return page;
     }
