@@ -104,7 +104,7 @@ internal sealed class RequestDialog : Form
         var client = _p.Clients.Find(_gstin);
         var n = _p.Notices.Get(_gstin, _noticeId);
         _head.Text = $"{client?.LegalName} · {n?.FormType} {n?.ReferenceNo} · reply due {_r.DueDate:dd MMM yyyy} · " +
-                     $"{_r.Total - _r.Pending} of {_r.Total} in · {(_r.Status == "open" ? "open" : _r.Status)}";
+                     $"{_r.Total - _r.Pending} of {_r.Total} in · {_r.Status}";
 
         _items.Rows.Clear();
         foreach (var i in _r.Items)
