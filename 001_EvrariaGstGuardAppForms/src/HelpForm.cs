@@ -225,21 +225,21 @@ internal sealed class HelpForm : Form
 
     private void OnNavigating(object? sender, WebBrowserNavigatingEventArgs e)
     {
-        string? u = e.Url?.OriginalString ?? "";
+        string? url = e.Url?.OriginalString ?? "";
         // DocumentText loads arrive as about: URLs and must go through. Every other navigation is
         // cancelled and handled here or dropped, including unrecognised schemes.
-        if (u.Length == 0 || u.StartsWith("about:", StringComparison.OrdinalIgnoreCase)) return; // our own DocumentText
+        if (url.Length == 0 || url.StartsWith("about:", StringComparison.OrdinalIgnoreCase)) return; // our own DocumentText
         e.Cancel = true;
         // Strips "app:" and reuses the topic#anchor parsing. For example, "app:office-setup#users"
         // opens office-setup scrolled to the element with id "users".
-        if (u.StartsWith("app:", StringComparison.OrdinalIgnoreCase)) LoadTopic(u[4..]);
-        else if (u.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
-             || u.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
-             || u.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase))
+        if (url.StartsWith("app:", StringComparison.OrdinalIgnoreCase)) LoadTopic(url[4..]);
+        else if (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
+             || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
+             || url.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase))
         {
             // A missing shell handler for the URL raises Win32Exception, and the link then does
             // nothing.
-            try { Process.Start(new ProcessStartInfo(u) { UseShellExecute = true }); }
+            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
             catch (Win32Exception) { }
         }
     }

@@ -58,8 +58,8 @@ internal sealed partial class MainForm
         }
 
         var summary = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Paper };
-        _sumCards.Controls.AddRange(_sum);
-        summary.Controls.AddRange([_sumCards,
+        _summaryRow.Controls.AddRange(_summaryCards);
+        summary.Controls.AddRange([_summaryRow,
             new Label { Text = "WORTH A LOOK", AutoSize = true, ForeColor = Theme.Muted, Font = new("Segoe UI Semibold", 8f), BackColor = Theme.Paper },
             _pills]);
         // Positions are set by hand on every layout: the cards take their height for the current
@@ -67,11 +67,11 @@ internal sealed partial class MainForm
         summary.Layout += (_, _) =>
         {
             var w = summary.ClientSize.Width;
-            _sumCards.SetBounds(0, 0, w, _sumCards.HeightFor(w));
+            _summaryRow.SetBounds(0, 0, w, _summaryRow.HeightFor(w));
             // Controls[1] is the caption only because of the AddRange order above; reordering that
             // list breaks this cast.
             var worth = (Label)summary.Controls[1];
-            worth.Location = new(2, _sumCards.Bottom + 16);
+            worth.Location = new(2, _summaryRow.Bottom + 16);
             // A height of 0 leaves the pills free to grow downwards while wrapping at the panel
             // width.
             _pills.MaximumSize = new(w, 0);
@@ -179,21 +179,21 @@ internal sealed partial class MainForm
     void ShowCockpit(string gstin)
     {
         // Uses the cockpit's selected year (_rFy), unlike the overview.
-        var y = Core.Returns.YearSummary.Build(_p.Returns, gstin, _rFy, DateOnly.FromDateTime(DateTime.Today));
-        var with3b = y.Months.Where(m => m.Has3B).ToList();
+        var year = Core.Returns.YearSummary.Build(_p.Returns, gstin, _rFy, DateOnly.FromDateTime(DateTime.Today));
+        var with3b = year.Months.Where(m => m.Has3B).ToList();
         // Gives the first and last months that have a 3B, e.g. "Apr–Sep, from 3B table 3.1", even
         // if a month in between has none.
         string Span() => with3b.Count == 0 ? "no GSTR-3B yet"
             : with3b[0].Month.ToString("MMM", System.Globalization.CultureInfo.InvariantCulture) + "–"
               + with3b[^1].Month.ToString("MMM", System.Globalization.CultureInfo.InvariantCulture) + ", from 3B table 3.1";
-        var cash = y.Months.Where(m => m.PaidInCash > 0).Select(m => m.Month.ToString("MMM", System.Globalization.CultureInfo.InvariantCulture)).ToList();
-        _sum[0].Set(Core.Returns.Money.Short(y.OutwardTaxable), Span());
-        _sum[1].Set(Core.Returns.Money.Short(y.Liability), $"IGST {Core.Returns.Money.Short(y.LiabilityIgst)} · CGST+SGST {Core.Returns.Money.Short(y.LiabilityCgstSgst)}");
-        _sum[2].Set(Core.Returns.Money.Short(y.Itc2B), $"{y.Docs2B} documents from {y.Suppliers2B} suppliers");
+        var cash = year.Months.Where(m => m.PaidInCash > 0).Select(m => m.Month.ToString("MMM", System.Globalization.CultureInfo.InvariantCulture)).ToList();
+        _summaryCards[0].Set(Core.Returns.Money.Short(year.OutwardTaxable), Span());
+        _summaryCards[1].Set(Core.Returns.Money.Short(year.Liability), $"IGST {Core.Returns.Money.Short(year.LiabilityIgst)} · CGST+SGST {Core.Returns.Money.Short(year.LiabilityCgstSgst)}");
+        _summaryCards[2].Set(Core.Returns.Money.Short(year.Itc2B), $"{year.Docs2B} documents from {year.Suppliers2B} suppliers");
         // With zero liability there is no share to show, so the division is skipped; e.g. 75,000
         // paid from ITC against 1,00,000 liability shows "75% of liability".
-        _sum[3].Set(Core.Returns.Money.Short(y.PaidFromItc), y.Liability > 0 ? $"{y.PaidFromItc / y.Liability:P0} of liability" : "—");
-        _sum[4].Set(Core.Returns.Money.Short(y.PaidInCash), cash.Count == 0 ? "no cash paid" : string.Join(", ", cash));
+        _summaryCards[3].Set(Core.Returns.Money.Short(year.PaidFromItc), year.Liability > 0 ? $"{year.PaidFromItc / year.Liability:P0} of liability" : "—");
+        _summaryCards[4].Set(Core.Returns.Money.Short(year.PaidInCash), cash.Count == 0 ? "no cash paid" : string.Join(", ", cash));
 
         // ---- what is worth a look ----
         _pills.SuspendLayout();
@@ -201,20 +201,20 @@ internal sealed partial class MainForm
         // would not free the old pills.
         foreach (Control c in _pills.Controls.OfType<Control>().ToList()) c.Dispose();
         _pills.Controls.Clear();
-        if (!y.AnyData) _pills.Controls.Add(new Pill($"FY {_rFy} not synced yet: use Sync returns at top right", "info"));
-        foreach (var i in y.Insights) _pills.Controls.Add(new Pill(i.Text, i.Tone));
+        if (!year.AnyData) _pills.Controls.Add(new Pill($"FY {_rFy} not synced yet: use Sync returns at top right", "info"));
+        foreach (var i in year.Insights) _pills.Controls.Add(new Pill(i.Text, i.Tone));
         // The "all good" pill appears only when there is data and no insight, so it never sits
         // beside the "not synced" pill.
-        if (y.AnyData && y.Insights.Count == 0)
+        if (year.AnyData && year.Insights.Count == 0)
             _pills.Controls.Add(new Pill("Nothing stands out: returns filed and ITC in line with GSTR-2B", "good"));
         _pills.ResumeLayout();
 
-        _glance.Year = y;
+        _glance.Year = year;
 
         _itcGrid.Rows.Clear();
         // Four rows per month, one per head; the 2B and 3B head arrays are read by the same index
         // as Heads.
-        foreach (var m in y.Months.Where(m => m.Has2B || m.Has3B))
+        foreach (var m in year.Months.Where(m => m.Has2B || m.Has3B))
             for (var i = 0; i < 4; i++)
             {
                 var diff = m.Itc2BHeads[i] - m.Itc3BHeads[i];

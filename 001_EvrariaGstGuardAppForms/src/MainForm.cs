@@ -139,8 +139,8 @@ internal sealed partial class MainForm : Form
     /// height of 118. The five summary cards fit on one row at 900 or wider; narrower, they wrap
     /// into 3 and then 2.
     /// </summary>
-    private readonly ResponsiveRow _sumCards = new(w => w >= 900 ? 5 : 3, (_, _) => 118);
-    private readonly KpiCard[] _sum =
+    private readonly ResponsiveRow _summaryRow = new(w => w >= 900 ? 5 : 3, (_, _) => 118);
+    private readonly KpiCard[] _summaryCards =
     {
         new("Outward taxable", Theme.Navy, null, null),
         new("Tax liability", Theme.Navy, null, null),

@@ -256,23 +256,23 @@ internal sealed class RequestDialog : Form
     {
         var menu = new ContextMenuStrip { Font = Theme.Body };
         if (_r is null || row < 0 || row >= _rems.Rows.Count) return menu;
-        var x = _r.Reminders.First(r => r.Id == (string)_rems.Rows[row].Tag!);
+        var reminder = _r.Reminders.First(r => r.Id == (string)_rems.Rows[row].Tag!);
         var contacts = _p.Clients.Find(_gstin)?.EffectiveContacts ?? [];
         // Opening a composer is not done yet — a person still has to send it.
-        if (x.Status is "manual" or "failed")
+        if (reminder.Status is "manual" or "failed")
         {
             // Plain WhatsApp goes to contacts who receive requests, the director channel to those
             // who receive escalations. A contact only appears if its phone yields a WhatsApp
             // number.
-            if (x.Channel is "whatsapp" or "whatsapp_director")
+            if (reminder.Channel is "whatsapp" or "whatsapp_director")
                 foreach (var c in contacts.Where(c => Messenger.WaNumber(c.Phone) != null
-                    && (x.Channel == "whatsapp" ? c.ReceivesRequests : c.ReceivesEscalation)))
-                    menu.Items.Add("Open WhatsApp to " + c.Name, null, (_, _) => Open(Messenger.WaLink(c.Phone, x.Body)));
-            if (x.Channel == "email")
+                    && (reminder.Channel == "whatsapp" ? c.ReceivesRequests : c.ReceivesEscalation)))
+                    menu.Items.Add("Open WhatsApp to " + c.Name, null, (_, _) => Open(Messenger.WaLink(c.Phone, reminder.Body)));
+            if (reminder.Channel == "email")
                 foreach (var c in contacts.Where(c => c.ReceivesRequests && c.Email.Length > 0))
-                    menu.Items.Add("Open email to " + c.Name, null, (_, _) => Open(Messenger.MailtoLink(c.Email, x.Subject, x.Body)));
+                    menu.Items.Add("Open email to " + c.Name, null, (_, _) => Open(Messenger.MailtoLink(c.Email, reminder.Subject, reminder.Body)));
             // Falls back to the result text when the reminder has no body.
-            menu.Items.Add("Copy the message", null, (_, _) => Clipboard.SetText(x.Body.Length > 0 ? x.Body : x.Result));
+            menu.Items.Add("Copy the message", null, (_, _) => Clipboard.SetText(reminder.Body.Length > 0 ? reminder.Body : reminder.Result));
             menu.Items.Add("Mark done…", null, (_, _) =>
             {
                 // A null answer means the prompt was dismissed, so nothing changes. An empty note
@@ -280,20 +280,20 @@ internal sealed class RequestDialog : Form
                 if (Prompt.Ask(this, "Mark done", "What happened? (optional)", false) is not { } note) return;
                 Change(r =>
                 {
-                    var y = r.Reminders.First(y => y.Id == x.Id);
+                    var y = r.Reminders.First(y => y.Id == reminder.Id);
                     y.Status = "done"; y.DoneBy = _p.Actor;
                     // Appends to the existing result instead of replacing it.
                     if (note.Length > 0) y.Result = y.Result + " · " + note;
                     return null;
-                }, "reminder.done", x.Channel + (note.Length > 0 ? " · " + note : ""));
+                }, "reminder.done", reminder.Channel + (note.Length > 0 ? " · " + note : ""));
             });
         }
-        else if (x.Body.Length > 0)
-            menu.Items.Add("Show the message", null, (_, _) => MessageBox.Show(this, x.Body, x.Subject));
-        if (x.Status == "scheduled")
+        else if (reminder.Body.Length > 0)
+            menu.Items.Add("Show the message", null, (_, _) => MessageBox.Show(this, reminder.Body, reminder.Subject));
+        if (reminder.Status == "scheduled")
             menu.Items.Add("Don't send this one", null, (_, _) => Change(
-                r => { var y = r.Reminders.First(y => y.Id == x.Id); y.Status = "cancelled"; y.Result = "cancelled by " + _p.Actor; return null; },
-                "reminder.cancelled", x.Step));
+                r => { var y = r.Reminders.First(y => y.Id == reminder.Id); y.Status = "cancelled"; y.Result = "cancelled by " + _p.Actor; return null; },
+                "reminder.cancelled", reminder.Step));
         return menu;
     }
 

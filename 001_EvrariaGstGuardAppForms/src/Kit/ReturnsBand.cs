@@ -53,9 +53,9 @@ internal sealed class ReturnsBand : Panel
         _showing = true;
         try
         {
-            var people = new List<object> { new Item("", $"All clients ({clients.Count})") };
-            people.AddRange(clients.Select(c => new Item(c.Gstin, c.LegalName)));
-            Refill(_client, people);
+            var clientChoices = new List<object> { new Item("", $"All clients ({clients.Count})") };
+            clientChoices.AddRange(clients.Select(c => new Item(c.Gstin, c.LegalName)));
+            Refill(_client, clientChoices);
             _client.SelectedIndex = Math.Max(0, clients.ToList().FindIndex(c => c.Gstin == gstin) + 1);
             Refill(_year, years.Cast<object>().ToList());
             _year.SelectedItem = fy;
