@@ -18,7 +18,7 @@ public sealed class IssueFinding
     /// </summary>
     public int Seq { get; init; }
 
-    /// <summary>"itc", "liability" or "other", as <see cref="NoticeAnalysis.IssueType"/> sorts the issue.</summary>
+    /// <summary>"duplicate", "revenue-mismatch" or "other".</summary>
     public string Type { get; init; } = "other";
 
     /// <summary>(period, label, amount) for the month.</summary>
@@ -26,7 +26,7 @@ public sealed class IssueFinding
 
     public decimal Dept { get; init; }
 
-    /// <summary>The gap the returns show over these months, excess ITC or short payment — shown so the mismatch is checkable.</summary>
+    /// <summary>What the portal's GSTR-1 sums to for these months — shown so the mismatch is checkable.</summary>
     public decimal? ReturnsGap { get; set; }
 
     /// <summary>Interest on those months. Every misreported month is charged from its own due date.</summary>
