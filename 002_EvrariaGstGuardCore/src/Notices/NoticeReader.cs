@@ -118,9 +118,9 @@ public sealed class NoticeReader
                 Seq = n + 1,
                 Description = i["description"]?.GetValue<string>() ?? "",
                 Period = i["period"]?.GetValue<string>() ?? "",
-                AmountTax = Nf(i["amount_tax"]),
-                AmountInterest = Nf(i["amount_interest"]),
-                AmountPenalty = Nf(i["amount_penalty"]),
+                AmountTax = Num(i["amount_tax"]),
+                AmountInterest = Num(i["amount_interest"]),
+                AmountPenalty = Num(i["amount_penalty"]),
                 DeptWorking = i["dept_working"]?.GetValue<string>() ?? "",
             })
             .ToList();
@@ -144,9 +144,9 @@ public sealed class NoticeReader
             FinancialYear = S("financial_year"),
             Officer = S("officer"),
             Summary = S("summary"),
-            AmountTax = Nf(d["amount_tax"]),
-            AmountInterest = Nf(d["amount_interest"]),
-            AmountPenalty = Nf(d["amount_penalty"]),
+            AmountTax = Num(d["amount_tax"]),
+            AmountInterest = Num(d["amount_interest"]),
+            AmountPenalty = Num(d["amount_penalty"]),
             Issues = issues,
             DocumentsRequested = (d["documents_requested"] as JsonArray ?? [])
                 .Select(x => x?.GetValue<string>() ?? "")
@@ -159,6 +159,6 @@ public sealed class NoticeReader
         };
 
         // A missing key and a JSON null both give 0.
-        decimal Nf(JsonNode? n) => n is null ? 0 : n.GetValue<decimal>();
+        decimal Num(JsonNode? n) => n is null ? 0 : n.GetValue<decimal>();
     }
 }

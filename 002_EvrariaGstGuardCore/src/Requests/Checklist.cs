@@ -10,7 +10,7 @@ public static class Checklist
 {
     /// <summary>Base documents per notice type, before keyword extras: the
     /// things nearly every case for this form requires.</summary>
-    private static readonly Dictionary<string, (string, string)[]> Base = new()
+    private static readonly Dictionary<string, (string Label, string Why)[]> Base = new()
     {
         ["ASMT-10"] = new[] { ("Your explanation of each discrepancy in the notice", "Starting point for the ASMT-11 reply") },
         ["DRC-01A"] = new[] { ("Your view on each amount in the intimation", "Decides whether to pay via DRC-03 or contest in Part B") },
@@ -26,7 +26,7 @@ public static class Checklist
     };
 
     /// <summary>Extras keyed off what the issues mention.</summary>
-    private static readonly (Regex Re, (string, string)[] Extra)[] Keyword = new[]
+    private static readonly (Regex Re, (string Label, string Why)[] Extra)[] Keyword = new[]
     {
         (new Regex(@"itc|input tax|2a|2b|16\(2\)|credit", RegexOptions.IgnoreCase),
         new[] { ("Purchase invoices for the period in question", "Proves the input tax credit claimed"), ("Bank statements showing payment to suppliers", "Payment within 180 days is a condition for ITC"), ("Supplier confirmations / ledger reconciliation", "Shows supplier has reported and paid the tax") }),
@@ -52,7 +52,7 @@ public static class Checklist
     {
         // The lookup is case-sensitive, and an unknown form type gets the OTHER list.
         var list = Base.TryGetValue(formType, out var b) ? b : Base["OTHER"];
-        var items = list.Select(x => new ChecklistItem(x.Item1, x.Item2)).ToList();
+        var items = list.Select(x => new ChecklistItem(x.Label, x.Why)).ToList();
         foreach (var (re, extras) in Keyword)
         {
             // Only the first matching issue is recorded, 1 based. For example, if issues "Excess
@@ -62,9 +62,9 @@ public static class Checklist
             // extraText is only checked when no issue matches, and extras found there are not tied
             // to any issue.
             if (idx >= 0)
-                items.AddRange(extras.Select(x => new ChecklistItem(x.Item1, x.Item2, idx + 1)));
+                items.AddRange(extras.Select(x => new ChecklistItem(x.Label, x.Why, idx + 1)));
             else if (extraText.Length > 0 && re.IsMatch(extraText))
-                items.AddRange(extras.Select(x => new ChecklistItem(x.Item1, x.Item2)));
+                items.AddRange(extras.Select(x => new ChecklistItem(x.Label, x.Why)));
         }
         // Labels are compared exactly and the first occurrence wins, so a base item keeps its
         // place and issue tag over a later duplicate extra.

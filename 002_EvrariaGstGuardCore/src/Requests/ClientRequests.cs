@@ -138,11 +138,11 @@ public sealed class ClientRequests
     /// due date.</summary>
     public static DateOnly SendBy(DateOnly due, DateOnly today)
     {
-        DateOnly five = due.AddDays(-5);
+        DateOnly fiveDaysBefore = due.AddDays(-5);
         DateOnly soon = today.AddDays(2);
         // Worked example with a due date of 20 Mar. Today 1 Mar gives 15 Mar, today 17 Mar gives
         // 19 Mar, and today 19 Mar or later gives 20 Mar.
-        return five >= soon ? five : soon < due ? soon : due;
+        return fiveDaysBefore >= soon ? fiveDaysBefore : soon < due ? soon : due;
     }
 
     /// <summary>Initial ask on the main channel, then the escalation steps as
