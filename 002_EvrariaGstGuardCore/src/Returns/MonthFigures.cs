@@ -5,8 +5,8 @@ namespace Evraria.GstGuard.Core.Returns;
 public sealed record MonthFigures(
     string Period,           // "MMyyyy" (see Periods), for quarterly filers too
     string Label,            // for the heading, e.g. "Jun 2025"
-    bool Synced,             // had a ledger sync for this period
-    bool QrmpGap,            // quarterly filer, but the ledger had only one month this period
+    bool Synced,             // a role status is on file for this period
+    bool QrmpGap,            // quarterly filer, and this month does not end a quarter
     string Filer,            // "M" month filer | "Q" quarterly
     (string status, DateOnly? when)? Gstr1,    // null = no GSTR-1 data on file
     (string status, DateOnly? when)? Gstr3b,   // null = as above

@@ -7,7 +7,7 @@ public sealed class RiskMonth
     public decimal B { get; set; }          // the other side's figure, so the record is self-contained
     public decimal Gap { get; set; }
     public DateOnly? Due { get; set; }
-    public string Period { get; set; } = "";// "MM-YYYY"
+    public string Period { get; set; } = "";// "MMyyyy"
     public string Label { get; set; } = ""; // for display: "Sep 2025"
     /// <summary>
     /// Defaults to one month. A quarterly cell covers three, which is the count
